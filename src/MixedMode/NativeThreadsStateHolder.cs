@@ -1,0 +1,68 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Mono.Debugging.Win32.MixedMode;
+
+/// <summary>
+/// Holds two separate suspension sets: one for evaluations and one asked for by the native debugger
+/// helper.
+/// </summary>
+public class NativeThreadsStateHolder
+{
+	private readonly MixedModeThreadsTracker myThreadsSuspensionController;
+	private SuspendedThreadsDescriptor? mySuspendedForEvaluationThreadsDescriptor;
+	private SuspendedThreadsDescriptor mySuspendedByLLDBRequestThreadsDescriptor;
+
+	public NativeThreadsStateHolder(MixedModeThreadsTracker myMixedModeThreadsTracker)
+	{
+		myThreadsSuspensionController = myMixedModeThreadsTracker;
+		// Starts as an empty, non-null set, so the first SuspendAllUserNativeThreadsForEvaluation
+		// returns early until a resume sets it to null.
+		mySuspendedForEvaluationThreadsDescriptor = new SuspendedThreadsDescriptor([]);
+		mySuspendedByLLDBRequestThreadsDescriptor = new SuspendedThreadsDescriptor([]);
+	}
+
+	public void SuspendAllUserNativeThreadsForEvaluation()
+	{
+		// A second call while suspended does nothing, so suspend counts are not stacked.
+		if (mySuspendedForEvaluationThreadsDescriptor is not null)
+			return;
+
+		mySuspendedForEvaluationThreadsDescriptor = myThreadsSuspensionController.SuspendAllUserNativeThreads();
+	}
+	public void ResumeSuspendedNativeThreadsForEvaluation()
+	{
+		if (mySuspendedForEvaluationThreadsDescriptor is not null)
+			MixedModeThreadsTracker.RestoreUserNativeThreadsState(mySuspendedForEvaluationThreadsDescriptor.Value);
+
+		mySuspendedForEvaluationThreadsDescriptor = null;
+	}
+	/// <summary>
+	/// Threads in myThreadsToKeepResumed are resumed if they were held; every other native thread
+	/// ends up suspended exactly once for the helper.
+	/// </summary>
+	public void SuspendThreads(List<ulong> myThreadsToKeepResumed)
+	{
+		var nativeThreads = myThreadsSuspensionController.GetNativeThreads().ToList();
+		// Despite the name, this picks the held threads that are now to run; they are resumed
+		// below.
+		var threadsRequsitedByLLDBToKeepSuspended = mySuspendedByLLDBRequestThreadsDescriptor.SuspendedThreads
+			.Where(x => myThreadsToKeepResumed.Contains((ulong)x.Id)).ToList();
+		var unmanagedThreadsToKeepSuspended =
+			mySuspendedByLLDBRequestThreadsDescriptor.SuspendedThreads
+				.Except(threadsRequsitedByLLDBToKeepSuspended).ToList();
+		var threadIdsToSuspend = nativeThreads
+			.Where(x => !myThreadsToKeepResumed.Contains((ulong)x))
+			//is not in threadsToKeepSuspended
+			.Where(x => unmanagedThreadsToKeepSuspended.All(thread => thread.Id != x)).ToList();
+
+
+		//resume previously suspended
+		MixedModeThreadsTracker.RestoreUserNativeThreadsState(
+			new SuspendedThreadsDescriptor(threadsRequsitedByLLDBToKeepSuspended));
+		// The new set is the fresh suspensions plus the ones carried over.
+		mySuspendedByLLDBRequestThreadsDescriptor =
+			myThreadsSuspensionController.SuspendNativeThreads(threadIds: threadIdsToSuspend).Plus(
+				new SuspendedThreadsDescriptor(unmanagedThreadsToKeepSuspended));
+	}
+}
