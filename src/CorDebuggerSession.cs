@@ -319,13 +319,12 @@ namespace Mono.Debugging.Win32
 
       public void Dispose()
       {
-        myDefinition.Terminate();
         CorDebuggerSession corDebuggerSession = myOwner;
         Sinks sinks = mySinks;
-        // A default-constructed struct has null fields. Terminating its lifetime definition would
-        // already throw, so this guard only helps instances built through the constructor.
+        // A default-constructed struct has null fields: nothing to terminate or remove.
         if (corDebuggerSession == null || sinks == null)
           return;
+        myDefinition.Terminate();
         lock (corDebuggerSession._onEvalSinks)
           corDebuggerSession._onEvalSinks.Remove(sinks);
       }
@@ -480,7 +479,7 @@ namespace Mono.Debugging.Win32
 
     /// <summary>
     /// Pumps queued SendEvent tasks in 1 ms slices until the task completes. Progress is logged
-    /// roughly every tenth iteration, because the counter also advances inside the logging branch.
+    /// every tenth iteration.
     /// </summary>
     protected void WaitAndPumpEvents(Task task)
     {
@@ -491,7 +490,7 @@ namespace Mono.Debugging.Win32
         while (!QueuedTasks.WaitFor(() => task.IsCompleted, TimeSpan.FromMilliseconds(period), QueuedDebuggerTaskType.SendEvent))
         {
           if (iter % log_period == 0)
-            Logger.Trace($"Waiting for task completion : {iter++}");
+            Logger.Trace($"Waiting for task completion : {iter}");
         
           if (task.Wait(0))
             return;

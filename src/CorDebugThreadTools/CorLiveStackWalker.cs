@@ -19,9 +19,8 @@ namespace Mono.Debugging.Win32.CorDebugThreadTools
       var frames = new List<ICorDebugFrame>();
 
       var (chainsResult, chains) = thread.GetChainsSafe();
-      // The early return only happens when tracing is enabled. Otherwise a failed result still
-      // falls through to iterating chains.
-      if (chainsResult.FAILED() && myLogger.IsTraceEnabled())
+      // A failed enumeration ends the walk; the message is logged only when tracing.
+      if (chainsResult.FAILED())
       {
         myLogger.Trace(
           $"Failed to enumerate chains for thread {thread.GetThreadId()}: {chainsResult.GetFullMessageForHr()}");
@@ -38,8 +37,8 @@ namespace Mono.Debugging.Win32.CorDebugThreadTools
         }
 
         var (frameResult, chainFrames) = chain.GetFramesSafe();
-        // As with chains, a failed frame enumeration is skipped only when tracing is on.
-        if (frameResult.FAILED() && myLogger.IsTraceEnabled())
+        // As with chains, a failed frame enumeration is skipped.
+        if (frameResult.FAILED())
         {
           myLogger.Trace($"Failed to enumerate frames of chain: {frameResult.GetFullMessageForHr()}");
           continue;

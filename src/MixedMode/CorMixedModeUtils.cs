@@ -91,7 +91,7 @@ namespace Mono.Debugging.Win32.MixedMode
     /// owned by the lldb process. Events that carry no handles are returned unchanged, and an
     /// unknown event code throws.
     /// </summary>
-    public static unsafe DEBUG_EVENT PrepareEventForLldb(DEBUG_EVENT s, long lldbPid)
+    public static unsafe DEBUG_EVENT PrepareEventForLldb(this DEBUG_EVENT s, long lldbPid)
     {
       switch ((DebugEventCode) s.dwDebugEventCode)
       {

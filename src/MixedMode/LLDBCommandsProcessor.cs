@@ -46,7 +46,16 @@ namespace Mono.Debugging.Win32.MixedMode
                 if (request.HasValue)
                 {
                     var dotnetDebuggerRequest = request.Value;
-                    var requestData = dotnetDebuggerRequest.GetUnderlyingData();
+                    object requestData;
+                    try
+                    {
+                        requestData = dotnetDebuggerRequest.GetUnderlyingData();
+                    }
+                    catch (Exception e)
+                    {
+                        myLogger.Error(e);
+                        continue;
+                    }
                     
                     // A request is offered to every handler, not just the first match; each
                     // applicable handler executes and sends its own result.

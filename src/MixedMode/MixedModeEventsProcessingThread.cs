@@ -137,8 +137,7 @@ namespace Mono.Debugging.Win32.MixedMode
           if (myPostponedWinEvents.TryDequeue(out var win))
           {
             WriteDebugEventForLLDB(win.Event);
-            if (myPostponedWinEvents.Any())
-              break;
+            break;
           }
           SetState(State.LLDBProcessesInBoundEvent);
           ContinueInBandEvent();

@@ -16,9 +16,8 @@ public class NativeThreadsStateHolder
 	public NativeThreadsStateHolder(MixedModeThreadsTracker myMixedModeThreadsTracker)
 	{
 		myThreadsSuspensionController = myMixedModeThreadsTracker;
-		// Starts as an empty, non-null set, so the first SuspendAllUserNativeThreadsForEvaluation
-		// returns early until a resume sets it to null.
-		mySuspendedForEvaluationThreadsDescriptor = new SuspendedThreadsDescriptor([]);
+		// Starts as null, so the first SuspendAllUserNativeThreadsForEvaluation suspends.
+		mySuspendedForEvaluationThreadsDescriptor = null;
 		mySuspendedByLLDBRequestThreadsDescriptor = new SuspendedThreadsDescriptor([]);
 	}
 

@@ -236,7 +236,7 @@ namespace Mono.Debugging.Win32.ThreadContexts
       // Keeps every DR7 bit outside the field and replaces only the field. For lowBit 18 and bits
       // 2, the mask 0b11 << 18 clears bits 18-19 before newValue is ORed in.
       int mask = (1 << bits) - 1;
-      context.SetDr7((context.GetDr7() & ~(ulong)(mask << lowBit)) | (ulong)(newValue << lowBit));
+      context.SetDr7((context.GetDr7() & ~((ulong)mask << lowBit)) | ((ulong)newValue << lowBit));
     }
 
     private readonly ILogger myLogger = Logger.GetLogger<CorContextProcessor<TContext>>();

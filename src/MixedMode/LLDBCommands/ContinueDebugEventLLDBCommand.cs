@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 
 using JetBrains.Interop.WinApi;
+using Constants = JetBrains.Interop.WinApi.Constants;
 
 namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
 {

@@ -35,9 +35,9 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
   /// Builds stack-trace text for exception objects and for live thread stacks, one "   at Method
   /// [in file:line]" entry per frame, in the runtime's own wording.
   /// </summary>
-  public class ExceptionsEx
+  public static class ExceptionsEx
   {
-    private static readonly ILogger ourLog = Logger.GetLogger<ExceptionsEx>();
+    private static readonly ILogger ourLog = Logger.GetLogger(typeof(ExceptionsEx));
 
     private readonly struct SrcLocation(string fileName, int line)
     {
@@ -84,10 +84,10 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     }
 
     /// <summary>
-    /// The names say line, but both values are IL offsets: the start of the mapping entry holding
+    /// Both values are IL offsets: the start of the mapping entry holding
     /// the native IP and the start of the next entry. Each is -1 when it can't be found.
     /// </summary>
-    public static (int startLine, int endLine) GetILOffsetOfExceptionFrame(CorDebugExceptionObjectStackFrame frame)
+    public static (int offset, int nextOffset) GetILOffsetOfExceptionFrame(CorDebugExceptionObjectStackFrame frame)
     {
       int startLine = -1;
       int endLine = -1;
@@ -122,9 +122,9 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       codeBlock.GetILToNativeMapping(correctSize, out correctSize, mapping).AssertSucceeded();
       for (var i = 0; i < mapping.Length; i++)
       {
-        // Both bounds are inclusive, so an IP exactly on a boundary matches the earlier entry.
-        // With entries IL 0 (native 0-10) and IL 5 (native 10-20), IP offset 10 gives (0, 5).
-        if (mapping[i].nativeStartOffset <= currentOffset && mapping[i].nativeEndOffset >= currentOffset)
+        // The end bound is exclusive, so an IP exactly on a boundary matches the later entry.
+        // With entries IL 0 (native 0-10) and IL 5 (native 10-20), IP offset 10 gives (5, ...).
+        if (mapping[i].nativeStartOffset <= currentOffset && mapping[i].nativeEndOffset > currentOffset)
         {
           startLine = (int)mapping[i].ilOffset;
           // The last entry has no successor, so endLine stays -1.
@@ -139,7 +139,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     }
 
     public static StringBuilder AppendStackTraceFromExceptionValue(
-      StringBuilder stringBuilder, CorDebuggerSession corDebuggerSession, ICorDebugValue exceptionObjectReference, bool ignoreHidden = true)
+      this StringBuilder stringBuilder, CorDebuggerSession corDebuggerSession, ICorDebugValue exceptionObjectReference, bool ignoreHidden = true)
     {
       // Rejects anything that isn't a reference to an exception object, including a null
       // dereference.
@@ -210,9 +210,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
     private static string GetException_EndStackTraceFromPreviousThrow(CorDebuggerSession corDebuggerSession)
     {
-      // This is true only when the comparison yields default(TriState); other TriState values
-      // count as false.
-      bool isDebuggeeAtLeastNet5 = corDebuggerSession.DebugeeRuntime.IsDotNetCoreAtLeast(5) == default(TriState);
+      bool isDebuggeeAtLeastNet5 = corDebuggerSession.DebugeeRuntime.IsDotNetCoreAtLeast(5) == TriState.Yes;
       bool isNewRuntime = RuntimeInfo.IsRunningOnCore && Environment.Version.Major >= 5;
       string resourceString = ResourcesProvider.GetResourceString("Exception_EndStackTraceFromPreviousThrow");
 
@@ -234,7 +232,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     }
 
     public static StringBuilder AppendCorStack(
-      StringBuilder builder, CorDebuggerSession session,
+      this StringBuilder builder, CorDebuggerSession session,
       ICorStackWalker stackWalker, ICorDebugThread corDebugThread, [CanBeNull] ICorDebugFrame selectedFrame)
     {
       var corDebugFrames = stackWalker.Walk(corDebugThread);

@@ -1,0 +1,9 @@
+namespace Mono.Debugging.Backend.Values.ChildPresenters
+{
+  public static class ValueReferenceNamingUtil
+  {
+    public static string GetThisName() => "this";
+    public static string GetNameForIndexedLocal(int index) => $"V_{index}";
+    public static string GetNameForIndexedArgument(int index) => $"A_{index}";
+  }
+}

@@ -1,0 +1,122 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using JetBrains.Util;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Backend.CallStacks;
+using Mono.Debugging.Backend.CallStacks.Async;
+using Mono.Debugging.Backend.Values.ValueReferences;
+using Mono.Debugging.Client;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.Threads;
+using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation.Metadata;
+using Mono.Debugging.TypeSystem;
+
+namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
+{
+  public class TaskDecorator<TValue>(IObjectValueRole<TValue> role, IValueFetchOptions options)
+  {
+    protected readonly IValueFetchOptions Options = options;
+
+    public IObjectValueRole<TValue> Role { get; } = role;
+    public IReifiedType ReifiedType => Role.ReifiedType;
+
+    public IValueReference<TValue> GetIdFieldReference() => Role.GetInstanceFieldReference("m_taskId", true);
+
+    public int GetId() => Role.ReadInt32Field("m_taskId", Options) ?? 0;
+
+    // Task.m_stateFlags: RAN_TO_COMPLETION | FAULTED | CANCELED
+    public bool IsCompleted() => ((Role.ReadInt32Field("m_stateFlags", Options) ?? 0) & 0x1600000) != 0;
+  }
+
+  public class AsyncStateMachineBoxDecorator<TValue>(IObjectValueRole<TValue> role, IValueFetchOptions options)
+    : TaskDecorator<TValue>(role, options)
+  {
+    public AsyncStateMachineDecorator<TValue> GetStateMachine()
+    {
+      var reference = Role.GetInstanceFieldReference("StateMachine", true);
+      return reference == null ? null : reference.AsIteratorStateMachineSafe(Options) ?? new AsyncStateMachineDecorator<TValue>(reference, Options);
+    }
+  }
+
+  public class AsyncIteratorStateMachineDecorator<TValue>(IValueReference<TValue> valueReference, IValueFetchOptions options)
+    : AsyncStateMachineDecorator<TValue>(valueReference, options);
+
+  public static class TaskDecoratorsEx
+  {
+    public static AsyncIteratorStateMachineDecorator<TValue> AsIteratorStateMachineSafe<TValue>(this IValueReference<TValue> reference, IValueFetchOptions options)
+    {
+      var role = reference.AsObjectSafe(options);
+      return role != null && role.GetInstanceFieldReference("<>v__promiseOfValueOrEnd", true) != null
+        ? new AsyncIteratorStateMachineDecorator<TValue>(reference, options)
+        : null;
+    }
+  }
+
+  [DebuggerSessionComponent(typeof(DebuggerType))]
+  public class BestFrameSelector
+  {
+    public IStackFrame SelectFrame(IThread thread) => thread?.CallStack?.TopFrame;
+  }
+
+  [DebuggerSessionComponent(typeof(DebuggerType))]
+  public class FramesFilterer
+  {
+    private readonly IEnumerable<IFrameFilter> myFilters;
+
+    public FramesFilterer(IEnumerable<IFrameFilter> filters) => myFilters = filters;
+
+    public IEnumerable<IStackFrame> Filter(IEnumerable<IStackFrame> frames) => frames.Where(f => !myFilters.Any(x => x.SkipFrame(f)));
+  }
+
+  public abstract class TaskIdManager<TValue>(IDebuggerSessionInternal session, ITypeUniverse typeUniverse,
+    BestFrameSelector frameSelector, IValueFactory<TValue> valueFactory)
+  {
+    private readonly Dictionary<ulong, int> myLastIds = new();
+    protected readonly IDebuggerSessionInternal Session = session;
+    protected readonly ITypeUniverse TypeUniverse = typeUniverse;
+    protected readonly BestFrameSelector FrameSelector = frameSelector;
+    protected readonly IValueFactory<TValue> ValueFactory = valueFactory;
+
+    protected abstract ulong GetAppDomainId(TaskDecorator<TValue> task);
+
+    protected virtual void SetTaskId(TaskDecorator<TValue> task, int id, IStackFrame frame) =>
+      throw new System.NotImplementedException();
+
+    public int GetOrCreateTaskId(TaskDecorator<TValue> task, IStackFrame frame)
+    {
+      var id = task.GetId();
+      if (id != 0)
+        return id;
+      var domain = GetAppDomainId(task);
+      lock (myLastIds)
+        myLastIds[domain] = id = myLastIds.GetValueOrDefault(domain) + 1;
+      SetTaskId(task, id, frame);
+      return id;
+    }
+  }
+
+  public abstract class TaskNodeProcessor<TValue, TModule, TThread, TFrame>(IDebuggerSessionInternal session,
+    FramesFilterer framesFilterer, IThreadsManager threadsManager, TaskIdManager<TValue> taskIdManager,
+    IAsyncMethodInfoProvider<TModule, TFrame> asyncMethodInfoProvider)
+  {
+    protected readonly IDebuggerSessionInternal Session = session;
+    protected readonly FramesFilterer FramesFilterer = framesFilterer;
+    protected readonly IThreadsManager ThreadsManager = threadsManager;
+    protected readonly TaskIdManager<TValue> TaskIdManager = taskIdManager;
+    protected readonly IAsyncMethodInfoProvider<TModule, TFrame> AsyncMethodInfoProvider = asyncMethodInfoProvider;
+
+    protected abstract bool IsDeadLocked(IThread thread);
+  }
+
+  public abstract class AsyncEnumerableProcessor<TValue, TThread>
+  {
+    protected abstract IEnumerable<AsyncIteratorStateMachineDecorator<TValue>> GetStateMachines(
+      IEnumerable<TaskDecorator<TValue>> tasks, IValueFetchOptions options, CancellationToken cancellationToken);
+
+    public IReadOnlyList<AsyncIteratorStateMachineDecorator<TValue>> GetAsyncEnumerables(
+      IEnumerable<TaskDecorator<TValue>> tasks, IValueFetchOptions options, CancellationToken cancellationToken) =>
+      GetStateMachines(tasks, options, cancellationToken).ToList();
+  }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Concurrent;
+using System.Reflection.Metadata;
+using JetBrains.Lifetimes;
+using JetBrains.Util;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.Values.Render;
+
+namespace Mono.Debugging.Client
+{
+  // User code is the code of the assemblies that have symbols next to them; the rest of the frames are external.
+  public abstract class ExternalCodeInfoProvider<TFrame, TType>
+  {
+    private readonly ConcurrentDictionary<string, ExternalCodeInfo> myAssemblies = new();
+
+    public abstract ExternalCodeInfo GetFrameInfo(TFrame frame);
+
+    public ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) =>
+      assemblyName == null ? ExternalCodeInfo.Unknown : (myAssemblies.TryGetValue(assemblyName.Name, out var info) ? info : ExternalCodeInfo.Unknown);
+
+    public void SetAssemblyInfo(string assemblyName, ExternalCodeInfo info) => myAssemblies[assemblyName] = info;
+  }
+
+  // Calls into the debuggee's helper methods (e.g. to find a delegate's target) from a stopped frame.
+  public abstract class DebuggingHelper<TValue>
+  {
+    protected DebuggingHelper(ILogger logger) => Logger = logger;
+
+    protected ILogger Logger { get; }
+
+    protected TResult MakeHelperCall<TResult>(IStackFrame frame, Func<IStackFrame, IValueFetchOptions, HelperCalls, TResult> call)
+    {
+      var options = ((IValueFetchOptions) frame.DebuggerSession.EvaluationOptions).AllowFullInvokes(true);
+      return call(frame, options, new HelperCalls());
+    }
+
+    public class HelperCalls
+    {
+      public HelperCall GetDelegateMethodInfo(long address) => new("GetDelegateMethodInfo", address);
+    }
+
+    public record HelperCall(string Method, long Address)
+    {
+      public TValue Call(IStackFrame frame, IValueFetchOptions options) =>
+        throw new NotSupportedException($"The debuggee has no debugging helper for {Method}");
+    }
+  }
+
+  // Runs an asynchronous evaluation (a call in the debuggee) and waits for it with a timeout.
+  public abstract class AsyncOperationBase<TValue>
+  {
+    public virtual string Description => GetType().Name;
+    public virtual DisabledMethod? Method => null;
+    public abstract Utils.OperationResult<TValue> Invoke(int timeout);
+  }
+
+  // Runs one evaluation at a time on the caller's thread, listing it among the session's running evaluations meanwhile.
+  public class AsyncOperationManager<TValue>
+  {
+    private readonly Action<DebuggerSession<TValue>.EvaluationInfo> myStarted;
+    private readonly Action myFinished;
+
+    public AsyncOperationManager(Action<DebuggerSession<TValue>.EvaluationInfo> started, Action finished)
+    {
+      myStarted = started;
+      myFinished = finished;
+    }
+
+    public Utils.OperationResult<TValue> Invoke(AsyncOperationBase<TValue> operation, int timeout)
+    {
+      myStarted(new DebuggerSession<TValue>.EvaluationInfo(operation.Description, operation.Method));
+      try
+      {
+        return operation.Invoke(timeout);
+      }
+      finally
+      {
+        myFinished();
+      }
+    }
+  }
+}

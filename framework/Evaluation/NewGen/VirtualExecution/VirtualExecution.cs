@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using JetBrains.Debugger.CorApi.ComInterop;
+using JetBrains.Lifetimes;
+using JetBrains.Metadata.Reader.API;
+using JetBrains.Util;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.DebuggerOptions;
+using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation.NewGen;
+using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFrames;
+using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValueOrigins;
+
+namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
+{
+  public interface IILCodeExecutor<TValue>
+  {
+    TValue ExecuteMethod(IStackFrame frame, ExecutionDataBase executionData, IEvaluationOptions options, Lifetime lf);
+  }
+
+  public abstract class ExecutionDataBase(IMetadataMethod method, IMethodBody methodBody, byte[] additionalAssemblyToLoad,
+    object metadataLoader)
+  {
+    public IMetadataMethod Method { get; } = method;
+    public IMethodBody MethodBody { get; } = methodBody;
+    public byte[] AdditionalAssemblyToLoad { get; } = additionalAssemblyToLoad;
+    public object MetadataLoader { get; } = metadataLoader;
+  }
+
+  public class MethodExecutionData(IMetadataMethod method, IMethodBody methodBody, byte[] additionalAssemblyToLoad,
+    object metadataLoader) : ExecutionDataBase(method, methodBody, additionalAssemblyToLoad, metadataLoader);
+
+  public class TypeExecutionData<TValue>(TValue thisObject, IMetadataMethod method, IMethodBody methodBody,
+    byte[] additionalAssemblyToLoad, object metadataLoader)
+    : ExecutionDataBase(method, methodBody, additionalAssemblyToLoad, metadataLoader)
+  {
+    public TValue ThisObject { get; } = thisObject;
+  }
+
+  public interface IInterpreterValue
+  {
+    IMetadataType Type { get; }
+  }
+
+  public interface IInterpreterContext
+  {
+    IValueFetchOptions Options { get; }
+  }
+
+  public interface IInterpreterContext<TValue> : IInterpreterContext
+  {
+    IInterpreterValue WrapRealValue(TValue value, IMetadataType type);
+    TValue Execute(ILInterpreterStackFrame<TValue> frame, StaticMembersHolder.StaticMembersHolder staticMembers, Lifetime lifetime);
+  }
+
+  public class InterpreterException(string message) : Exception(message);
+
+  public class ExpectedInterpreterException(string message) : InterpreterException(message);
+
+  public static class InterpreterErrors
+  {
+    public static InterpreterException InvalidStateError(string message) => new(message);
+  }
+
+  public static class InterpretUtils
+  {
+    public static bool TryInterpreterNoChangeState(IStackFrame frame, ICorDebugAppDomain appDomain, IInterpretableCall call,
+      IValueFetchOptions options, ILogger logger, out ICorDebugValue value)
+    {
+      value = null;
+      return false;
+    }
+
+    public static bool TryInterpretNoRuntimeInvokes(IStackFrame frame, ICorDebugAppDomain appDomain, IInterpretableCall call,
+      IValueFetchOptions options, ILogger logger, out ICorDebugValue value)
+    {
+      value = null;
+      return false;
+    }
+  }
+
+  [DebuggerSessionComponent]
+  public class SyntheticVariableManager<TValue>;
+
+  public static class MethodResolutionUtil
+  {
+    public static Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsByMethod(IMetadataMethod method,
+      IMetadataType[] typeArguments, IMetadataType[] methodArguments)
+    {
+      var result = new Dictionary<IMetadataTypeParameter, IMetadataType>();
+      void Add(IMetadataTypeParameter[] parameters, IMetadataType[] arguments)
+      {
+        for (var i = 0; i < Math.Min(parameters.Length, arguments.Length); i++)
+          if (arguments[i] != null)
+            result[parameters[i]] = arguments[i];
+      }
+
+      Add(method.DeclaringType.TypeParameters, typeArguments);
+      Add(method.TypeParameters, methodArguments);
+      return result;
+    }
+  }
+
+  public static class ResourcesProvider
+  {
+    private static readonly Dictionary<string, string> ourStrings = new()
+    {
+      ["Word_At"] = "at",
+      ["StackTrace_InFileLineNumber"] = "in {0}:line {1}",
+      ["Exception_EndStackTraceFromPreviousThrow"] = "--- End of stack trace from previous location ---",
+    };
+
+    public static string GetResourceString(string key) => ourStrings.TryGetValue(key, out var s) ? s : key;
+  }
+}
+
+namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder
+{
+  public class StaticMembersHolder
+  {
+    public readonly Dictionary<object, IInterpreterValue> Values = new();
+
+    public static StaticMembersHolder Create<TValue>(IInterpreterContext<TValue> context) => new();
+  }
+}
+
+namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.ArithmeticHandling
+{
+  public sealed class ClrArithmetic
+  {
+    public static readonly ClrArithmetic Instance = new();
+  }
+}
+
+namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValueOrigins
+{
+  public abstract class ArgStackValueOrigin(int index, IMetadataType type)
+  {
+    public int Index { get; } = index;
+    public IMetadataType Type { get; } = type;
+  }
+
+  public class RealArgStackValueOrigin(int index, IMetadataType type, IInterpreterValue value) : ArgStackValueOrigin(index, type)
+  {
+    public IInterpreterValue Value { get; } = value;
+  }
+}
+
+namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFrames
+{
+  public abstract class ILInterpreterStackFrame<TValue>(IInterpreterContext<TValue> context, IMetadataMethod method, IMethodBody methodBody)
+  {
+    private Dictionary<IMetadataTypeParameter, IMetadataType> mySubstitutions;
+    public IInterpreterContext<TValue> InterpreterContext { get; } = context;
+    public IMetadataMethod MetadataMethod { get; } = method;
+    public IMethodBody MethodBody { get; } = methodBody;
+    public Dictionary<IMetadataTypeParameter, IMetadataType> Substitutions => mySubstitutions ??= GetSubstitutionsInternal();
+
+    protected abstract Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsInternal();
+
+    protected virtual ArgStackValueOrigin CreateArgStackValue(int i) => throw new NotImplementedException();
+  }
+
+  public abstract class ILInterpreterRealStackFrame<TValue>(IInterpreterContext<TValue> context, IMetadataMethod method, IMethodBody methodBody)
+    : ILInterpreterStackFrame<TValue>(context, method, methodBody);
+
+  public class TypeContextRealILInterpreterStackFrame<TValue>(TValue thisObject, IMetadataMethod method, IMethodBody methodBody,
+    IInterpreterContext<TValue> context) : ILInterpreterRealStackFrame<TValue>(context, method, methodBody)
+  {
+    public TValue ThisObject { get; } = thisObject;
+
+    protected override Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsInternal() => new();
+  }
+}

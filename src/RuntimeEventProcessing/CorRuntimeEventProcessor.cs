@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using JetBrains.Annotations;
+using JetBrains.Collections.Viewable;
+using JetBrains.Debugger.CorApi.ComInterop;
+using JetBrains.Debugger.CorApi.ComInterop.Eventing;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Client;
+using Mono.Debugging.Win32.Breakpoints;
+using Mono.Debugging.Win32.Frames;
+using Mono.Debugging.Win32.Steppers;
+using Mono.Debugging.Win32.Steppers.Impl;
+using Mono.Debugging.Win32.Threads;
+
+namespace Mono.Debugging.Win32.RuntimeEventProcessing
+{
+  // Handles the runtime's callbacks on the main thread. A handler clears Continue when the process
+  // is to stay stopped, or when it has already resumed the process itself.
+  [DebuggerSessionComponent(typeof(CorDebuggerType))]
+  public class CorRuntimeEventProcessor
+  {
+    private readonly CorDebuggerSession mySession;
+    private readonly Lazy<IEnumerable<IBreakpointHandler>> myBreakpointHandlers;
+    private readonly Lazy<IEnumerable<ICorLibLoadListener>> myCorLibLoadListeners;
+
+    public CorRuntimeEventProcessor(CorDebuggerSession session, Lazy<IEnumerable<IBreakpointHandler>> breakpointHandlers,
+      Lazy<IEnumerable<ICorLibLoadListener>> corLibLoadListeners)
+    {
+      mySession = session;
+      myBreakpointHandlers = breakpointHandlers;
+      myCorLibLoadListeners = corLibLoadListeners;
+    }
+
+    public ISignal<FrameIPChangeArg> OnFrameIPChanged { get; } = new Signal<FrameIPChangeArg>();
+
+    public void FrameIPChanged(FrameIPChangeArg arg) => OnFrameIPChanged.Fire(arg);
+
+    public void OnCreateProcess(CorProcessEventArgs e)
+    {
+    }
+
+    public void OnCreateAppDomain(CorAppDomainEventArgs e) => mySession.AppDomainsManager.GetOrCreateAppDomainInfo(e.AppDomain);
+
+    public void OnModuleLoad(CorModuleEventArgs e)
+    {
+      var moduleInfo = mySession.AppDomainsManager.GetOrCreateModuleInfo(e.Module);
+      if (moduleInfo.IsCorLib)
+        foreach (var listener in myCorLibLoadListeners.Value)
+          listener.OnCorLibLoaded(moduleInfo);
+    }
+
+    public void OnCreateThread(CorThreadEventArgs e)
+    {
+    }
+
+    public void OnThreadExit(CorThreadEventArgs e)
+    {
+    }
+
+    // The runtime's custom notification is how a thread reports a cross-thread dependency of an evaluation.
+    public void OnCustomNotification(CorCustomNotificationEventArgs e) =>
+      mySession.CrossThreadDependencyNotified.Fire(CorThread.Create(e.Thread));
+
+    public void OnBreakpoint(CorBreakpointEventArgs e)
+    {
+      var thread = CorThread.Create(e.Thread);
+      foreach (var handler in myBreakpointHandlers.Value)
+      {
+        switch (handler.TryHandleBreakpoint(thread, e.Breakpoint))
+        {
+          case HandleBreakpointResult.Handled:
+            e.Continue = false;
+            return;
+          case HandleBreakpointResult.ContinueExecution:
+            return;
+        }
+      }
+
+      var breakEvent = mySession.BreakpointsManager.GetBreakpoint(e.Breakpoint);
+      if (breakEvent is MethodBreakpoint methodBreakpoint)
+      {
+        methodBreakpoint.OnHit(thread, e.Breakpoint, methodBreakpoint);
+        return;
+      }
+
+      e.Continue = false;
+      Stop(thread, TargetEventType.TargetHitBreakpoint, breakEvent);
+    }
+
+    public void OnStepComplete(CorStepCompleteEventArgs e)
+    {
+      // Either the stepper resumes the process itself or the session stops here.
+      e.Continue = false;
+      var thread = CorThread.Create(e.Thread);
+      var frame = e.Thread.GetActiveFrame()?.ToCorFrame(mySession.DebugKind);
+      var methodInfo = frame is ICorIlFrame ilFrame ? ilFrame.GetFunction().GetMethodInfo(mySession) : null;
+      var stepper = mySession.Stepper;
+      if (stepper.OnStepComplete(thread, new CorAfterStepState(thread, frame, e.StepReason, methodInfo),
+            t => CorStepContext.CreateStepContext(mySession, t, stepper.GetTempStepper(t))))
+        Stop(thread, TargetEventType.TargetStopped, null);
+    }
+
+    public void OnException2(CorException2EventArgs e) => mySession.CorExceptionEventsProcessor.OnException2(e);
+
+    public void OnExceptionUnwind2(CorExceptionUnwind2EventArgs e) => mySession.CorExceptionEventsProcessor.OnExceptionUnwind2(e);
+
+    // Evaluations are waited for on the main thread, so their events are passed on at once.
+    public void OnEvalComplete(CorEvalEventArgs e)
+    {
+      e.Continue = false;
+      foreach (var sinks in mySession.GetSinks())
+        sinks.OnComplete(this, e);
+    }
+
+    public void OnEvalException(CorEvalEventArgs e)
+    {
+      e.Continue = false;
+      foreach (var sinks in mySession.GetSinks())
+        sinks.OnException(this, e);
+    }
+
+    // An exited process is not continued.
+    public void OnProcessExit(CorProcessEventArgs e)
+    {
+      e.Continue = false;
+      OnProcessExit(0, null, false);
+    }
+
+    // A fatal exit is one the debugger decided on after an unrecoverable error.
+    public void OnProcessExit(int exitCode, [CanBeNull] TargetExitedErrorReport report, bool isFatal)
+    {
+      mySession.NotifyExitDuringEvalIfNeeded();
+      mySession.OnTargetEvent(new TargetEventArgs(TargetEventType.TargetExited) { ExitCode = exitCode });
+    }
+
+    private void Stop(ICorThread thread, TargetEventType type, [CanBeNull] BreakEvent breakEvent)
+    {
+      mySession.ThreadsManager.ProcessState.Value = new CorProcessState(false);
+      mySession.ThreadsManager.SetActiveThread(thread);
+      mySession.OnTargetEvent(new TargetEventArgs(type) { Thread = mySession.ThreadsManager.ActiveThread, BreakEvent = breakEvent });
+    }
+  }
+}

@@ -1,0 +1,16 @@
+using System;
+
+namespace Mono.Debugging.Win32.ThreadContexts.X64
+{
+  [Flags]
+  public enum ContextFlagsX64 : uint
+  {
+    CONTEXT_AMD64 = 0x100000,
+    CONTEXT_CONTROL = CONTEXT_AMD64 | 0x1,
+    CONTEXT_INTEGER = CONTEXT_AMD64 | 0x2,
+    CONTEXT_SEGMENTS = CONTEXT_AMD64 | 0x4,
+    CONTEXT_FLOATING_POINT = CONTEXT_AMD64 | 0x8,
+    CONTEXT_DEBUG_REGISTERS = CONTEXT_AMD64 | 0x10,
+    CONTEXT_ALL = CONTEXT_AMD64 | 0x1F
+  }
+}
