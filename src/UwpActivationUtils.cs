@@ -43,12 +43,12 @@ namespace Mono.Debugging.Win32
       var task = Task.Run(
         () => ActivateUwpUnderDebugInternal(lf, namedPipePostfix, fullPackageName, appUserModelId), lf);
       // After a timeout the inner task keeps running and is not cancelled here.
-      if (!task.Wait(TimeOutMs))
+      if (!((IAsyncResult)task).AsyncWaitHandle.WaitOne(TimeOutMs))
       {
         throw new TimeOutException($"Couldn't collect pid and tid after {TimeOutMs} ms");
       }
 
-      return task.Result;
+      return task.GetAwaiter().GetResult();
     }
 
     [NotNull]

@@ -38,10 +38,18 @@ namespace Mono.Debugging.Threading
 
     public void QueueRuntimeEventToMainThread(string name, Action action) => Enqueue(action);
 
-    private void Enqueue(Action action)
+    // False once the session's lifetime has ended: the task is dropped.
+    private bool Enqueue(Action action)
     {
-      if (!myQueue.IsAddingCompleted)
+      try
+      {
         myQueue.Add(action);
+        return true;
+      }
+      catch (InvalidOperationException)
+      {
+        return false;
+      }
     }
 
     public T Invoke<T>(Func<T> func)
@@ -49,11 +57,12 @@ namespace Mono.Debugging.Threading
       if (IsMainThread)
         return func();
       var tcs = new System.Threading.Tasks.TaskCompletionSource<T>();
-      Enqueue(() =>
-      {
-        try { tcs.SetResult(func()); }
-        catch (Exception e) { tcs.SetException(e); }
-      });
+      if (!Enqueue(() =>
+          {
+            try { tcs.SetResult(func()); }
+            catch (Exception e) { tcs.SetException(e); }
+          }))
+        throw new OperationCanceledException("The debugger session has ended");
       return tcs.Task.GetAwaiter().GetResult();
     }
 

@@ -53,7 +53,7 @@ namespace Mono.Debugging.Win32.Frames
       var method = myMethod.Value;
       if (method == null || method.IsStatic || myFrame.Frame is not ICorIlFrame)
         return null;
-      return new CorThisReference(myFrame, new JetMetadataTypeLite(method.DeclaringType.ToClassType()), myValueServices.RoleFactory);
+      return new CorThisReference(myFrame, new JetMetadataTypeLite(method.DeclaringType.ToClassType()), myValueServices?.RoleFactory);
     }
 
     IValueReference IFramePhysicalAdapter.GetThis() => GetThis();

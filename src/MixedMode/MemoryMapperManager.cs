@@ -25,10 +25,16 @@ namespace Mono.Debugging.Win32.MixedMode {
       var cordbgRequestData = $"COR_DEBUG_REQUEST_DATA_{lldbProcessId}";
       var memMapNameData = $"Local\\DEBUG_EVENT_DATA_{lldbProcessId}";
 
-      if (EventWaitHandle.TryOpenExisting(eventAvailableName, out _)
+      // Named kernel objects exist only on Windows; elsewhere the channels are unnamed and no
+      // other party can reach them.
+      var named = OperatingSystem.IsWindows();
+      if (!named)
+        eventAvailableName = cordbgRequestAvailable = cordbgResponseAvailable = cordbgRequestData = memMapNameData = null;
+
+      if (named && (EventWaitHandle.TryOpenExisting(eventAvailableName, out _)
           || EventWaitHandle.TryOpenExisting(lldbContinueDebugEvent, out _)
           || EventWaitHandle.TryOpenExisting(cordbgRequestAvailable, out _)
-          || EventWaitHandle.TryOpenExisting(cordbgResponseAvailable, out _))
+          || EventWaitHandle.TryOpenExisting(cordbgResponseAvailable, out _)))
       {
         // Named events are created here, so one already existing means another instance or the
         // native side created them first; proceeding would share channels with the wrong party.
@@ -43,7 +49,7 @@ namespace Mono.Debugging.Win32.MixedMode {
       myMemMapFile = MemoryMappedFile.CreateNew(memMapNameData, OurBufferSize);
     }
 
-    public void WriteEventToBeProcessedByLldb(DEBUG_EVENT @event)
+    public virtual void WriteEventToBeProcessedByLldb(DEBUG_EVENT @event)
     {
       using (var accessor = myMemMapFile.CreateViewAccessor())
       {
@@ -53,7 +59,7 @@ namespace Mono.Debugging.Win32.MixedMode {
       }
     }
 
-    public DotnetDebuggerRequest? GetLLDBRequest()
+    public virtual DotnetDebuggerRequest? GetLLDBRequest()
     {
       // Waits at most one second; null means no request arrived, so callers can poll and still
       // stop.
@@ -71,7 +77,7 @@ namespace Mono.Debugging.Win32.MixedMode {
       }
     }
 
-    public unsafe void SetAnswerContext<T>(T context) {
+    public virtual unsafe void SetAnswerContext<T>(T context) {
       using (var accessor = myAskContextMemoryMappedFile.CreateViewAccessor())
       {
         // The answer is marshalled to its native layout first; the struct must fit in the 16 KB

@@ -105,6 +105,7 @@ namespace Mono.Debugging.Win32.MixedMode
               break;
             case State.LLDBProcessesInBoundEventExpectedToJustContinueDebugEvent:
             case State.LLDBProcessesInBoundEvent:
+            case State.LLDBProcessesPostponedOutOfBandEvent:
               // While LLDB holds an event, a new Windows event cannot be forwarded at once; unless
               // skipped for evaluation, it is queued and handed over later.
               if (SkipInBandEventOnEvaluating(new WinDebugEvent(Event, OutOfBand)))

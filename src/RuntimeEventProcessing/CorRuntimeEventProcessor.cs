@@ -35,9 +35,8 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
 
     public void FrameIPChanged(FrameIPChangeArg arg) => OnFrameIPChanged.Fire(arg);
 
-    public void OnCreateProcess(CorProcessEventArgs e)
-    {
-    }
+    // The runtime raises CreateProcess once it is loaded in the debuggee (mixed mode tells native-only stops by it).
+    public void OnCreateProcess(CorProcessEventArgs e) => mySession.IsManagedRuntimeLoaded = true;
 
     public void OnCreateAppDomain(CorAppDomainEventArgs e) => mySession.AppDomainsManager.GetOrCreateAppDomainInfo(e.AppDomain);
 
@@ -119,10 +118,11 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
         sinks.OnException(this, e);
     }
 
-    // An exited process is not continued.
+    // An exited process is not continued, and its ICorDebug may be terminated.
     public void OnProcessExit(CorProcessEventArgs e)
     {
       e.Continue = false;
+      mySession.SetCanTerminateCorDebug();
       OnProcessExit(0, null, false);
     }
 

@@ -18,7 +18,18 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
       myProcessor = processor;
     }
 
-    private void OnMainThread<T>(T e, Action<T> handler) => mySession.QueuedTasks.Invoke(() => handler(e));
+    // A failed handling is logged; the process is still continued as the event says, so it doesn't hang stopped.
+    private void OnMainThread<T>(T e, Action<T> handler) => mySession.QueuedTasks.Invoke(() =>
+    {
+      try
+      {
+        handler(e);
+      }
+      catch (Exception ex)
+      {
+        mySession.HandleException(ex);
+      }
+    });
 
     public void OnBreakpoint(CorBreakpointEventArgs e) => OnMainThread(e, myProcessor.OnBreakpoint);
     public void OnStepComplete(CorStepCompleteEventArgs e) => OnMainThread(e, myProcessor.OnStepComplete);

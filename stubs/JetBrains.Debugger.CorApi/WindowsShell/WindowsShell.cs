@@ -1,6 +1,11 @@
 // Stand-in for the maker's ICorDebug wrapper library (JetBrains.Debugger.CorApi.ComInterop.WindowsShell): the Windows
 // shell's package debug settings (IPackageDebugSettings) and application activation (IApplicationActivationManager).
 using System;
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using SharpGen.Runtime;
 
 namespace JetBrains.Debugger.CorApi.ComInterop.WindowsShell
@@ -21,13 +26,72 @@ namespace JetBrains.Debugger.CorApi.ComInterop.WindowsShell
 
   public static class WindowsShellUtils
   {
-    public static Func<IPackageDebugSettings> PackageDebugSettingsFactory { get; set; }
-    public static Func<IApplicationActivationManager> ApplicationManagerFactory { get; set; }
+    public static IPackageDebugSettings GetPackageDebugSettings() => PackageShell.Instance;
+    public static IApplicationActivationManager GetApplicationManager() => PackageShell.Instance;
+  }
 
-    public static IPackageDebugSettings GetPackageDebugSettings() =>
-      PackageDebugSettingsFactory?.Invoke() ?? throw new PlatformNotSupportedException("No package debug settings service");
+  // The installed packages' apps and the debuggers registered for packages, as the shell keeps them.
+  public class PackageShell : IPackageDebugSettings, IApplicationActivationManager
+  {
+    private const int E_NOTFOUND = unchecked((int)0x80070490);
+    private record App(string PackageFullName, string FileName, string[] Arguments);
 
-    public static IApplicationActivationManager GetApplicationManager() =>
-      ApplicationManagerFactory?.Invoke() ?? throw new PlatformNotSupportedException("No application activation service");
+    public static readonly PackageShell Instance = new();
+    private readonly ConcurrentDictionary<string, App> myApps = new();
+    private readonly ConcurrentDictionary<string, string> myDebuggers = new();
+
+    // Installs an app of a package: activating appUserModelId starts fileName with the arguments.
+    public void Install(string packageFullName, string appUserModelId, string fileName, params string[] arguments) =>
+      myApps[appUserModelId] = new App(packageFullName, fileName, arguments);
+
+    public int EnableDebugging(string packageFullName, string debuggerCommandLine, IntPtr environment)
+    {
+      if (myApps.Values.All(a => a.PackageFullName != packageFullName))
+        return E_NOTFOUND;
+      myDebuggers[packageFullName] = debuggerCommandLine;
+      return 0;
+    }
+
+    public int DisableDebugging(string packageFullName)
+    {
+      myDebuggers.TryRemove(packageFullName, out _);
+      return 0;
+    }
+
+    // Starts the app; for a package with a debugger, runs the debugger's command line with `-p <pid> -tid <tid>`.
+    public int ActivateApplication(string appUserModelId, string arguments, ActivateOptions options, out uint processId)
+    {
+      processId = 0;
+      if (!myApps.TryGetValue(appUserModelId, out var app))
+        return E_NOTFOUND;
+      var startInfo = new ProcessStartInfo(app.FileName, app.Arguments) { UseShellExecute = false };
+      if (arguments != null)
+        startInfo.ArgumentList.Add(arguments);
+      using var process = Process.Start(startInfo);
+      processId = (uint)process.Id;
+      if (!myDebuggers.TryGetValue(app.PackageFullName, out var debugger))
+        return 0;
+      try
+      {
+        var (file, debuggerArguments) = SplitCommandLine(debugger);
+        Process.Start(new ProcessStartInfo(file, $"{debuggerArguments} -p {process.Id} -tid {process.Threads[0].Id}")
+          { UseShellExecute = false })?.Dispose();
+        return 0;
+      }
+      catch (Win32Exception e)
+      {
+        process.Kill();
+        return e.HResult;
+      }
+    }
+
+    // As CreateProcess reads an unquoted command line: the program is the first space-separated prefix naming a file.
+    private static (string, string) SplitCommandLine(string commandLine)
+    {
+      for (var i = commandLine.IndexOf(' '); i >= 0; i = commandLine.IndexOf(' ', i + 1))
+        if (File.Exists(commandLine[..i]))
+          return (commandLine[..i], commandLine[(i + 1)..]);
+      return (commandLine, "");
+    }
   }
 }
