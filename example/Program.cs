@@ -12,11 +12,17 @@ using JetBrains.Lifetimes;
 using JetBrains.Util.Logging;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Backend.CallStacks;
+using Mono.Debugging.Backend.Values.Render;
+using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Client;
 using Mono.Debugging.Win32;
+using Mono.Debugging.Win32.CallStacks;
 using Mono.Debugging.Backend.Threads;
 using Mono.Debugging.Win32.Frames;
 using Mono.Debugging.Win32.Threads;
+using Mono.Debugging.Win32.Evaluation.TreeVisitor;
+using Mono.Debugging.Win32.Values;
+using JetBrains.Debugger.CorApi.ComInterop;
 
 var lifetime = new LifetimeDefinition();
 var container = DebuggerSessionContainer.Build(GenericCoreClrDebuggerType.Instance, lifetime.Lifetime, Logger.GetLogger("Example"));
@@ -36,7 +42,9 @@ var model = StandInRuntime.Find(pid);
 var source = File.ReadAllLines(Path.Combine(SourceDirectory(), "Debuggee", "Program.cs")).ToList();
 model.Reach(model.MainThread, "Debuggee.Program", "Main", source.FindIndex(l => l.Contains("var total = counter.Add")) + 1);
 model.WaitIdle(TimeSpan.FromSeconds(30));
-model.MainThread.Top.SetLocal(0, model.NewObject("Debuggee.Counter"));
+var counter = model.NewObject("Debuggee.Counter");
+counter.SetField("Name", model.Value("counter"));
+model.MainThread.Top.SetLocal(0, counter);
 
 session.Stop();
 var stop = WaitFor(TargetEventType.TargetStopped);
@@ -51,10 +59,29 @@ session.QueuedTasks.Invoke(() =>
     var location = properties.First(p => p.IsApplicable(frame)).GetFrameProperties(frame, new FramePropertiesCalculationOptions(default)).SourceLocation;
     Console.WriteLine($"  {location?.MethodName} at {Path.GetFileName(location?.FileName?.OriginUrl)}:{location?.Line}");
   }
-  var (top, symbols) = ((IThread<ICorThread>) stop.Thread).Thread.CorDebugThread.GetActiveFrameInformation(session);
-  Console.WriteLine("Locals of the top frame: " + string.Join(", ", symbols.GetLocals(top.GetIPAndMappingResult().IP).Select(l => l.Name)));
+  var presenter = container.Resolve<ValuePresenter<ICorValue>>();
+  Console.WriteLine("Locals of the top frame:");
+  foreach (IValueReference<ICorValue> local in container.Resolve<CorStackFrameValuesProvider>().GetLocals(frames[0]))
+    Console.WriteLine($"  {local.DefaultName} = {presenter.GetText(local, session.EvaluationOptions)}" + string.Concat(presenter
+      .GetChildren(local, session.EvaluationOptions).Cast<IValueReference<ICorValue>>().Select(c => $", {c.DefaultName} = {presenter.GetText(c, session.EvaluationOptions)}")));
 });
-Console.WriteLine("Values, step over and evaluation: printed once their jobs (J11, J06, J12) are done.");
+session.NextLine();
+var stepped = WaitFor(TargetEventType.TargetStopped);
+session.QueuedTasks.Invoke(() =>
+{
+  var top = ((ICallStack<ICorFrame>) stepped.Thread.CallStack).Frames[0];
+  var line = container.Resolve<IEnumerable<IStackFramePropertiesProvider<ICorFrame>>>().First(p => p.IsApplicable(top))
+    .GetFrameProperties(top, new FramePropertiesCalculationOptions(default)).SourceLocation!.Line;
+  Console.WriteLine($"Stepped over to line {line}: {source[line - 1].Trim()}");
+});
+session.QueuedTasks.Invoke(() =>
+{
+  // With target invokes off, the calls in the expression are interpreted rather than run in the debuggee.
+  const string expression = "Square(3) + counter.Count";
+  var options = session.EvaluationOptions.CloneWith(o => o.AllowTargetInvoke = false);
+  var value = container.Resolve<CorNRefactoryExpressionEvaluator>().Evaluate(stepped.Thread.CallStack.TopFrame, expression, options).Value;
+  Console.WriteLine($"Evaluated {expression} = {CorPrimitives.Read(value.GetExactType().Type(), ((ICorDebugGenericValue) value).GetValue())}");
+});
 
 session.Continue();
 session.Exit();

@@ -21,7 +21,7 @@ namespace Mono.Debugging.Win32 {
 
   [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "NA")]
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
-  public class CorDebuggingHelper : DebuggingHelper<ICorValue> {
+  public partial class CorDebuggingHelper : DebuggingHelper<ICorValue> {
     private readonly CorDebuggerSession myDebuggerSession;
 
     public CorDebuggingHelper(CorDebuggerSession debuggerSession, ILogger logger) : base(logger) {

@@ -103,49 +103,6 @@ namespace Tests
       Assert.True(SpinWait.SpinUntil(() => session.QueuedTasks.Invoke(() => continues) == 1, DebugSession.Timeout));
     }
 
-    private static DEBUG_EVENT ThreadExit(uint threadId) =>
-      new() { dwDebugEventCode = (uint) DebugEventCode.EXIT_THREAD_DEBUG_EVENT, dwThreadId = threadId };
-
-    private static DEBUG_EVENT Created(uint threadId) =>
-      new() { dwDebugEventCode = (uint) DebugEventCode.CREATE_THREAD_DEBUG_EVENT, dwThreadId = threadId };
-
-    // A mixed-mode session built by the container, attached to a running debuggee once its runtime is loaded.
-    private sealed class MixedModeSession : IDisposable
-    {
-      private readonly LifetimeDefinition myLifetime = new();
-      private readonly Process myChild;
-      public readonly CoreClrDebuggerSession Session;
-      public readonly StandInProcess Process;
-      public readonly BlockingCollection<TargetEventArgs> Stops = new();
-
-      public MixedModeSession()
-      {
-        var container = DebuggerSessionContainer.Build(GenericCoreClrDebuggerType.Instance, myLifetime.Lifetime, Logger.GetLogger("J21"));
-        ((MixedModeDebuggerWorkerOptions) container.Resolve<IMixedModeDebuggerWorkerOptions>()).IsMixedModeEnabled = true;
-        Session = (CoreClrDebuggerSession) container.Resolve<IDebuggerSessionInternal>();
-        Session.TargetEvent += (_, e) => { if (e.IsStopEvent) Stops.Add(e); };
-        myChild = System.Diagnostics.Process.Start(new ProcessStartInfo("dotnet", $"\"{DebugSession.DebuggeeDll}\" 120000") { RedirectStandardOutput = true });
-        try
-        {
-          Session.AttachToProcess(myChild.Id);
-          Assert.True(SpinWait.SpinUntil(() => Session.IsManagedRuntimeLoaded, DebugSession.Timeout));
-          Process = StandInRuntime.Find(myChild.Id);
-        }
-        catch
-        {
-          Dispose();
-          throw;
-        }
-      }
-
-      public void Dispose()
-      {
-        myChild.Kill(true);
-        myChild.Dispose();
-        myLifetime.Terminate();
-      }
-    }
-
     [Fact]
     public void RequestsDecodeFromTheirBytes()
     {
@@ -189,6 +146,49 @@ namespace Tests
       Assert.Equal(true, channel.Answer());
       Assert.True(threadState.NeedsHandling());
       Assert.False(channel.Answers.TryTake(out _, 500));
+    }
+
+    private static DEBUG_EVENT ThreadExit(uint threadId) =>
+      new() { dwDebugEventCode = (uint) DebugEventCode.EXIT_THREAD_DEBUG_EVENT, dwThreadId = threadId };
+
+    private static DEBUG_EVENT Created(uint threadId) =>
+      new() { dwDebugEventCode = (uint) DebugEventCode.CREATE_THREAD_DEBUG_EVENT, dwThreadId = threadId };
+
+    // A mixed-mode session built by the container, attached to a running debuggee once its runtime is loaded.
+    private sealed class MixedModeSession : IDisposable
+    {
+      private readonly LifetimeDefinition myLifetime = new();
+      private readonly Process myChild;
+      public readonly CoreClrDebuggerSession Session;
+      public readonly StandInProcess Process;
+      public readonly BlockingCollection<TargetEventArgs> Stops = new();
+
+      public MixedModeSession()
+      {
+        var container = DebuggerSessionContainer.Build(GenericCoreClrDebuggerType.Instance, myLifetime.Lifetime, Logger.GetLogger("J21"));
+        ((MixedModeDebuggerWorkerOptions) container.Resolve<IMixedModeDebuggerWorkerOptions>()).IsMixedModeEnabled = true;
+        Session = (CoreClrDebuggerSession) container.Resolve<IDebuggerSessionInternal>();
+        Session.TargetEvent += (_, e) => { if (e.IsStopEvent) Stops.Add(e); };
+        myChild = System.Diagnostics.Process.Start(new ProcessStartInfo("dotnet", $"\"{DebugSession.DebuggeeDll}\" 120000") { RedirectStandardOutput = true });
+        try
+        {
+          Session.AttachToProcess(myChild.Id);
+          Assert.True(SpinWait.SpinUntil(() => Session.IsManagedRuntimeLoaded, DebugSession.Timeout));
+          Process = StandInRuntime.Find(myChild.Id);
+        }
+        catch
+        {
+          Dispose();
+          throw;
+        }
+      }
+
+      public void Dispose()
+      {
+        myChild.Kill(true);
+        myChild.Dispose();
+        myLifetime.Terminate();
+      }
     }
 
     // The other party's side of the channel; the named kernel objects behind the real one exist only on Windows.

@@ -29,11 +29,15 @@ namespace Tests
       using var debug = new DebugSession();
       var child = debug.StartDebuggee();
       debug.Session.AttachToProcess(child.Id);
+      var process = StandInRuntime.Find(child.Id);
+      var worker = process.AddThread();
+      Assert.True(process.WaitIdle(DebugSession.Timeout));
       debug.Session.Stop();
 
       var stopped = debug.WaitFor(TargetEventType.TargetStopped);
       Assert.Equal(child.Id, stopped.Process.Id);
-      Assert.Contains(debug.Session.ThreadsManager.Threads, t => t.Id == stopped.Thread.Id);
+      Assert.Equal(process.MainThread.Id, (uint) stopped.Thread.Id);
+      Assert.Equal(new long[] { process.MainThread.Id, worker.Id }.Order(), debug.Session.ThreadsManager.Threads.Select(t => t.Id).Order());
     }
 
     [Fact]

@@ -89,3 +89,65 @@ namespace Debuggee
     }
   }
 }
+
+namespace Debuggee
+{
+  public static class Limits
+  {
+    public static readonly int Max = Environment.ProcessorCount * 100;
+  }
+
+  // What the debugger calls in the debuggee: the address is that of a pinned delegate.
+  public static class DebuggingHelpers
+  {
+    public static string GetDelegateMethodInfo(long address)
+    {
+      var method = Unsafe.As<long, Delegate>(ref address).Method;
+      return method.DeclaringType + "." + method.Name;
+    }
+  }
+}
+
+namespace Debuggee
+{
+  // Frames for the call stack and frame values: Main -> Frames.Outer -> Frames.Inner<T>.
+  [InlineArray(2)]
+  public struct Names2
+  {
+    private string myElement0;
+  }
+
+  public class Frames
+  {
+    private int myFactor = 2;
+    private Names2 myNames;
+
+    public int Outer(int x) => Inner(x, "tag");
+
+    public int Inner<T>(int x, T tag)
+    {
+      var y = x * myFactor;
+      return y;
+    }
+  }
+}
+
+namespace Debuggee
+{
+  // Runs user code and hands an exception that it leaves unhandled to the debugger, as a host framework does.
+  public static class Host
+  {
+    [System.Diagnostics.DebuggerDisableUserUnhandledExceptions]
+    public static void Run(Action action)
+    {
+      try
+      {
+        action();
+      }
+      catch (Exception e)
+      {
+        System.Diagnostics.Debugger.BreakForUserUnhandledException(e);
+      }
+    }
+  }
+}

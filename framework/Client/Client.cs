@@ -193,6 +193,14 @@ namespace Mono.Debugging.Client
     bool HasOutputProjectAssemblies();
   }
 
+  // The names of the assemblies that the host's projects build, as the host gives them.
+  [Autofac.DebuggerSessionComponent]
+  public class OutputAssembliesProvider : IOutputAssembliesProvider
+  {
+    public System.Collections.Concurrent.ConcurrentBag<string> Assemblies { get; } = new();
+    public bool HasOutputProjectAssemblies() => !Assemblies.IsEmpty;
+  }
+
   public class PdbSearcher
   {
     public List<string> SearchPaths { get; } = new();

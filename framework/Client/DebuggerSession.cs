@@ -36,6 +36,7 @@ namespace Mono.Debugging.Client
     DebugeeRuntime DebugeeRuntime { get; }
     IThreadsManager ThreadsManager { get; }
     IThread ActiveThread { get; }
+    void StepLine();
   }
 
   public class DebuggerStartupException : Exception
@@ -104,7 +105,7 @@ namespace Mono.Debugging.Client
       HashCheckerProvider = hashCheckerProvider;
       SymbolsKind = symbolsKind;
       QueuedTasks = new DebuggerQueuedTasks(lifetime);
-      AsyncOperationManager = new AsyncOperationManager<TValue>(info => EvaluationInfos.Push(info), () => EvaluationInfos.Pop());
+      AsyncOperationManager = new AsyncOperationManager<TValue>(info => EvaluationInfos.Push(info), () => EvaluationInfos.Pop(), DisabledMethodsManager.IsDisabled);
       mySymbolReaderFactory = new Lazy<IManagedSymbolReaderFactory>(CreateSymbolReaderFactory);
     }
 
@@ -136,6 +137,8 @@ namespace Mono.Debugging.Client
     [Injected] public DebuggingHelper<TValue> DebuggingHelper { get; protected internal set; }
     [Injected] public IObjectIdManager<TValue> ObjectIdManager { get; protected internal set; }
     [Injected] public MixedModeHostProvider MixedModeHostProvider { get; protected internal set; }
+    // The session's components, for a host that asks for one (e.g. the presenter of values).
+    [Injected] public global::Autofac.ILifetimeScope Components { get; protected internal set; }
 
     public IMixedModeHost MixedModeHost => MixedModeHostProvider?.GetHost();
     public bool IsMixedMode => MixedModeHost != null;

@@ -31,18 +31,21 @@ namespace Mono.Debugging.Client
     protected TResult MakeHelperCall<TResult>(IStackFrame frame, Func<IStackFrame, IValueFetchOptions, HelperCalls, TResult> call)
     {
       var options = ((IValueFetchOptions) frame.DebuggerSession.EvaluationOptions).AllowFullInvokes(true);
-      return call(frame, options, new HelperCalls());
+      return call(frame, options, new HelperCalls(this));
     }
 
-    public class HelperCalls
+    // Calls the debuggee's helper method of that name with the address.
+    protected internal virtual TValue CallHelper(IStackFrame frame, IValueFetchOptions options, string method, long address) =>
+      throw new NotSupportedException($"The debuggee has no debugging helper for {method}");
+
+    public class HelperCalls(DebuggingHelper<TValue> owner)
     {
-      public HelperCall GetDelegateMethodInfo(long address) => new("GetDelegateMethodInfo", address);
+      public HelperCall GetDelegateMethodInfo(long address) => new(owner, "GetDelegateMethodInfo", address);
     }
 
-    public record HelperCall(string Method, long Address)
+    public record HelperCall(DebuggingHelper<TValue> Owner, string Method, long Address)
     {
-      public TValue Call(IStackFrame frame, IValueFetchOptions options) =>
-        throw new NotSupportedException($"The debuggee has no debugging helper for {Method}");
+      public TValue Call(IStackFrame frame, IValueFetchOptions options) => Owner.CallHelper(frame, options, Method, Address);
     }
   }
 
@@ -59,15 +62,20 @@ namespace Mono.Debugging.Client
   {
     private readonly Action<DebuggerSession<TValue>.EvaluationInfo> myStarted;
     private readonly Action myFinished;
+    private readonly Func<DisabledMethod, bool> myIsDisabled;
 
-    public AsyncOperationManager(Action<DebuggerSession<TValue>.EvaluationInfo> started, Action finished)
+    public AsyncOperationManager(Action<DebuggerSession<TValue>.EvaluationInfo> started, Action finished, Func<DisabledMethod, bool> isDisabled)
     {
       myStarted = started;
       myFinished = finished;
+      myIsDisabled = isDisabled;
     }
 
+    // A method that crashed the debuggee during an earlier evaluation is not called again.
     public Utils.OperationResult<TValue> Invoke(AsyncOperationBase<TValue> operation, int timeout)
     {
+      if (operation.Method is { } method && myIsDisabled(method))
+        throw new Evaluation.EvaluatorException($"The evaluation of {operation.Description} is disabled: it crashed the process before");
       myStarted(new DebuggerSession<TValue>.EvaluationInfo(operation.Description, operation.Method));
       try
       {

@@ -102,6 +102,7 @@ namespace Mono.Debugging.Client.Breakpoints
   public interface IBreakpointsManager
   {
     System.Collections.Generic.IEnumerable<Catchpoint> GetCatchpoints();
+    void AddCatchpoint(Catchpoint catchpoint);
   }
 }
 

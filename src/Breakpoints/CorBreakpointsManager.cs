@@ -11,6 +11,7 @@ using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.Breakpoints;
 using Mono.Debugging.Win32.CorAppDomainsInfo;
+using Mono.Debugging.Win32.CorFunctionDeOptimizer;
 using Mono.Debugging.Win32.Threads;
 
 namespace Mono.Debugging.Win32.Breakpoints
@@ -35,9 +36,17 @@ namespace Mono.Debugging.Win32.Breakpoints
   public class CorBreakpointsManager : IBreakpointsManager
   {
     private readonly Dictionary<ICorDebugBreakpoint, BreakEvent> myBreakpoints = new();
-    private readonly List<Catchpoint> myCatchpoints = new();
+    // Replaced, not changed, on each add: the runtime's callback thread reads it while the caller adds.
+    private Catchpoint[] myCatchpoints = [];
+
+    [Injected] public ICorFunctionDeOptimizeScheduler DeOptimizeScheduler { get; protected internal set; }
 
     public IEnumerable<Catchpoint> GetCatchpoints() => myCatchpoints;
+
+    public void AddCatchpoint(Catchpoint catchpoint)
+    {
+      lock (myBreakpoints) myCatchpoints = [..myCatchpoints, catchpoint];
+    }
 
     [CanBeNull]
     public BreakEvent GetBreakpoint(ICorDebugBreakpoint breakpoint) => myBreakpoints.GetValueOrDefault(breakpoint);
@@ -50,7 +59,10 @@ namespace Mono.Debugging.Win32.Breakpoints
       var breakEvent = new MethodBreakpoint(clrTypeName, methodName, onHit);
       foreach (var token in FindMethods(moduleInfo.Path, clrTypeName, methodName))
       {
-        moduleInfo.Module.GetFunctionFromToken(token).CreateBreakpoint(out var breakpoint);
+        var function = moduleInfo.Module.GetFunctionFromToken(token);
+        function.CreateBreakpoint(out var breakpoint);
+        // a method with a breakpoint runs unoptimized where the option asks for it
+        DeOptimizeScheduler.DeOptimizeOrQueueUntilProcessSynchronized(function, moduleInfo);
         breakpoint.Activate(true);
         myBreakpoints[breakpoint] = breakEvent;
         onCreated(breakpoint);

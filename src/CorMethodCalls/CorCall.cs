@@ -1,10 +1,14 @@
 using System;
+using System.Runtime.InteropServices;
 using JetBrains.Debugger.CorApi.ComInterop;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.Threads;
 using Mono.Debugging.Threading;
 using Mono.Debugging.Utils;
 using Mono.Debugging.Client.Values.Render;
+using Mono.Debugging.Evaluation.NewGen;
+using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution;
 
 namespace Mono.Debugging.Win32.CorMethodCalls
 {
@@ -23,24 +27,27 @@ namespace Mono.Debugging.Win32.CorMethodCalls
     public IValueFetchOptions Options { get; }
     public ICorDebugEval Eval { get; }
 
-    // Starts the evaluation on the target; the result arrives with the eval-complete callback.
-    public abstract void StartEval();
+    // Starts the evaluation on the target (an HRESULT, failed when the runtime refuses it); the result arrives with the
+    // eval-complete callback.
+    public abstract int StartEval();
 
-    // Runs the target until the eval completes; the result is the thrown exception when the eval threw.
+    // Runs the target until the eval completes (or the process exits); the result is the thrown exception when the eval threw.
     public override OperationResult<ICorValue> Invoke(int timeout)
     {
       var completed = false;
       var isException = false;
       using (Session.AdviseEvalEvents((_, _) => completed = true, (_, _) => isException = completed = true))
       {
-        StartEval();
+        Marshal.ThrowExceptionForHR(StartEval());
         Session.ThreadsManager.ContinueWithTimeStamp();
-        if (!Session.QueuedTasks.Pump(() => completed, TimeSpan.FromMilliseconds(timeout), QueuedDebuggerTaskType.SendEvent))
+        if (!Session.QueuedTasks.Pump(() => completed || Session.HasExited, TimeSpan.FromMilliseconds(timeout), QueuedDebuggerTaskType.SendEvent))
         {
           Eval.Abort();
           throw new TimeoutException($"The evaluation has not completed in {timeout} ms");
         }
       }
+      if (!completed)
+        throw new InvalidOperationException($"The process has exited during the evaluation of {Description}");
       Eval.GetResult(out var result);
       return new OperationResult<ICorValue>(SimpleCorValue.Create(result), isException);
     }
@@ -53,7 +60,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
     public CorNewStringCall(CorDebuggerSession session, string value, IThread thread, IValueFetchOptions options, ICorDebugEval eval)
       : base(session, thread, options, eval) => myValue = value;
 
-    public override void StartEval() => Eval.NewString(myValue);
+    public override int StartEval() => Eval.NewString(myValue);
   }
 
   public class CorNewArrayCall : CorCall
@@ -70,7 +77,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
       mySize = size;
     }
 
-    public override void StartEval() => Eval.NewArray(myElementType, myElementClass, 1, new[] { (uint) mySize }, new[] { 0u });
+    public override int StartEval() => Eval.NewArray(myElementType, myElementClass, 1, new[] { (uint) mySize }, new[] { 0u });
   }
 
   public class CorNewParametrizedArrayCall : CorCall
@@ -85,7 +92,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
       mySize = size;
     }
 
-    public override void StartEval() =>
+    public override int StartEval() =>
       Eval.QI<ICorDebugEval2>().NewParameterizedArray(myElementType, 1, new[] { (uint) mySize }, new[] { 0u });
   }
 
@@ -101,7 +108,7 @@ namespace Mono.Debugging.Win32.CorMethodCalls
       myTypeArguments = typeArguments;
     }
 
-    public override void StartEval() =>
+    public override int StartEval() =>
       Eval.QI<ICorDebugEval2>().NewParameterizedObjectNoConstructor(myClass, (uint) myTypeArguments.Length, myTypeArguments);
   }
 
@@ -117,7 +124,22 @@ namespace Mono.Debugging.Win32.CorMethodCalls
       myTypeArguments = typeArguments;
     }
 
-    public override void StartEval() =>
+    public override int StartEval() =>
       Eval.QI<ICorDebugEval2>().CallParameterizedFunction(myFunction, (uint) myTypeArguments.Length, myTypeArguments, 0, new ICorDebugValue[0]);
+  }
+
+  public class CorFunctionCall(CorDebuggerSession session, ICorDebugFunction function, ICorDebugType[] typeArguments, ICorDebugValue[] arguments,
+    IThread thread, IValueFetchOptions options, ICorDebugEval eval) : CorCall(session, thread, options, eval), IInterpretableCall
+  {
+    public override string Description =>
+      function.GetMethodInfo(Session)?.Method is { } method ? $"{method.DeclaringType.FullyQualifiedName}.{method.Name}" : $"0x{function.GetToken():X8}";
+
+    public override DisabledMethod? Method => new DisabledMethod(function.GetModule().GetName(), function.GetToken());
+
+    public override int StartEval() =>
+      Eval.QI<ICorDebugEval2>().CallParameterizedFunction(function, (uint) typeArguments.Length, typeArguments, (uint) arguments.Length, arguments);
+
+    public ICorDebugValue Interpret(IStackFrame frame, IValueFetchOptions options, bool mayChangeState) =>
+      new CorILInterpreter(Session, frame, mayChangeState).Run(function, arguments);
   }
 }

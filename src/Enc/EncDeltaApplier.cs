@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using Debugger.Common.EnC;
+using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Win32.Frames;
@@ -9,6 +11,10 @@ namespace Mono.Debugging.Win32.Enc
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
   public class EncDeltaApplier
   {
+    private readonly CorDebuggerSession mySession;
+
+    public EncDeltaApplier(CorDebuggerSession session) => mySession = session;
+
     // While set, the IDE may ask for active statements of the running process.
     public bool EncModeEnabled { get; private set; }
 
@@ -21,7 +27,22 @@ namespace Mono.Debugging.Win32.Enc
       return true;
     }
 
-    public bool ApplyDeltaIfNeeded(EnCDelta delta, out string message) => throw new NotImplementedException();
+    // Hands the delta's metadata and IL to the runtime's module of the delta's MVID; false with the reason otherwise.
+    public bool ApplyDeltaIfNeeded(EnCDelta delta, out string message)
+    {
+      var module = mySession.AppDomainsManager.GetAllAppDomains().SelectMany(d => d.GetAllModules())
+        .FirstOrDefault(m => m.Metadata?.MetadataAssembly?.Id.Mvid == delta.ModuleId);
+      if (module == null)
+      {
+        message = $"Module {delta.ModuleId} is not loaded";
+        return false;
+      }
+      var metadata = delta.MetadataDelta ?? Array.Empty<byte>();
+      var il = delta.ILDelta ?? Array.Empty<byte>();
+      var hr = module.Module.QI<ICorDebugModule2>().ApplyChanges((uint) metadata.Length, metadata, (uint) il.Length, il);
+      message = hr < 0 ? $"Applying changes to {module.Path} failed: 0x{hr:X8}" : null;
+      return hr >= 0;
+    }
   }
 
   // Old-to-new active statement spans of the deltas applied so far.

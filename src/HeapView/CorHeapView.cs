@@ -2,32 +2,32 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Microsoft.Diagnostics.Runtime;
+using JetBrains.Metadata.Reader.API;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Evaluation.Metadata;
 using Mono.Debugging.MetadataLite.API;
 using Mono.Debugging.Client.Values.Render;
 using JetBrains.Debugger.CorApi.ComInterop;
 
 namespace Mono.Debugging.Win32.HeapView
 {
-  // An object on the managed heap, found by its exact address.
+  // An object on the managed heap, found by its exact address. Its object role gives heap fields.
   public class CorHeapValueReference : IValueReference<ICorValue>
   {
-    private readonly IValueRoleFactory<ICorValue> myRoleFactory;
-
     public CorHeapValueReference(ICorDebugProcess process, ulong exactValueAddress, IValueRoleFactory<ICorValue> roleFactory = null)
     {
       Process = process;
       ExactValueAddress = exactValueAddress;
-      myRoleFactory = roleFactory;
+      RoleFactory = roleFactory;
     }
 
     public ICorDebugProcess Process { get; }
     public ulong ExactValueAddress { get; }
-    public string DefaultName => $"0x{ExactValueAddress:X}";
+    public IValueRoleFactory<ICorValue> RoleFactory { get; }
+    public virtual string DefaultName => $"0x{ExactValueAddress:X}";
     public IMetadataTypeLite DeclaredType => null;
     public ValueOriginKind OriginKind => ValueOriginKind.Normal;
     public ValueFlags DefaultFlags => ValueFlags.None;
@@ -39,13 +39,24 @@ namespace Mono.Debugging.Win32.HeapView
 
     public void SetValue(ICorValue value, IValueFetchOptions options) => throw new NotSupportedException("Heap objects are read-only here");
 
-    public IValueRole GetPrimaryRole(IValueFetchOptions options) => myRoleFactory?.GetPrimaryRole(this, options);
+    public IValueRole GetPrimaryRole(IValueFetchOptions options)
+    {
+      var role = RoleFactory?.GetPrimaryRole(this, options);
+      return role is IObjectValueRole<ICorValue> objectRole ? new CorHeapObjectValueRole(this, objectRole) : role;
+    }
   }
 
-  public class CorHeapFieldReference : CorHeapValueReference
+  // A field of a heap object, at its exact address in the debuggee's memory.
+  public class CorHeapFieldReference : CorHeapValueReference, IFieldValueReference<ICorValue>
   {
-    public CorHeapFieldReference(ICorDebugProcess process, ulong exactValueAddress, IValueRoleFactory<ICorValue> roleFactory = null)
-      : base(process, exactValueAddress, roleFactory) { }
+    private readonly IFieldValueReference<ICorValue> myField;
+
+    public CorHeapFieldReference(ICorDebugProcess process, IFieldValueReference<ICorValue> field, IValueRoleFactory<ICorValue> roleFactory)
+      : base(process, field.GetValue(null).Value.GetAddress(), roleFactory) => myField = field;
+
+    public override string DefaultName => myField.DefaultName;
+
+    public override ICorValue GetValue(IValueFetchOptions options) => myField.GetValue(options);
   }
 
   public class CorObjectHeapRole
@@ -53,6 +64,26 @@ namespace Mono.Debugging.Win32.HeapView
     public CorObjectHeapRole(CorHeapValueReference heapReference) => HeapReference = heapReference;
 
     public CorHeapValueReference HeapReference { get; }
+  }
+
+  public class CorHeapObjectValueRole : CorObjectHeapRole, IObjectValueRole<ICorValue>
+  {
+    private readonly IObjectValueRole<ICorValue> myRole;
+
+    public CorHeapObjectValueRole(CorHeapValueReference heapReference, IObjectValueRole<ICorValue> role) : base(heapReference) => myRole = role;
+
+    public IValueReference<ICorValue> ValueReference => HeapReference;
+    public IMetadataTypeLite Type => myRole.Type;
+    public IReifiedType ReifiedType => myRole.ReifiedType;
+    public long? UniqueId => myRole.UniqueId;
+
+    public IEnumerable<IFieldValueReference<ICorValue>> GetInstanceFieldReferences(bool includeBase = false) =>
+      myRole.GetInstanceFieldReferences(includeBase).Select(f => new CorHeapFieldReference(HeapReference.Process, f, HeapReference.RoleFactory));
+
+    public IValueReference<ICorValue> GetInstancePropertyReference(string name, bool includeBase) => myRole.GetInstancePropertyReference(name, includeBase);
+
+    public IEnumerable<IValueReference<ICorValue>> ReadValueAsArrayBlob(Type elementType, int length, IValueFetchOptions options) =>
+      myRole.ReadValueAsArrayBlob(elementType, length, options);
   }
 }
 
@@ -66,7 +97,7 @@ namespace Mono.Debugging.Win32.HeapView.Delegates
 
 namespace Mono.Debugging.Win32.HeapView
 {
-  // The managed heap of the debuggee, read through ClrMD while the process is stopped.
+  // The managed heap of the debuggee, walked through the runtime's heap enumeration while the process is stopped.
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
   public class CorHeapView : Mono.Debugging.Client.HeapView.IHeapView
   {
@@ -74,29 +105,30 @@ namespace Mono.Debugging.Win32.HeapView
 
     public CorHeapView(CorDebuggerSession session) => mySession = session;
 
-    public bool IsSupported => mySession.SosHost?.GetRuntime() != null;
+    public bool IsSupported => mySession.CorProcess is ICorDebugProcess5;
 
     [Injected]
     public IValueServicesFacade<ICorValue> ValueServices { get; protected internal set; }
 
     public IEnumerable<IValueReference> GetReferencesForInstancesAndDescendantsOf(string typeName, IValueFetchOptions options, CancellationToken token)
     {
-      var runtime = mySession.SosHost?.GetRuntime();
-      if (runtime == null)
+      var process = mySession.CorProcess.QI<ICorDebugProcess5>();
+      if (process == null || process.EnumerateHeap(out var heap) < 0)
         yield break;
-      runtime.FlushCachedData();
-      foreach (var obj in runtime.Heap.EnumerateObjects())
+      var objects = new COR_HEAPOBJECT[1];
+      while (heap.Next(1, objects, out var fetched) == 0 && fetched == 1)
       {
         token.ThrowIfCancellationRequested();
-        if (obj.Type != null && IsInstanceOf(obj.Type, typeName))
-          yield return new CorHeapValueReference(mySession.CorProcess, obj.Address, ValueServices?.RoleFactory);
+        if (process.GetTypeForTypeID(objects[0].type, out var type) >= 0 && type.GetMetadataType(mySession) is IMetadataClassType classType &&
+            IsInstanceOf(classType.Type, typeName))
+          yield return new CorHeapValueReference(mySession.CorProcess, objects[0].address, ValueServices?.RoleFactory);
       }
     }
 
-    private static bool IsInstanceOf(ClrType type, string typeName)
+    private static bool IsInstanceOf(IMetadataTypeInfo type, string typeName)
     {
-      for (var t = type; t != null; t = t.BaseType)
-        if (t.Name == typeName || t.EnumerateInterfaces().Any(i => i.Name == typeName))
+      for (var t = type; t != null; t = t.Base?.Type)
+        if (t.FullyQualifiedName == typeName || t.Interfaces.Any(i => i.Type.FullyQualifiedName == typeName))
           return true;
       return false;
     }

@@ -7,6 +7,7 @@ using JetBrains.Debugger.CorApi.ComInterop.Eventing;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
 using Mono.Debugging.Win32.Breakpoints;
+using Mono.Debugging.Win32.CorFunctionDeOptimizer;
 using Mono.Debugging.Win32.Frames;
 using Mono.Debugging.Win32.Steppers;
 using Mono.Debugging.Win32.Steppers.Impl;
@@ -30,6 +31,8 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
       myBreakpointHandlers = breakpointHandlers;
       myCorLibLoadListeners = corLibLoadListeners;
     }
+
+    [Injected] public ICorFunctionDeOptimizeScheduler DeOptimizeScheduler { get; protected internal set; }
 
     public ISignal<FrameIPChangeArg> OnFrameIPChanged { get; } = new Signal<FrameIPChangeArg>();
 
@@ -81,6 +84,9 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
         methodBreakpoint.OnHit(thread, e.Breakpoint, methodBreakpoint);
         return;
       }
+      // a breakpoint of the debugger's own that its handler let pass (e.g. an async resume of another state machine)
+      if (breakEvent == null)
+        return;
 
       e.Continue = false;
       Stop(thread, TargetEventType.TargetHitBreakpoint, breakEvent);
@@ -94,8 +100,15 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
       var frame = e.Thread.GetActiveFrame()?.ToCorFrame(mySession.DebugKind);
       var methodInfo = frame is ICorIlFrame ilFrame ? ilFrame.GetFunction().GetMethodInfo(mySession) : null;
       var stepper = mySession.Stepper;
+      // a method stepped into runs unoptimized from its next call on where the option asks for it
+      if (e.StepReason == CorDebugStepReason.STEP_CALL && frame is ICorIlFrame entered)
+        DeOptimizeScheduler.DeOptimizeOrQueueUntilProcessSynchronized(entered.GetFunction(),
+          mySession.AppDomainsManager.GetOrCreateModuleInfo(entered.GetFunction().GetModule()));
+      if (e.StepReason == CorDebugStepReason.STEP_RETURN)
+        Values.CorReturnValues.Record(mySession, e.Thread, mySession.ThreadsManager.GetThread(thread).CallStack.TopFrame);
       if (stepper.OnStepComplete(thread, new CorAfterStepState(thread, frame, e.StepReason, methodInfo),
-            t => CorStepContext.CreateStepContext(mySession, t, stepper.GetTempStepper(t))))
+            t => CorStepContext.CreateStepContext(mySession, t, stepper.GetTempStepper(t)),
+            mySession.ThreadsManager.GetThread(thread).CallStack.TopFrame))
         Stop(thread, TargetEventType.TargetStopped, null);
     }
 

@@ -67,13 +67,3 @@ namespace Mono.Debugging.Win32.TypeSystem
     internal CorDebuggerSession Session { get; } = session;
   }
 }
-
-namespace Mono.Debugging.Win32.CorMethodCalls
-{
-  public class CorFunctionCall(CorDebuggerSession session, ICorDebugFunction function, ICorDebugType[] typeArguments, ICorDebugValue[] arguments,
-    IThread thread, IValueFetchOptions options, ICorDebugEval eval) : CorCall(session, thread, options, eval)
-  {
-    public override void StartEval() =>
-      Eval.QI<ICorDebugEval2>().CallParameterizedFunction(function, (uint) typeArguments.Length, typeArguments, (uint) arguments.Length, arguments);
-  }
-}

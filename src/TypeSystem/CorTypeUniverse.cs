@@ -42,11 +42,3 @@ namespace Mono.Debugging.Win32.TypeSystem
     }
   }
 }
-
-namespace Mono.Debugging.Win32
-{
-  [DebuggerSessionComponent(typeof(CorDebuggerType))]
-  public class CorValueFactory : IValueFactory<ICorValue>
-  {
-  }
-}

@@ -22,6 +22,7 @@ namespace CorDebug.StandIn
     private int Start(Func<ICorDebugValue> run)
     {
       if (myStarted && !myComplete) return StandInRuntime.E_FAIL;
+      if (myThread.Process.EvalRefusal != 0) return myThread.Process.EvalRefusal;
       myStarted = true;
       myComplete = myAborted = false;
       myResult = null;
@@ -36,10 +37,23 @@ namespace CorDebug.StandIn
             myResult = e.ExceptionObject;
             failed = true;
           }
+        if (failed)
+        {
+          // the exception leaves the evaluated code: first chance, then caught at the eval's boundary, then the eval ends
+          var previous = myThread.CurrentException;
+          myThread.CurrentException = myResult;
+          foreach (var type in new[] { CorDebugExceptionCallbackType.DEBUG_EXCEPTION_FIRST_CHANCE, CorDebugExceptionCallbackType.DEBUG_EXCEPTION_CATCH_HANDLER_FOUND })
+            process.Post(() => cb => cb.OnException2(process.AppDomain, myThread, myThread.Top, (int) (myThread.Top?.Offset ?? 0), type, 0));
+          process.Post(() =>
+          {
+            myThread.CurrentException = previous;
+            myComplete = true;
+            return cb => cb.OnEvalException(process.AppDomain, myThread, this);
+          });
+          return null;
+        }
         myComplete = true;
-        return failed
-          ? cb => cb.OnEvalException(process.AppDomain, myThread, this)
-          : cb => cb.OnEvalComplete(process.AppDomain, myThread, this);
+        return cb => cb.OnEvalComplete(process.AppDomain, myThread, this);
       });
       return 0;
     }
@@ -53,7 +67,9 @@ namespace CorDebug.StandIn
       Start(() => Heap.Reference(Heap.NewArray((StandInType) elementType, dims.Take((int) rank).ToArray())));
 
     public int NewParameterizedObjectNoConstructor(ICorDebugClass cls, uint typeArgCount, ICorDebugType[] typeArgs) =>
-      Start(() => Heap.Reference(Heap.NewObject((StandInClass) cls, typeArgs?.Take((int) typeArgCount).Cast<StandInType>().ToArray())));
+      Start(() => Heap.Reference(cls is StandInClass { IsValueType: true } valueClass
+        ? Heap.Box((StandInGenericValue) Heap.Default(valueClass.Type))
+        : Heap.NewObject((StandInClass) cls, typeArgs?.Take((int) typeArgCount).Cast<StandInType>().ToArray())));
 
     public int CallParameterizedFunction(ICorDebugFunction function, uint typeArgCount, ICorDebugType[] typeArgs, uint argCount,
       ICorDebugValue[] args)

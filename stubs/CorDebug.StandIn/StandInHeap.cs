@@ -61,7 +61,7 @@ namespace CorDebug.StandIn
     }
   }
 
-  public sealed class StandInHeap
+  public sealed partial class StandInHeap
   {
     public const int HeaderSize = 8;
     private readonly Dictionary<ulong, StandInValue> myObjects = new();
@@ -106,7 +106,7 @@ namespace CorDebug.StandIn
 
     // The default value of a type in a fresh home: zero for value types, null for references.
     public StandInValue Default(StandInType type) => type.IsValueType
-      ? new StandInGenericValue(this, Memory.Alloc(type.Size), type)
+      ? Generic(Memory.Alloc(type.Size), type)
       : new StandInReferenceValue(this, Memory.Alloc(8), type);
 
     // A value held in a fresh home of the declared type (a local, an argument, an element): references copy the
@@ -117,7 +117,7 @@ namespace CorDebug.StandIn
       if (target != null) return Reference(target, declared);
       var generic = (StandInGenericValue) value;
       if (!declared.IsValueType) return Reference(Box(generic), declared);
-      var copy = new StandInGenericValue(this, Memory.Alloc(generic.Type.Size), generic.Type);
+      var copy = Generic(Memory.Alloc(generic.Type.Size), generic.Type);
       copy.SetValue(generic.GetValue());
       return copy;
     }
@@ -182,8 +182,12 @@ namespace CorDebug.StandIn
 
     // The value stored at an address with the static type given: a reference slot or a value type's bytes.
     internal StandInValue At(ulong address, StandInType type) => type.IsValueType
-      ? new StandInGenericValue(this, address, type)
+      ? Generic(address, type)
       : new StandInReferenceValue(this, address, type);
+
+    internal StandInGenericValue Generic(ulong address, StandInType type) => type.ElementType == CorElementType.ELEMENT_TYPE_VALUETYPE
+      ? new StandInStructValue(this, address, type)
+      : new StandInGenericValue(this, address, type);
   }
 
   public abstract class StandInValue : ComObject, ICorDebugValue
@@ -213,7 +217,7 @@ namespace CorDebug.StandIn
   }
 
   // An object on the heap: its address is that of its header, and handles to it are references.
-  public abstract class StandInHeapValue : StandInValue, ICorDebugHeapValue2
+  public abstract partial class StandInHeapValue : StandInValue, ICorDebugHeapValue2
   {
     protected StandInHeapValue(StandInHeap heap, ulong address, uint size, StandInType type) : base(heap, address, size, type) { }
 
@@ -224,7 +228,7 @@ namespace CorDebug.StandIn
     }
   }
 
-  public sealed class StandInGenericValue : StandInValue, ICorDebugGenericValue
+  public class StandInGenericValue : StandInValue, ICorDebugGenericValue
   {
     internal StandInGenericValue(StandInHeap heap, ulong address, StandInType type) : base(heap, address, (uint) type.Size, type) { }
 
@@ -265,6 +269,23 @@ namespace CorDebug.StandIn
       throw new ArgumentException($"No field {name} in {cls.FullName}");
     }
 
+    // A field by its token in the class that declares it (the object's class or one of its bases).
+    internal static int FieldAt(StandInHeap heap, ulong start, StandInClass objectClass, ICorDebugClass cls, uint token, out ICorDebugValue value)
+    {
+      value = null;
+      var declaring = (StandInClass) cls;
+      var c = objectClass;
+      while (c != null && c.FullName != declaring.FullName) c = c.Base;
+      var fields = c?.Fields ?? Array.Empty<StandInField>();
+      for (var i = c?.Base?.Fields.Count ?? 0; i < fields.Count; i++)
+        if (fields[i].Token == token)
+        {
+          value = heap.At(start + (ulong) fields.Take(i).Sum(f => StandInHeap.FieldSize(f.Type)), fields[i].Type);
+          return 0;
+        }
+      return StandInRuntime.E_INVALIDARG;
+    }
+
     internal static byte[] Bytes(object value) => value switch
     {
       bool v => new[] { (byte) (v ? 1 : 0) }, char v => BitConverter.GetBytes(v), sbyte v => new[] { (byte) v }, byte v => new[] { v },
@@ -295,9 +316,27 @@ namespace CorDebug.StandIn
     public void Dispose() { }
   }
 
-  public class StandInObjectValue : StandInHeapValue
+  public sealed class StandInStructValue : StandInGenericValue, ICorDebugObjectValue
+  {
+    internal StandInStructValue(StandInHeap heap, ulong address, StandInType type) : base(heap, address, type) { }
+
+    public int GetClass(out ICorDebugClass cls) { cls = Type.Class; return 0; }
+
+    public int GetFieldValue(ICorDebugClass cls, uint fieldDef, out ICorDebugValue value) => FieldAt(Heap, Address, Type.Class, cls, fieldDef, out value);
+
+    public int IsValueClass(out int isValueClass) { isValueClass = 1; return 0; }
+  }
+
+  public class StandInObjectValue : StandInHeapValue, ICorDebugObjectValue
   {
     internal StandInObjectValue(StandInHeap heap, ulong address, uint size, StandInType type) : base(heap, address, size, type) { }
+
+    public int GetClass(out ICorDebugClass cls) { cls = Type.Class; return 0; }
+
+    public int GetFieldValue(ICorDebugClass cls, uint fieldDef, out ICorDebugValue value) =>
+      StandInGenericValue.FieldAt(Heap, Address + StandInHeap.HeaderSize, Type.Class, cls, fieldDef, out value);
+
+    public int IsValueClass(out int isValueClass) { isValueClass = 0; return 0; }
 
     public StandInValue Field(string name) => StandInGenericValue.FieldAt(Heap, Address + StandInHeap.HeaderSize, Type.Class, name);
 
@@ -315,27 +354,36 @@ namespace CorDebug.StandIn
   {
     internal StandInExceptionValue(StandInHeap heap, ulong address, uint size, StandInType type) : base(heap, address, size, type) { }
 
-    // Where it was thrown: the thread's frames at the throw, innermost first.
-    public IReadOnlyList<StandInFrame> ThrowFrames { get; set; } = Array.Empty<StandInFrame>();
+    // The frames it passed since its throw, innermost first (after the kept trace of an earlier throw, if rethrown so).
+    public IReadOnlyList<CorDebugExceptionObjectStackFrame> CallStack { get; set; } = Array.Empty<CorDebugExceptionObjectStackFrame>();
 
     public int EnumerateExceptionCallStack(out ICorDebugExceptionObjectCallStackEnum callStack)
     {
-      callStack = new StandInCallStackEnum(ThrowFrames.Select(f => new CorDebugExceptionObjectStackFrame
-        { pModule = f.Function.Module, ip = f.Function.Address + f.Offset, methodDef = (uint) f.Function.Token }).ToList());
+      callStack = new StandInCallStackEnum(CallStack);
       return 0;
     }
   }
 
-  public sealed class StandInStringValue : StandInHeapValue
+  public sealed class StandInStringValue : StandInHeapValue, ICorDebugStringValue
   {
     internal StandInStringValue(StandInHeap heap, ulong address, uint size)
       : base(heap, address, size, new StandInType(CorElementType.ELEMENT_TYPE_STRING)) { }
 
     public int Length => BitConverter.ToInt32(Heap.Memory.Read(Address + StandInHeap.HeaderSize, 4));
     public string String => Encoding.Unicode.GetString(Heap.Memory.Read(Address + StandInHeap.HeaderSize + 4, 2 * Length));
+
+    public int GetLength(out uint length) { length = (uint) Length; return 0; }
+
+    public int GetString(uint size, out uint length, char[] chars)
+    {
+      var s = String;
+      length = (uint) Math.Min(size, s.Length);
+      s.CopyTo(0, chars, 0, (int) length);
+      return 0;
+    }
   }
 
-  public sealed class StandInArrayValue : StandInHeapValue
+  public sealed class StandInArrayValue : StandInHeapValue, ICorDebugArrayValue
   {
     internal StandInArrayValue(StandInHeap heap, ulong address, uint size, StandInType type, uint[] dims) : base(heap, address, size, type)
     {
@@ -348,12 +396,29 @@ namespace CorDebug.StandIn
 
     public StandInValue Element(int index) =>
       Heap.At(Address + StandInHeap.HeaderSize + 8 + (ulong) (index * StandInHeap.FieldSize(ElementType)), ElementType);
+
+    public int GetRank(out uint rank) { rank = (uint) Dimensions.Length; return 0; }
+
+    public int GetDimensions(uint rank, uint[] dims) { Array.Copy(Dimensions, dims, Math.Min(rank, Dimensions.Length)); return 0; }
+
+    // Row-major, as the runtime lays out multi-dimensional arrays.
+    public int GetElement(uint rank, uint[] indices, out ICorDebugValue value)
+    {
+      var position = 0u;
+      for (var i = 0; i < Dimensions.Length; i++)
+      {
+        if (rank != Dimensions.Length || indices[i] >= Dimensions[i]) { value = null; return StandInRuntime.E_INVALIDARG; }
+        position = position * Dimensions[i] + indices[i];
+      }
+      value = Element((int) position);
+      return 0;
+    }
   }
 
   public sealed class StandInBoxValue : StandInHeapValue, ICorDebugBoxValue
   {
     internal StandInBoxValue(StandInHeap heap, ulong address, uint size, StandInType type) : base(heap, address, size, type) { }
 
-    public ICorDebugValue GetObject() => new StandInGenericValue(Heap, Address + StandInHeap.HeaderSize, Type);
+    public ICorDebugValue GetObject() => Heap.Generic(Address + StandInHeap.HeaderSize, Type);
   }
 }

@@ -13,7 +13,7 @@ using SharpGen.Runtime;
 
 namespace CorDebug.StandIn
 {
-  public sealed class StandInModule : ComObject, ICorDebugModule, ICorDebugAssembly
+  public sealed partial class StandInModule : ComObject, ICorDebugModule, ICorDebugAssembly
   {
     private readonly Dictionary<int, StandInFunction> myFunctions = new();
     private readonly Dictionary<int, StandInClass> myClasses = new();
@@ -109,7 +109,7 @@ namespace CorDebug.StandIn
       token >> 24 == (uint) table && (token & 0xffffff) is var row && row >= 1 && row <= Metadata.GetTableRowCount(table);
   }
 
-  public sealed class StandInClass : ComObject, ICorDebugClass
+  public sealed partial class StandInClass : ComObject, ICorDebugClass
   {
     private readonly TypeDefinitionHandle myHandle;
     private List<StandInField> myFields;
@@ -206,7 +206,7 @@ namespace CorDebug.StandIn
       CorElementType.ELEMENT_TYPE_BOOLEAN or CorElementType.ELEMENT_TYPE_I1 or CorElementType.ELEMENT_TYPE_U1 => 1,
       CorElementType.ELEMENT_TYPE_CHAR or CorElementType.ELEMENT_TYPE_I2 or CorElementType.ELEMENT_TYPE_U2 => 2,
       CorElementType.ELEMENT_TYPE_I4 or CorElementType.ELEMENT_TYPE_U4 or CorElementType.ELEMENT_TYPE_R4 => 4,
-      CorElementType.ELEMENT_TYPE_VALUETYPE => Math.Max(1, Class.Fields.Sum(f => f.Type.Size)),
+      CorElementType.ELEMENT_TYPE_VALUETYPE => Math.Max(1, Class.Fields.Sum(f => f.Type.Size)) * Class.InlineLength,
       _ => 8,
     };
 
@@ -274,10 +274,10 @@ namespace CorDebug.StandIn
     public StandInType GetPinnedType(StandInType elementType) => elementType;
   }
 
-  public sealed class StandInFunction : ComObject, ICorDebugFunction, ICorDebugFunction2, ICorDebugFunction5
+  public sealed partial class StandInFunction : ComObject, ICorDebugFunction, ICorDebugFunction2, ICorDebugFunction5
   {
     private readonly MethodDefinitionHandle myHandle;
-    private bool myOptimizationsDisabled = true;
+    private bool? myOptimizationsDisabled;
 
     internal StandInFunction(StandInModule module, MethodDefinitionHandle handle)
     {
@@ -315,7 +315,7 @@ namespace CorDebug.StandIn
     public StandInClass Class { get; }
     public int Token { get; }
     public string Name { get; }
-    public byte[] IL { get; }
+    public byte[] IL { get; private set; }
     public int LocalSignatureToken { get; }
     public IReadOnlyList<StandInType> ArgumentTypes { get; }
     public IReadOnlyList<StandInType> LocalTypes { get; }
@@ -339,7 +339,7 @@ namespace CorDebug.StandIn
 
     public int GetLocalVarSigToken(out uint token) { token = (uint) LocalSignatureToken; return 0; }
 
-    public int GetCurrentVersionNumber(out uint version) { version = 1; return 0; }
+    public int GetCurrentVersionNumber(out uint version) { version = Version; return 0; }
 
     public int GetNativeCode(out ICorDebugCode code) { code = Code; return 0; }
 
@@ -352,7 +352,7 @@ namespace CorDebug.StandIn
     // User code is code with symbols.
     public int GetJMCStatus(out int isJustMyCode) { isJustMyCode = SequencePoints.Count > 0 ? 1 : 0; return 0; }
 
-    public int AreOptimizationsDisabled(out bool disabled) { disabled = myOptimizationsDisabled; return 0; }
+    public int AreOptimizationsDisabled(out bool disabled) { disabled = myOptimizationsDisabled ??= Module.IsDebugCompiled; return 0; }
 
     public int DisableOptimizations() { myOptimizationsDisabled = true; return 0; }
 

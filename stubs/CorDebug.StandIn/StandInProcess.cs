@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
 using System.Runtime.InteropServices;
 using System.Threading;
 using JetBrains.Debugger.CorApi.ComInterop;
@@ -12,7 +14,7 @@ using SharpGen.Runtime;
 
 namespace CorDebug.StandIn
 {
-  public sealed class StandInProcess : ComObject, ICorDebugProcess, ICorDebugProcess2, ICorDebugProcess5
+  public sealed partial class StandInProcess : ComObject, ICorDebugProcess, ICorDebugProcess2, ICorDebugProcess5
   {
     private readonly StandInCorDebug myOwner;
     private readonly object myLock = new();
@@ -23,11 +25,11 @@ namespace CorDebug.StandIn
     private int myStopCount;
     private bool myStarted, myExited, myEnded, myDelivering;
 
-    internal StandInProcess(StandInCorDebug owner, Process real, string mainAssembly)
+    internal StandInProcess(StandInCorDebug owner, Process real, string mainAssembly, int pid = 0)
     {
       myOwner = owner;
       RealProcess = real;
-      Pid = real.Id;
+      Pid = real?.Id ?? pid;
       AppDomain = new StandInAppDomain(this);
       Heap = new StandInHeap(this);
       MainThread = NewThread();
@@ -52,6 +54,8 @@ namespace CorDebug.StandIn
     // The driver's code for CallFunction evals: (function, type arguments, arguments) -> result value; throwing a
     // StandInException makes the eval end with that exception object.
     public Func<StandInFunction, ICorDebugType[], ICorDebugValue[], ICorDebugValue> CallFunction { get; set; }
+    // Driver: the HRESULT with which the runtime refuses to start evaluations (0: they start).
+    public int EvalRefusal { get; set; }
     internal object Lock => myLock;
 
     // A thread with the id of a real thread of the process not yet modelled (the main thread's is the pid), else a new id.
@@ -159,9 +163,10 @@ namespace CorDebug.StandIn
     }
 
     // Driver: the thread reaches the first sequence point of a source line in a method: the innermost frame of that
-    // method moves there (the frames above it return), else a frame for it is pushed. Raises the breakpoint callback
-    // when one is armed there.
-    public void Reach(StandInThread thread, string typeFullName, string methodName, int line)
+    // method moves there (the frames above it return), else a frame for it is pushed (with `self` as its `this`).
+    // Raises the breakpoint callback when one is armed there, or on the way in: at the method's start, and for a
+    // resumed state machine's MoveNext at the resume offset of the await before the line, where the thread then stands.
+    public void Reach(StandInThread thread, string typeFullName, string methodName, int line, ICorDebugValue self = null)
     {
       var function = FindFunction(typeFullName, methodName);
       var offset = function.OffsetOfLine(line);
@@ -169,7 +174,11 @@ namespace CorDebug.StandIn
       {
         var frame = thread.Frames.FirstOrDefault(f => f.Function == function);
         var entered = frame == null;
-        if (entered) thread.PushFrame(function, offset);
+        if (entered)
+        {
+          var pushed = thread.PushFrame(function, offset);
+          if (self != null) pushed.SetArgument(0, self);
+        }
         else
         {
           while (thread.Top != frame) thread.Pop();
@@ -177,6 +186,9 @@ namespace CorDebug.StandIn
         }
         // entering the method passes its start
         var breakpoint = function.Breakpoints.FirstOrDefault(b => b.IsActive && (b.Offset == offset || entered && b.Offset == 0));
+        var resume = function.ResumeOffsets.Where(r => r <= offset).Cast<uint?>().Max();
+        if (breakpoint == null && entered && function.Breakpoints.FirstOrDefault(b => b.IsActive && b.Offset == resume) is { } atResume)
+          (breakpoint, thread.Top.Offset) = (atResume, atResume.Offset);
         return breakpoint == null ? null : cb => cb.OnBreakpoint(AppDomain, thread, breakpoint);
       });
     }
@@ -202,31 +214,65 @@ namespace CorDebug.StandIn
       return cb => cb.OnThreadExit(AppDomain, thread);
     });
 
-    // Driver: the thread throws the exception object (first chance at the top frame; then caught there, or unhandled).
-    public void Throw(StandInThread thread, ICorDebugValue exception, bool caught = true)
+    // Driver: the thread throws the exception object: first chance at the top frame; then the catch handler found in
+    // the innermost frame whose catch clause takes it (else the top frame's, when the driver says caught), or
+    // unhandled; then the unwind to the handler. Rethrown with keepTrace, its earlier trace stays ahead of the new one,
+    // its last frame marked foreign (as ExceptionDispatchInfo.Throw does).
+    public void Throw(StandInThread thread, ICorDebugValue exception, bool caught = true, bool keepTrace = false)
     {
+      StandInFrame handler = null;
+      uint handlerOffset = 0;
       Post(() =>
       {
         thread.CurrentException = exception;
-        if (exception is StandInReferenceValue { Target: StandInExceptionValue thrown }) thrown.ThrowFrames = thread.Frames;
-        var top = thread.Top;
+        var frames = thread.Frames;
+        var top = frames.FirstOrDefault();
+        if (caught) (handler, handlerOffset) = FindHandler(frames, exception) ?? (top, top?.Offset ?? 0);
+        if (exception is StandInReferenceValue { Target: StandInExceptionValue thrown })
+        {
+          var earlier = keepTrace ? thrown.CallStack.ToArray() : Array.Empty<CorDebugExceptionObjectStackFrame>();
+          if (earlier.Length > 0) earlier[^1].isLastForeignExceptionFrame = 1;
+          thrown.CallStack = earlier.Concat(frames.Take(caught ? frames.ToList().IndexOf(handler) + 1 : frames.Count)
+            .Select(f => new CorDebugExceptionObjectStackFrame { pModule = f.Function.Module, ip = f.Function.Address + f.Offset, methodDef = (uint) f.Function.Token }))
+            .ToList();
+        }
         return cb => cb.OnException2(AppDomain, thread, top, (int) (top?.Offset ?? 0),
           CorDebugExceptionCallbackType.DEBUG_EXCEPTION_FIRST_CHANCE, 0);
       });
       Post(() =>
       {
         var top = thread.Top;
-        return cb => cb.OnException2(AppDomain, thread, top, (int) (top?.Offset ?? 0), caught
-          ? CorDebugExceptionCallbackType.DEBUG_EXCEPTION_CATCH_HANDLER_FOUND
-          : CorDebugExceptionCallbackType.DEBUG_EXCEPTION_UNHANDLED, 0);
+        return caught
+          ? cb => cb.OnException2(AppDomain, thread, handler, (int) handlerOffset, CorDebugExceptionCallbackType.DEBUG_EXCEPTION_CATCH_HANDLER_FOUND, 0)
+          : cb => cb.OnException2(AppDomain, thread, top, (int) (top?.Offset ?? 0), CorDebugExceptionCallbackType.DEBUG_EXCEPTION_UNHANDLED, 0);
       });
-      if (caught)
-        Post(() => cb => cb.OnExceptionUnwind2(AppDomain, thread, CorDebugExceptionUnwindCallbackType.DEBUG_EXCEPTION_UNWIND_BEGIN, 0));
+      if (!caught) return;
+      Post(() => cb => cb.OnExceptionUnwind2(AppDomain, thread, CorDebugExceptionUnwindCallbackType.DEBUG_EXCEPTION_UNWIND_BEGIN, 0));
       Post(() =>
       {
-        if (caught) thread.CurrentException = null;
+        if (thread.CurrentException != exception) return null; // intercepted by the debugger
+        while (thread.Top != handler) thread.Pop();
+        handler.Offset = handlerOffset;
+        thread.CurrentException = null;
         return null;
       });
+    }
+
+    private static (StandInFrame, uint)? FindHandler(IReadOnlyList<StandInFrame> frames, ICorDebugValue exception)
+    {
+      var names = new HashSet<string>();
+      for (var c = ((StandInType) exception.GetExactType()).Class; c != null; c = c.Base) names.Add(c.FullName);
+      foreach (var frame in frames)
+      {
+        var module = frame.Function.Module;
+        var rva = module.Metadata.GetMethodDefinition((MethodDefinitionHandle) MetadataTokens.EntityHandle(frame.Function.Token)).RelativeVirtualAddress;
+        if (rva == 0) continue;
+        foreach (var region in module.PE.GetMethodBody(rva).ExceptionRegions)
+          if (frame.Offset >= region.TryOffset && frame.Offset < region.TryOffset + region.TryLength &&
+              (region.Kind == ExceptionRegionKind.Filter || region.Kind == ExceptionRegionKind.Catch && names.Contains(TypeNames.Of(module.Metadata, region.CatchType))))
+            return (frame, (uint) region.HandlerOffset);
+      }
+      return null;
     }
 
     // Driver: the debuggee sends a custom debugger notification object; the debugger hears of it only when it enabled

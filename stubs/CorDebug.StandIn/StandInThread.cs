@@ -10,7 +10,7 @@ using SharpGen.Runtime;
 
 namespace CorDebug.StandIn
 {
-  public sealed class StandInThread : ComObject, ICorDebugThread, ICorDebugThread2, ICorDebugThread3
+  public sealed partial class StandInThread : ComObject, ICorDebugThread, ICorDebugThread2, ICorDebugThread3
   {
     private readonly List<StandInFrame> myFrames = new();
     private readonly List<StandInStepper> mySteppers = new();
@@ -33,6 +33,9 @@ namespace CorDebug.StandIn
       var function = Process.FindFunction(typeFullName, methodName);
       return PushFrame(function, line is { } l ? function.OffsetOfLine(l) : null);
     }
+
+    // Driver: a call to a function of any module starts at its first sequence point (at offset 0 without a PDB).
+    public StandInFrame Push(StandInFunction function) => PushFrame(function, null);
 
     // Driver: the top frame returns.
     public void Pop() { lock (Process.Lock) myFrames.RemoveAt(myFrames.Count - 1); }
@@ -131,7 +134,7 @@ namespace CorDebug.StandIn
     public override string ToString() => "Thread " + Id;
   }
 
-  public sealed class StandInFrame : ComObject, ICorDebugILFrame, ICorDebugILFrame2, ICorDebugNativeFrame
+  public sealed partial class StandInFrame : ComObject, ICorDebugILFrame, ICorDebugILFrame2, ICorDebugNativeFrame
   {
     private readonly ICorDebugValue[] myArguments, myLocals;
 
@@ -174,6 +177,8 @@ namespace CorDebug.StandIn
     public int SetIP(uint offset)
     {
       if (offset >= Function.IL.Length) return StandInRuntime.E_INVALIDARG;
+      // not with an exception in flight on the thread
+      if (Thread.CurrentException != null) return unchecked((int) 0x80131333);
       Offset = offset;
       return 0;
     }
@@ -273,7 +278,8 @@ namespace CorDebug.StandIn
     public int Next() => ++myIndex < myFrames.Count ? 0 : CORDBG_S_AT_END_OF_STACK;
   }
 
-  // Completes when the process continues: step over/into within ranges of the frame's IL, or step out to the caller.
+  // Completes when the process continues: step over/into within ranges of the frame's IL (the code running straight
+  // on), or step out to the caller.
   public sealed class StandInStepper : ComObject, ICorDebugStepper, ICorDebugStepper2
   {
     private readonly StandInThread myThread;
@@ -339,17 +345,25 @@ namespace CorDebug.StandIn
         myThread.PushFrame(callee, null);
         reason = CorDebugStepReason.STEP_CALL;
       }
-      else if (!myStepOut && function.SequencePoints.FirstOrDefault(p => p.Offset > myFrame.Offset && !InRanges((uint) p.Offset)) is { Document.IsNil: false } next)
-        myFrame.Offset = (uint) next.Offset;
+      else if (!myStepOut && NextStop(function) is { } next)
+        myFrame.Offset = next;
       else if (myThread.CallerOf(myFrame) is { } caller)
       {
         myThread.Pop();
+        var callOffset = caller.Offset;
         caller.Offset = AfterCall(caller.Function, caller.Offset);
+        caller.Returned(callOffset, myFrame.ReturnValue);
         reason = CorDebugStepReason.STEP_RETURN;
       }
       else return null;
       return cb => cb.OnStepComplete(process.AppDomain, myThread, this, reason);
     }
+
+    // Running straight on, the first offset out of the ranges where the code stops: a sequence point or a range's end
+    // (null when the code returns first).
+    private uint? NextStop(StandInFunction function) =>
+      function.StopOffsets.Concat(myRanges.Select(r => r.endOffset))
+        .Where(o => o > myFrame.Offset && o < function.IL.Length && !InRanges(o)).Order().Cast<uint?>().FirstOrDefault();
 
     // The modelled method called by the first call instruction in the step range from the offset on.
     private StandInFunction CalleeAt(StandInFunction function, uint offset)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Mono.Debugging.Backend.Values.ValueReferences;
+using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values;
 using Mono.Debugging.Evaluation.Metadata;
 using Mono.Debugging.MetadataLite.API;
@@ -21,7 +22,13 @@ namespace Mono.Debugging.Backend.Values
     IValueReference<TValue> ValueReference { get; }
   }
 
+  public sealed class Value<TValue>(IValueReference<TValue> reference) : IValue<TValue>
+  {
+    public IValueReference<TValue> ValueReference => reference;
+  }
+
   public interface IValueFactory<TValue>
   {
+    TValue CreatePrimitive(IStackFrame frame, object primitive);
   }
 }

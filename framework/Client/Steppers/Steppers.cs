@@ -48,6 +48,8 @@ namespace Mono.Debugging.Client.Steppers
     bool TryStepOut(TStepContext stepContext);
   }
 
+  // Asked by priority, highest first; the first answer other than NotHandled or ContinueBreaking (no objection to
+  // stopping) decides.
   public interface IStepHandler<TThread, TAfterStepState, TStepContext> where TStepContext : StepContext<TThread>
   {
     int Priority { get; }
@@ -63,6 +65,7 @@ namespace Mono.Debugging.Client.Steppers
   {
     private const int MaxAutoSteps = 1000;
     private readonly Dictionary<TThread, ThreadSteppingState> myStates;
+    private readonly Dictionary<TThread, (SmartStepIntoInfo Info, bool SteppedOut)> mySmartSteps;
     private bool myLoggingEnabled;
 
     protected Stepper(ILogger logger, IDebuggerSessionInternal session, IEqualityComparer<TThread> comparer)
@@ -70,6 +73,7 @@ namespace Mono.Debugging.Client.Steppers
       Logger = logger;
       Session = session;
       myStates = new Dictionary<TThread, ThreadSteppingState>(comparer);
+      mySmartSteps = new Dictionary<TThread, (SmartStepIntoInfo, bool)>(comparer);
     }
 
     protected ILogger Logger { get; }
@@ -114,9 +118,35 @@ namespace Mono.Debugging.Client.Steppers
         DoStepOut(stepContext);
     }
 
+    // Steps into the line's calls in turn, out of each one that is not the chosen one, until that one is entered.
     public void SmartStepInto(SmartStepIntoInfo info)
     {
       foreach (var l in Listeners) l.BeforeSmartStepInto(info);
+      mySmartSteps[ActiveThread] = (info, false);
+      Session.StepLine();
+    }
+
+    // The step a smart step into takes next (null: the handlers decide where it is).
+    private StepHandleResult? SmartStepComplete(TThread thread, IStackFrame topFrame)
+    {
+      if (!mySmartSteps.TryGetValue(thread, out var smart) || topFrame?.GetMetadataMethodLite() is not { } method)
+        return null;
+      var (info, steppedOut) = smart;
+      // no call left on the line (the selected index is past the last): a plain step into
+      var target = info.Elements.ElementAtOrDefault(info.TargetIndex >= 0 ? info.TargetIndex : info.SelectedIndex);
+      if (target != null && method.MetadataToken != target.MethodToken && method.MetadataToken != info.MethodToken)
+      {
+        mySmartSteps[thread] = (info, true);
+        return StepHandleResult.StepOut;
+      }
+      // back from another call: on into the line's next one; else the target is entered, or the line is left
+      if (method.MetadataToken == info.MethodToken && steppedOut)
+      {
+        mySmartSteps[thread] = (info, false);
+        return StepHandleResult.StepInto;
+      }
+      mySmartSteps.Remove(thread);
+      return null;
     }
 
     private void Begin(TStepContext stepContext, StepKind kind)
@@ -133,10 +163,10 @@ namespace Mono.Debugging.Client.Steppers
     {
       myStates.TryGetValue(thread, out var steppingState);
       steppingState ??= new ThreadSteppingState { Kind = StepKind.Over };
-      var result = StepThroughHandlers.Any(h => h.ShouldStepThrough(state))
+      var result = SmartStepComplete(thread, topFrame) ?? (StepThroughHandlers.Any(h => h.ShouldStepThrough(state))
         ? StepHandleResult.StepOut
         : StepHandlers.OrderByDescending(h => h.Priority).Select(h => h.TryStepComplete(state, steppingState))
-          .FirstOrDefault(r => r != StepHandleResult.NotHandled, StepHandleResult.ContinueBreaking);
+          .FirstOrDefault(r => r is not (StepHandleResult.NotHandled or StepHandleResult.ContinueBreaking), StepHandleResult.ContinueBreaking));
       if (myLoggingEnabled)
         Logger.Trace($"Step complete: {result}");
       var exhausted = ++steppingState.AutoSteps > MaxAutoSteps;
@@ -175,6 +205,7 @@ namespace Mono.Debugging.Client.Steppers
     public void Deactivate(TThread thread)
     {
       myStates.Remove(thread);
+      mySmartSteps.Remove(thread);
       OnDeactivateThread(thread);
     }
 

@@ -231,7 +231,8 @@ namespace Debugger.Common.ManagedSymbols
           ? onLine.Where(p => p.StartLine != line || p.StartColumn <= column).OrderByDescending(p => p.StartLine)
             .ThenByDescending(p => p.StartColumn).FirstOrDefault()
           : onLine.OrderBy(p => p.Offset).FirstOrDefault();
-        if (exact != null || !allowNearest)
+        // the nearest only for a line inside the method (one with no code of its own)
+        if (exact != null || !allowNearest || candidates.All(p => p.StartLine > line))
           return exact;
         return candidates.Where(p => p.StartLine >= line).OrderBy(p => p.StartLine).ThenBy(p => p.StartColumn).FirstOrDefault();
       }

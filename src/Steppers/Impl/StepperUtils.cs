@@ -10,7 +10,7 @@ namespace Mono.Debugging.Win32.Steppers.Impl
   public static class StepperUtils
   {
     // What a step starts from: the active IL frame, its method, symbols, IL offset and the IL range
-    // of the sequence point there (to the next sequence point, or to the end of the method).
+    // of the sequence point there (to the next sequence point; for the last one, to uint.MaxValue).
     public static (ICorDebugProcess process, ICorFrame frame, ICorDebugFunction function, ICorDebugModule module,
       IManagedSymbolMethod method, IModuleSymbols symbols, uint token, uint ilOffset, COR_DEBUG_STEP_RANGE? range)
       GetStepProperties(CorDebuggerSession session, ICorThread thread)
@@ -33,7 +33,7 @@ namespace Mono.Debugging.Win32.Steppers.Impl
         range = new COR_DEBUG_STEP_RANGE
         {
           startOffset = (uint) current.Offset,
-          endOffset = next != null ? (uint) next.Offset : int.MaxValue
+          endOffset = next != null ? (uint) next.Offset : uint.MaxValue
         };
       }
 

@@ -73,11 +73,13 @@ namespace Mono.Debugging.Win32.Values.ValueReferences
       myElementSize = elementSize;
     }
 
-    // The element slot holds an object reference: read it and pin the object until the debuggee continues.
+    // The element slot holds an object reference (null for 0): read it and pin the object until the debuggee continues.
     public override ICorValue GetValue(IValueFetchOptions options)
     {
       var bytes = ICorDebugProcessEx.ReadMemory(myProcess, (ulong) myAddress, myElementSize);
       var objectAddress = myElementSize == 8 ? BitConverter.ToUInt64(bytes, 0) : BitConverter.ToUInt32(bytes, 0);
+      if (objectAddress == 0)
+        return SimpleCorValue.Create(null);
       var value = myProcess.GetObject(objectAddress);
       if (value?.GetPinnedHandleValue() is { } handle)
         myPinnedValues.Add(handle);

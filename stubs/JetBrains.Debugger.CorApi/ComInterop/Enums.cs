@@ -79,6 +79,30 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     USER_THREADPOOL = 0x100,
   }
 
+  public enum CorDebugBlockingReason { BLOCKING_NONE = 0, BLOCKING_MONITOR_CRITICAL_SECTION = 1, BLOCKING_MONITOR_EVENT = 2 }
+
+  public struct CorDebugBlockingObject
+  {
+    public ICorDebugValue pBlockingObject;
+    public uint dwTimeout;
+    public CorDebugBlockingReason blockingReason;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  public struct COR_TYPEID
+  {
+    public ulong token1;
+    public ulong token2;
+  }
+
+  [StructLayout(LayoutKind.Sequential)]
+  public struct COR_HEAPOBJECT
+  {
+    public ulong address;
+    public ulong size;
+    public COR_TYPEID type;
+  }
+
   [StructLayout(LayoutKind.Sequential)]
   public struct COR_DEBUG_STEP_RANGE
   {

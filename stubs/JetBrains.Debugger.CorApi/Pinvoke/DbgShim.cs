@@ -32,5 +32,11 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       corDebug = StandInRuntime.IsRunning(processId) ? new StandInCorDebug() : null;
       return corDebug == null ? StandInRuntime.E_INVALIDARG : 0;
     }
+
+    public static int CLRCreateInstance(out ICLRDebugging clrDebugging)
+    {
+      clrDebugging = new StandInClrDebugging();
+      return 0;
+    }
   }
 }

@@ -38,6 +38,24 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
     object GetPrimitive();
   }
 
+  public interface IStringValueRole : IValueRole
+  {
+    string GetString();
+  }
+
+  public interface INullValueRole : IValueRole
+  {
+  }
+
+  public interface IArrayValueRole<TValue> : IValueRole
+  {
+    IValueReference<TValue> ValueReference { get; }
+    int[] Dimensions { get; }
+    IMetadataTypeLite ElementType { get; }
+    IValueReference<TValue> GetElementReference(params int[] indices);
+    IEnumerable<IValueReference<TValue>> GetElementReferences();
+  }
+
   public interface IObjectValueRole<TValue> : IValueRole
   {
     IValueReference<TValue> ValueReference { get; }

@@ -64,20 +64,29 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
     public static InterpreterException InvalidStateError(string message) => new(message);
   }
 
+  // A call is interpreted first where that changes nothing in the debuggee; when evals are refused, also where it does.
   public static class InterpretUtils
   {
     public static bool TryInterpreterNoChangeState(IStackFrame frame, ICorDebugAppDomain appDomain, IInterpretableCall call,
-      IValueFetchOptions options, ILogger logger, out ICorDebugValue value)
-    {
-      value = null;
-      return false;
-    }
+      IValueFetchOptions options, ILogger logger, out ICorDebugValue value) => TryInterpret(frame, call, options, false, logger, out value);
 
     public static bool TryInterpretNoRuntimeInvokes(IStackFrame frame, ICorDebugAppDomain appDomain, IInterpretableCall call,
-      IValueFetchOptions options, ILogger logger, out ICorDebugValue value)
+      IValueFetchOptions options, ILogger logger, out ICorDebugValue value) => TryInterpret(frame, call, options, true, logger, out value);
+
+    private static bool TryInterpret(IStackFrame frame, IInterpretableCall call, IValueFetchOptions options, bool mayChangeState,
+      ILogger logger, out ICorDebugValue value)
     {
-      value = null;
-      return false;
+      try
+      {
+        value = call.Interpret(frame, options, mayChangeState);
+        return true;
+      }
+      catch (InterpreterException e) when (e is not ExpectedInterpreterException)
+      {
+        logger.Trace("Not interpreted: " + e.Message);
+        value = null;
+        return false;
+      }
     }
   }
 
@@ -128,9 +137,28 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder
 
 namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.ArithmeticHandling
 {
+  // The CLR's binary operations on primitives (strings for + and equality), with C#'s promotions: double, else long, else int.
   public sealed class ClrArithmetic
   {
     public static readonly ClrArithmetic Instance = new();
+
+    public object Binary(string op, object a, object b) => (a, b) switch
+    {
+      (string or null, _) or (_, string) => op switch { "+" => $"{a}{b}", "==" => Equals(a, b), "!=" => !Equals(a, b), _ => Fail(op, a, b) },
+      (bool x, bool y) => op switch { "==" => x == y, "!=" => x != y, "&" or "&&" => x & y, "|" or "||" => x | y, _ => Fail(op, a, b) },
+      (double or float, _) or (_, double or float) => Apply(Convert.ToDouble(a), Convert.ToDouble(b), op),
+      (long or ulong, _) or (_, long or ulong) => Apply(Convert.ToInt64(a), Convert.ToInt64(b), op),
+      _ => Apply(Convert.ToInt32(a), Convert.ToInt32(b), op),
+    };
+
+    private static object Apply<T>(T x, T y, string op) where T : System.Numerics.INumber<T> => op switch
+    {
+      "+" => x + y, "-" => x - y, "*" => x * y, "/" => x / y, "%" => x % y,
+      "==" => x == y, "!=" => x != y, "<" => x < y, ">" => x > y, "<=" => x <= y, ">=" => x >= y,
+      _ => Fail(op, x, y),
+    };
+
+    private static object Fail(string op, object a, object b) => throw new EvaluatorException($"Operator '{op}' cannot be applied to {a} and {b}");
   }
 }
 

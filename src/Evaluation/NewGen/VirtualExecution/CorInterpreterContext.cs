@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using Mono.Debugging.Win32.CallStacks;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using JetBrains.Metadata.Reader.API;
@@ -46,8 +48,16 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
     public IInterpreterValue WrapRealValue(ICorDebugValue value, IMetadataType type) => throw new NotImplementedException();
 
+    // The method runs over the type context's object, else over the paused frame's arguments.
     public ICorDebugValue Execute(ILInterpreterStackFrame<ICorDebugValue> frame,
-      Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder.StaticMembersHolder staticMembers, Lifetime lifetime) =>
-      throw new NotImplementedException();
+      Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder.StaticMembersHolder staticMembers, Lifetime lifetime)
+    {
+      var ilFrame = myFrame.CorILFrame();
+      var method = frame.MetadataMethod;
+      var arguments = frame is TypeContextRealILInterpreterStackFrame<ICorDebugValue> typed ? new[] { typed.ThisObject }
+        : Enumerable.Range(0, method.Parameters.Length + (method.IsStatic ? 0 : 1)).Select(i => ilFrame.GetArgument(i).Value);
+      return new CorILInterpreter((CorDebuggerSession) myFrame.DebuggerSession, myFrame, true)
+        .Run(ilFrame.GetFunction().GetModule(), method, frame.MethodBody, arguments);
+    }
   }
 }

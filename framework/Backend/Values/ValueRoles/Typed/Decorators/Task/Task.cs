@@ -8,9 +8,11 @@ using Mono.Debugging.Backend.CallStacks.Async;
 using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Client;
 using Mono.Debugging.Client.CallStacks;
+using Mono.Debugging.Client.HeapView;
 using Mono.Debugging.Client.Threads;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Evaluation.Metadata;
+using Mono.Debugging.MetadataLite.API;
 using Mono.Debugging.TypeSystem;
 
 namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
@@ -81,8 +83,9 @@ namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
 
     protected abstract ulong GetAppDomainId(TaskDecorator<TValue> task);
 
+    // The id goes into the task's id field (made in the debuggee at the frame).
     protected virtual void SetTaskId(TaskDecorator<TValue> task, int id, IStackFrame frame) =>
-      throw new System.NotImplementedException();
+      task.GetIdFieldReference().SetValue(ValueFactory.CreatePrimitive(frame, id), null);
 
     public int GetOrCreateTaskId(TaskDecorator<TValue> task, IStackFrame frame)
     {
@@ -108,6 +111,11 @@ namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
     protected readonly IAsyncMethodInfoProvider<TModule, TFrame> AsyncMethodInfoProvider = asyncMethodInfoProvider;
 
     protected abstract bool IsDeadLocked(IThread thread);
+
+    public TaskNode GetNode(TaskDecorator<TValue> task, IStackFrame frame) =>
+      new(TaskIdManager.GetOrCreateTaskId(task, frame), task.IsCompleted(), task.Role.Type);
+
+    public IReadOnlyList<IThread> GetDeadLockedThreads(IEnumerable<IThread> threads) => threads.Where(IsDeadLocked).ToList();
   }
 
   public abstract class AsyncEnumerableProcessor<TValue, TThread>
@@ -118,5 +126,38 @@ namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
     public IReadOnlyList<AsyncIteratorStateMachineDecorator<TValue>> GetAsyncEnumerables(
       IEnumerable<TaskDecorator<TValue>> tasks, IValueFetchOptions options, CancellationToken cancellationToken) =>
       GetStateMachines(tasks, options, cancellationToken).ToList();
+  }
+
+  public sealed record TaskNode(int Id, bool IsCompleted, IMetadataTypeLite Type);
+
+  public sealed record TasksSnapshot(IReadOnlyList<TaskNode> Tasks, IReadOnlyList<IThread> DeadLockedThreads,
+    IReadOnlyList<IAsyncStateMachineDecorator> AsyncEnumerables);
+
+  public interface ITasksView
+  {
+    TasksSnapshot GetSnapshot(IValueFetchOptions options, CancellationToken token);
+  }
+
+  // The tasks on the debuggee's heap (each given an id), its deadlocked threads and its pending async iterators.
+  public abstract class TasksView<TValue, TModule, TThread, TFrame>(IHeapView heapView, BestFrameSelector frameSelector,
+    TaskNodeProcessor<TValue, TModule, TThread, TFrame> nodeProcessor, AsyncEnumerableProcessor<TValue, TThread> asyncEnumerableProcessor)
+    : ITasksView
+  {
+    protected abstract IReadOnlyList<IThread> Threads { get; }
+    protected abstract IThread ActiveThread { get; }
+
+    public TasksSnapshot GetSnapshot(IValueFetchOptions options, CancellationToken token)
+    {
+      var tasks = !heapView.IsSupported ? new List<TaskDecorator<TValue>>() : heapView
+        .GetReferencesForInstancesAndDescendantsOf("System.Threading.Tasks.Task", options, token)
+        .OfType<IValueReference<TValue>>().Select(r => r.AsObjectSafe(options)).Where(r => r != null)
+        .Select(r => r.GetInstanceFieldReference("StateMachine", true) != null
+          ? new AsyncStateMachineBoxDecorator<TValue>(r, options)
+          : new TaskDecorator<TValue>(r, options))
+        .ToList();
+      var frame = frameSelector.SelectFrame(ActiveThread ?? Threads.FirstOrDefault());
+      return new TasksSnapshot(tasks.Select(t => nodeProcessor.GetNode(t, frame)).ToList(), nodeProcessor.GetDeadLockedThreads(Threads),
+        asyncEnumerableProcessor.GetAsyncEnumerables(tasks, options, token));
+    }
   }
 }
