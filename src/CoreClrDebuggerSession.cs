@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Debugger.Common;
@@ -11,8 +12,10 @@ using JetBrains.Lifetimes;
 using JetBrains.Util;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
+using Mono.Debugging.Win32.ClrDebugging;
 using Mono.Debugging.Win32.CorDebugThreadTools;
 using Mono.Debugging.Win32.RazorPathResolution;
+using Mono.Debugging.Win32.Utils;
 
 namespace Mono.Debugging.Win32
 {
@@ -35,9 +38,19 @@ namespace Mono.Debugging.Win32
     public override bool IsNetCore => true;
 
     // Starts the program suspended, resumes it once the runtime-startup callback is registered and
-    // attaches to the runtime that the callback hands out.
+    // attaches to the runtime that the callback hands out. A dump opens as an inspect-only process with the runtime's
+    // debugging binaries from the folder the dumped runtime was loaded from.
     protected override void OnRun(DebuggerStartInfo startInfo)
     {
+      if (IsDumpDebug)
+      {
+        Options.DebugKind = DebuggerOptions.DebugKind.VMLessSymbols;
+        var dump = SosHost.GetDataTarget();
+        var clr = dump.ClrVersions[0];
+        SetICorDebugProcess(new ClrDebugging.ClrDebugging().OpenVirtualProcess(dump.DataReader, clr,
+          new DumpBinaryLocator(Path.GetDirectoryName(clr.ModuleInfo.FileName)), Lifetime));
+        return;
+      }
       var environment = Environment.GetEnvironmentVariables().Cast<DictionaryEntry>().ToDictionary(e => (string) e.Key, e => (string) e.Value);
       foreach (var (name, value) in GetEnvVariables(startInfo))
         environment[name] = value;

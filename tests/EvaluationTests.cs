@@ -67,6 +67,7 @@ namespace Tests
       Assert.Equal(6, Evaluate(debug, frame, "this.Count - 1", noInvokes));
       Assert.Equal(true, Evaluate(debug, frame, "Program.Square(value) > 20", noInvokes));
       Assert.Equal(5, Evaluate(debug, frame, "Program.Echo(value)", noInvokes));
+      Assert.Equal(8, Evaluate(debug, frame, "Math.Max(value, 8)", noInvokes));
       Assert.Equal(0, evals);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Autofac;
 using CorDebug.StandIn;
@@ -9,11 +10,12 @@ using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using JetBrains.Util.Logging;
 using Mono.Debugging.Autofac;
+using Mono.Debugging.Backend.CallStacks;
 using Mono.Debugging.Client;
-using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Win32;
 using Mono.Debugging.Win32.ClrDebugging;
 using Mono.Debugging.Win32.CorDebugThreadTools;
+using Mono.Debugging.Win32.Frames;
 using Mono.Debugging.Win32.ThreadContexts;
 using Mono.Debugging.Win32.ThreadContexts.X64;
 using Mono.Debugging.Win32.Utils;
@@ -70,7 +72,7 @@ namespace Tests
       try
       {
         Assert.StartsWith("total", child.StandardOutput.ReadLine());
-        var (liveContainer, live) = Build(lifetime.Lifetime, DebugKind.Native);
+        var (liveContainer, live) = Build(lifetime.Lifetime);
         var stops = new BlockingCollection<TargetEventArgs>();
         live.TargetEvent += (_, e) => { if (e.Type == TargetEventType.TargetStopped) stops.Add(e); };
         live.AttachToProcess(child.Id);
@@ -87,21 +89,17 @@ namespace Tests
         child.Kill(true);
         child.WaitForExit();
 
-        // a host opens a dump with the dump debug kind and the dump's location
-        var (container, session) = Build(lifetime.Lifetime, DebugKind.VMLessSymbols);
-        session.GetType().GetProperty(nameof(session.DumpLocation))!.SetValue(session, dump);
+        // a host runs the dump's start info; the session opens the dump and picks the dump walker
+        var (container, session) = Build(lifetime.Lifetime);
+        session.Run(new DebuggerStartInfo { DumpLocation = dump });
         var sos = container.Resolve<SosHost>();
         Assert.NotNull(sos.GetRuntime());
         var clr = sos.GetDataTarget().ClrVersions[0];
         Assert.Throws<COMException>(() => new ClrDebugging().OpenVirtualProcess(sos.GetDataTarget().DataReader, clr,
           new DumpBinaryLocator(folder.FullName), lifetime.Lifetime));
-        var opened = new ClrDebugging().OpenVirtualProcess(sos.GetDataTarget().DataReader, clr,
-          new DumpBinaryLocator(Path.GetDirectoryName(clr.ModuleInfo.FileName)), lifetime.Lifetime);
-        Assert.Equal(0, opened.GetThread(child.Id, out var main));
-        var walker = session.StackWalkerFactory.CreateStackWalker(session.DebugKind.ToWalkerType());
-        Assert.IsType<CorDumpStackWalker>(walker);
-        var frames = walker.Walk(main);
-        var outermost = (StandInFrame) frames[^1];
+        Assert.IsType<CorDumpStackWalker>(session.StackWalkerFactory.CreateStackWalker(session.DebugKind.ToWalkerType()));
+        var main = session.ThreadsManager.Threads.Single(t => t.Id == child.Id);
+        var outermost = (StandInFrame) ((ICallStack<ICorFrame>) main.CallStack).Frames[^1].Frame.GetCorDebugFrame();
         Assert.Equal("Main", outermost.Function.Name);
         Assert.Equal(87, outermost.Line); // its Thread.Sleep
       }
@@ -113,12 +111,10 @@ namespace Tests
       }
     }
 
-    private static (IContainer, CoreClrDebuggerSession) Build(Lifetime lifetime, DebugKind kind)
+    private static (IContainer, CoreClrDebuggerSession) Build(Lifetime lifetime)
     {
       var container = DebuggerSessionContainer.Build(GenericCoreClrDebuggerType.Instance, lifetime, Logger.GetLogger("J20"));
-      var session = (CoreClrDebuggerSession) container.Resolve<IDebuggerSessionInternal>();
-      session.Options.DebugKind = kind;
-      return (container, session);
+      return (container, (CoreClrDebuggerSession) container.Resolve<IDebuggerSessionInternal>());
     }
   }
 }

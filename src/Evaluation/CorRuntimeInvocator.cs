@@ -6,16 +6,18 @@ using Mono.Debugging.Autofac;
 using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Evaluation;
+using Mono.Debugging.Evaluation.Metadata;
 using Mono.Debugging.Evaluation.RuntimeInvocation;
 using Mono.Debugging.Win32.CallStacks;
 using Mono.Debugging.Win32.CorMethodCalls;
 
 namespace Mono.Debugging.Win32.Evaluation
 {
-  // Finds the called method by name and argument count and calls it through RuntimeInvoke; a generic method's type
+  // Finds the called method by name, argument count and, among overloads, argument types, and calls it through RuntimeInvoke; a generic method's type
   // arguments are the exact types of the arguments given for its type parameters.
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
-  public class CorRuntimeInvocator(CorDebuggerSession session) : IRuntimeInvocator<ICorValue>
+  public class CorRuntimeInvocator(CorDebuggerSession session, IRuntimeMetadataTools<IMetadataMethod> metadataTools)
+    : IRuntimeInvocator<ICorValue>
   {
     public ICorValue TryInvoke(IStackFrame frame, ICorValue instance, string typeName, string methodName, ICorValue[] arguments,
       IValueFetchOptions options)
@@ -24,7 +26,10 @@ namespace Mono.Debugging.Win32.Evaluation
         : typeName != null ? FindType(frame, typeName)
         : GetClass(frame.GetFunction()).GetParameterizedType(CorElementType.ELEMENT_TYPE_CLASS, []);
       var typeInfo = (CorMetadataUtil.GetMetadataType(type, session) as IMetadataClassType)?.Type;
-      var methods = typeInfo?.GetMethods().Where(m => m.Name == methodName && m.Parameters.Length == arguments.Length).ToList();
+      // Overloads whose parameter types are the arguments' exact types come first.
+      var argumentTypes = arguments.Select(a => CorMetadataUtil.GetMetadataType(a.Value.GetExactType(), session)?.FullName).ToArray();
+      var methods = typeInfo?.GetMethods().Where(m => m.Name == methodName && m.Parameters.Length == arguments.Length)
+        .OrderBy(m => m.Parameters.Where((p, i) => p.Type.FullName != argumentTypes[i]).Count()).ToList();
       var method = methods?.FirstOrDefault(m => !m.IsStatic && instance != null) ?? methods?.FirstOrDefault(m => m.IsStatic);
       if (method == null)
         return null;
@@ -49,13 +54,17 @@ namespace Mono.Debugging.Win32.Evaluation
       return value.Unwrap();
     }
 
+    // A type by its full name, else in the namespace of the frame's type or an enclosing one, else in one the frame imports.
     private ICorDebugType FindType(IStackFrame frame, string name)
     {
-      var (module, type) = (
+      var path = metadataTools.GetCurrentMetadataMethod(frame)?.DeclaringType.NamespaceName.Split('.') ?? [];
+      var scopes = Enumerable.Range(1, path.Length).Reverse().Select(n => string.Join(".", path.Take(n)))
+        .Concat(metadataTools.GetAvailableImports(frame).Select(i => i.TargetNamespace).Where(n => n != null));
+      var types = (
         from info in session.AppDomainsManager.GetAppDomainInfoById(frame.GetAppDomainId()).GetAllModules()
         from candidate in info.Metadata.MetadataAssembly.GetTypes()
-        where candidate.FullyQualifiedName == name || candidate.Name == name
-        select (info.Module, candidate)).FirstOrDefault();
+        select (info.Module, candidate)).ToLookup(p => p.candidate.FullyQualifiedName);
+      var (module, type) = scopes.Select(s => s + "." + name).Append(name).SelectMany(n => types[n]).FirstOrDefault();
       if (module == null)
         throw new EvaluatorException($"The name '{name}' does not exist in the current context");
       module.GetClassFromToken(type.Token.Value, out var cls);

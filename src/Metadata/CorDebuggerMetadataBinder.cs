@@ -85,7 +85,7 @@ namespace Mono.Debugging.Win32.Metadata
       var function = StackFrameEx.GetFunction(stackFrame).GetModule();
 
       var moduleInfo = myAppDomainsManager.GetOrCreateModuleInfo(function);
-      var symbolsMethod = moduleInfo.Symbols.GetMethod(token);
+      var symbolsMethod = moduleInfo.Symbols?.GetMethod(token);
       // A method without symbol data has no imports, so the empty set is returned.
       if (symbolsMethod == null)
         return EmptySet<Debugger.Common.ManagedSymbols.IManagedImport>.Instance;

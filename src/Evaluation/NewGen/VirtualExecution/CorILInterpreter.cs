@@ -79,6 +79,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
             return method.ReturnType.FullName == "System.Void" ? null : stack.Pop();
           case 0x2B: { var offset = I1(); pc += offset; break; }
           case 0x2C or 0x2D: { var offset = I1(); if (IsTrue(stack.Pop()) == (op == 0x2D)) pc += offset; break; }
+          case >= 0x2E and <= 0x32: { var offset = I1(); Binary(new[] { "==", ">=", ">", "<=", "<" }[op - 0x2E]); if ((bool) stack.Pop()) pc += offset; break; }
           case 0x38: { var offset = I4(); pc += offset; break; }
           case 0x39 or 0x3A: { var offset = I4(); if (IsTrue(stack.Pop()) == (op == 0x3A)) pc += offset; break; }
           case 0x58: Binary("+"); break;
