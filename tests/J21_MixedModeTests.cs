@@ -44,6 +44,8 @@ namespace Tests
       using var mixed = new MixedModeSession();
       var (session, process) = (mixed.Session, mixed.Process);
       var host = Assert.IsType<CorMixedModeHost>(session.MixedModeHost);
+      Assert.IsType<UnManagedCallbackHandler>(process.Owner.UnmanagedHandler);
+      Assert.Equal(1, process.Owner.Win32Attach);
       var worker = process.AddThread();
 
       session.Stop(); // the stop goes to the host, which holds it until the native side has it

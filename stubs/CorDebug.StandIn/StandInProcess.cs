@@ -17,6 +17,7 @@ namespace CorDebug.StandIn
   public sealed partial class StandInProcess : ComObject, ICorDebugProcess, ICorDebugProcess2, ICorDebugProcess5
   {
     private readonly StandInCorDebug myOwner;
+    public StandInCorDebug Owner => myOwner;
     private readonly object myLock = new();
     private readonly Queue<Func<Action<ICorDebugManagedCallback>>> myEvents = new();
     private readonly List<StandInThread> myThreads = new();

@@ -148,10 +148,19 @@ namespace CorDebug.StandIn
       return 0;
     }
 
-    public int SetUnmanagedHandler(ICorDebugUnmanagedCallback callback) => 0;
+    // What the debugger installed for native events and asked of attach (the runtime hands these to Windows).
+    public ICorDebugUnmanagedCallback UnmanagedHandler { get; private set; }
+    public int Win32Attach { get; private set; }
+
+    public int SetUnmanagedHandler(ICorDebugUnmanagedCallback callback)
+    {
+      UnmanagedHandler = callback;
+      return 0;
+    }
 
     public int DebugActiveProcess(int pid, int win32Attach, out ICorDebugProcess process)
     {
+      Win32Attach = win32Attach;
       process = myProcess = StandInRuntime.Attach(pid, this);
       if (myProcess == null) return StandInRuntime.E_INVALIDARG;
       if (Handler != null) myProcess.Start();
