@@ -4,7 +4,6 @@ using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.MetadataLite.API;
 using Mono.Debugging.Backend.Values.ValueRoles;
 using Mono.Debugging.Evaluation;
-using Mono.Debugging.TypeSystem;
 
 namespace Mono.Debugging
 {
@@ -12,7 +11,6 @@ namespace Mono.Debugging
   {
     IValueRoleFactory<TValue> RoleFactory { get; }
     IValueFactory<TValue> ValueFactory { get; }
-    ITypeUniverse TypeUniverse { get; }
   }
 
   public static class ValueErrors

@@ -24,14 +24,6 @@ namespace Mono.Debugging.Client
 
   public class TargetExitedErrorReport
   {
-    public TargetExitedErrorReport(string message, System.Exception exception = null)
-    {
-      Message = message;
-      Exception = exception;
-    }
-
-    public string Message { get; }
-    public System.Exception Exception { get; }
   }
 
   public interface IRuntimeExecution

@@ -76,7 +76,6 @@ namespace Mono.Debugging.Client
     {
       public AddUpdateRemove Kind { get; init; }
       public EvaluationInfo OldValue { get; init; }
-      public EvaluationInfo NewValue { get; init; }
     }
 
     // A stack of running evaluations whose pushes and pops can be watched.
@@ -86,7 +85,7 @@ namespace Mono.Debugging.Client
       private readonly Signal<EvaluationInfoEvent> myChanged = new();
       public int Count => myStack.Count;
       public EvaluationInfo Peek() => myStack.Count == 0 ? null : myStack.Peek();
-      public void Push(EvaluationInfo info) { myStack.Push(info); myChanged.Fire(new EvaluationInfoEvent { Kind = AddUpdateRemove.Add, NewValue = info }); }
+      public void Push(EvaluationInfo info) { myStack.Push(info); myChanged.Fire(new EvaluationInfoEvent { Kind = AddUpdateRemove.Add }); }
       public void Pop() { var info = myStack.Pop(); myChanged.Fire(new EvaluationInfoEvent { Kind = AddUpdateRemove.Remove, OldValue = info }); }
       public void Advise(Lifetime lifetime, Action<EvaluationInfoEvent> handler) => myChanged.Advise(lifetime, handler);
       public IEnumerator<EvaluationInfo> GetEnumerator() => myStack.GetEnumerator();
@@ -153,7 +152,6 @@ namespace Mono.Debugging.Client
     public bool IsEvaluating => EvaluationInfos.Count > 0;
     public string DumpLocation { get; protected set; }
     public bool IsDumpDebug => DumpLocation != null;
-    public long DebuggeeTimestamp => Interlocked.Read(ref myDebuggeeTimestamp);
     public IThread ActiveThread { get; private set; }
 
     public ISignal<Unit> OnBreakOnEvaluation { get; } = new Signal<Unit>();
@@ -185,7 +183,6 @@ namespace Mono.Debugging.Client
     public void StepLine() => Step(OnStepLine);
     public void NextLine() => Step(OnNextLine);
     public void StepOut() => Step(OnStepOut);
-    public void StepInstruction() => Step(OnStepInstruction);
     public void NextInstruction() => Step(OnNextInstruction);
     public void SmartStepLine(SmartStepIntoInfo info) => Step(() => OnSmartStepLine(info));
 

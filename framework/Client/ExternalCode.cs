@@ -17,8 +17,6 @@ namespace Mono.Debugging.Client
 
     public ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) =>
       assemblyName == null ? ExternalCodeInfo.Unknown : (myAssemblies.TryGetValue(assemblyName.Name, out var info) ? info : ExternalCodeInfo.Unknown);
-
-    public void SetAssemblyInfo(string assemblyName, ExternalCodeInfo info) => myAssemblies[assemblyName] = info;
   }
 
   // Calls into the debuggee's helper methods (e.g. to find a delegate's target) from a stopped frame.

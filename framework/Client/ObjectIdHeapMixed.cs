@@ -4,7 +4,6 @@ namespace Mono.Debugging.Client.ObjectId
 {
   public interface IObjectIdListener
   {
-    void OnObjectIdRemoved(string label);
   }
 
   // Named handles ("object ids") that keep debuggee objects identifiable across stops.
@@ -35,13 +34,6 @@ namespace Mono.Debugging.Client.ObjectId
     {
       myIds[label] = value;
       return label;
-    }
-
-    public void RemoveObjectId(string label)
-    {
-      if (myIds.Remove(label))
-        foreach (var listener in myListeners.ToArray())
-          listener.OnObjectIdRemoved(label);
     }
 
     public void RefreshHandles()
@@ -102,7 +94,6 @@ namespace Mono.Debugging.Client.Breakpoints
   public interface IBreakpointsManager
   {
     System.Collections.Generic.IEnumerable<Catchpoint> GetCatchpoints();
-    void AddCatchpoint(Catchpoint catchpoint);
   }
 }
 

@@ -129,8 +129,6 @@ namespace Mono.Debugging.Evaluation
       public ValueOriginKind OriginKind => ValueOriginKind.Synthetic;
       public ValueFlags DefaultFlags => ValueFlags.IsReadOnly;
       public IStackFrame OriginatingFrame => frame;
-      public bool IsWriteable => false;
-      public IDebuggerHierarchyObject Parent => null;
       public IValueRole GetPrimaryRole(IValueFetchOptions options) => null;
       public TValue GetValue(IValueFetchOptions options) => value;
       public void SetValue(TValue newValue, IValueFetchOptions options) => throw new NotSupportedException("A computed value is read-only");
@@ -142,8 +140,6 @@ namespace Mono.Debugging.Evaluation
   public class EvaluatorExceptionThrownException<TValue>(TValue exception, string exceptionTypeName)
     : EvaluatorException($"Exception of type '{exceptionTypeName}' was thrown")
   {
-    public TValue Exception { get; } = exception;
-    public string ExceptionTypeName { get; } = exceptionTypeName;
   }
 }
 

@@ -2,13 +2,11 @@ using Mono.Debugging.Client.CallStacks;
 using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Evaluation.Metadata;
 using Mono.Debugging.MetadataLite.API;
-using Mono.Debugging.TypeSystem.KnownTypes;
 
 namespace Mono.Debugging.TypeSystem
 {
   public interface ITypeUniverse
   {
-    IKnownTypes KnownTypes { get; }
     IReifiedType GetReifiedType(ulong appDomainId, IMetadataTypeLite type);
   }
 }

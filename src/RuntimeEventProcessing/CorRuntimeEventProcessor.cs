@@ -55,10 +55,6 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     {
     }
 
-    public void OnThreadExit(CorThreadEventArgs e)
-    {
-    }
-
     // The runtime's custom notification is how a thread reports a cross-thread dependency of an evaluation.
     public void OnCustomNotification(CorCustomNotificationEventArgs e) =>
       mySession.CrossThreadDependencyNotified.Fire(CorThread.Create(e.Thread));

@@ -42,7 +42,6 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     public void OnCreateAppDomain(CorAppDomainEventArgs e) => OnMainThread(e, myProcessor.OnCreateAppDomain);
     public void OnModuleLoad(CorModuleEventArgs e) => OnMainThread(e, myProcessor.OnModuleLoad);
     public void OnCreateThread(CorThreadEventArgs e) => OnMainThread(e, myProcessor.OnCreateThread);
-    public void OnThreadExit(CorThreadEventArgs e) => OnMainThread(e, myProcessor.OnThreadExit);
     public void OnCustomNotification(CorCustomNotificationEventArgs e) => OnMainThread(e, myProcessor.OnCustomNotification);
   }
 }

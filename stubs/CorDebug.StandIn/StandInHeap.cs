@@ -66,10 +66,7 @@ namespace CorDebug.StandIn
     public const int HeaderSize = 8;
     private readonly Dictionary<ulong, StandInValue> myObjects = new();
 
-    internal StandInHeap(StandInProcess process) { Process = process; }
-
     public StandInMemory Memory { get; } = new();
-    public StandInProcess Process { get; }
 
     public StandInValue ObjectAt(ulong address)
     {
@@ -156,7 +153,7 @@ namespace CorDebug.StandIn
       var count = dims.Aggregate(1L, (a, d) => a * d);
       var type = dims.Length == 1
         ? new StandInType(CorElementType.ELEMENT_TYPE_SZARRAY, null, new[] { elementType })
-        : new StandInType(CorElementType.ELEMENT_TYPE_ARRAY, null, new[] { elementType }, dims.Length);
+        : new StandInType(CorElementType.ELEMENT_TYPE_ARRAY, null, new[] { elementType });
       var size = HeaderSize + 8 + (int) count * FieldSize(elementType);
       var address = Memory.Alloc(size);
       Memory.Write(address + HeaderSize, BitConverter.GetBytes(count));
@@ -208,8 +205,6 @@ namespace CorDebug.StandIn
     public int GetAddress(out ulong address) { address = Address; return 0; }
 
     public ulong GetAddress() => Address;
-
-    public int GetSize(out uint size) { size = Size; return 0; }
 
     public uint GetSize() => Size;
     public virtual ICorDebugType GetExactType() => Type;

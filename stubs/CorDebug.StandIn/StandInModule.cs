@@ -186,18 +186,16 @@ namespace CorDebug.StandIn
 
   public sealed class StandInType : ComObject, ICorDebugType
   {
-    public StandInType(CorElementType elementType, StandInClass cls = null, StandInType[] args = null, int rank = 1)
+    public StandInType(CorElementType elementType, StandInClass cls = null, StandInType[] args = null)
     {
       ElementType = elementType;
       Class = cls;
       Args = args ?? Array.Empty<StandInType>();
-      Rank = rank;
     }
 
     public CorElementType ElementType { get; }
     public StandInClass Class { get; }
     public StandInType[] Args { get; }
-    public int Rank { get; }
     public bool IsValueType => ElementType is not (CorElementType.ELEMENT_TYPE_CLASS or CorElementType.ELEMENT_TYPE_STRING
       or CorElementType.ELEMENT_TYPE_OBJECT or CorElementType.ELEMENT_TYPE_SZARRAY or CorElementType.ELEMENT_TYPE_ARRAY);
 
@@ -262,7 +260,7 @@ namespace CorDebug.StandIn
       reader.GetTypeSpecification(handle).DecodeSignature(this, context);
 
     public StandInType GetSZArrayType(StandInType elementType) => new(CorElementType.ELEMENT_TYPE_SZARRAY, null, new[] { elementType });
-    public StandInType GetArrayType(StandInType elementType, ArrayShape shape) => new(CorElementType.ELEMENT_TYPE_ARRAY, null, new[] { elementType }, shape.Rank);
+    public StandInType GetArrayType(StandInType elementType, ArrayShape shape) => new(CorElementType.ELEMENT_TYPE_ARRAY, null, new[] { elementType });
     public StandInType GetByReferenceType(StandInType elementType) => new(CorElementType.ELEMENT_TYPE_BYREF, null, new[] { elementType });
     public StandInType GetPointerType(StandInType elementType) => new(CorElementType.ELEMENT_TYPE_PTR, null, new[] { elementType });
     public StandInType GetGenericInstantiation(StandInType genericType, ImmutableArray<StandInType> typeArguments) =>
@@ -276,13 +274,11 @@ namespace CorDebug.StandIn
 
   public sealed partial class StandInFunction : ComObject, ICorDebugFunction, ICorDebugFunction2, ICorDebugFunction5
   {
-    private readonly MethodDefinitionHandle myHandle;
     private bool? myOptimizationsDisabled;
 
     internal StandInFunction(StandInModule module, MethodDefinitionHandle handle)
     {
       Module = module;
-      myHandle = handle;
       var md = module.Metadata;
       var method = md.GetMethodDefinition(handle);
       Token = MetadataTokens.GetToken(handle);

@@ -32,7 +32,7 @@ namespace CorDebug.StandIn
       RealProcess = real;
       Pid = real?.Id ?? pid;
       AppDomain = new StandInAppDomain(this);
-      Heap = new StandInHeap(this);
+      Heap = new StandInHeap();
       MainThread = NewThread();
       if (mainAssembly == null) return;
       CoreLib = new StandInModule(this, typeof(object).Assembly.Location);
@@ -48,10 +48,8 @@ namespace CorDebug.StandIn
     public StandInModule CoreLib { get; }
     public StandInHeap Heap { get; }
     public StandInThread MainThread { get; }
-    public IReadOnlyList<StandInThread> Threads { get { lock (myLock) return myThreads.ToList(); } }
     public IReadOnlyList<StandInModule> Modules => MainModule == null ? Array.Empty<StandInModule>() : new[] { CoreLib, MainModule };
     public bool IsStopped { get { lock (myLock) return myStopCount > 0; } }
-    public bool IsEnded { get { lock (myLock) return myEnded; } }
     // The driver's code for CallFunction evals: (function, type arguments, arguments) -> result value; throwing a
     // StandInException makes the eval end with that exception object.
     public Func<StandInFunction, ICorDebugType[], ICorDebugValue[], ICorDebugValue> CallFunction { get; set; }
@@ -209,12 +207,6 @@ namespace CorDebug.StandIn
       return thread;
     }
 
-    public void EndThread(StandInThread thread) => Post(() =>
-    {
-      lock (myLock) myThreads.Remove(thread);
-      return cb => cb.OnThreadExit(AppDomain, thread);
-    });
-
     // Driver: the thread throws the exception object: first chance at the top frame; then the catch handler found in
     // the innermost frame whose catch clause takes it (else the top frame's, when the driver says caught), or
     // unhandled; then the unwind to the handler. Rethrown with keepTrace, its earlier trace stays ahead of the new one,
@@ -281,7 +273,6 @@ namespace CorDebug.StandIn
     public void SendCustomNotification(StandInThread thread, ICorDebugValue notification) => Post(() =>
     {
       if (!myNotified.Contains(((StandInType) notification.GetExactType()).Class)) return null;
-      thread.CurrentNotification = notification;
       return cb => cb.OnCustomNotification(thread, AppDomain);
     });
 

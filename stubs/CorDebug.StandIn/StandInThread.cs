@@ -24,7 +24,6 @@ namespace CorDebug.StandIn
     public IReadOnlyList<StandInFrame> Frames { get { lock (Process.Lock) return myFrames.AsEnumerable().Reverse().ToList(); } }
     public StandInFrame Top { get { lock (Process.Lock) return myFrames.LastOrDefault(); } }
     public ICorDebugValue CurrentException { get; set; }
-    public ICorDebugValue CurrentNotification { get; set; }
     public CorDebugUserState UserState { get; set; }
 
     // Driver: a call to the method starts (at the line's first sequence point, or the method's first one).
@@ -151,7 +150,6 @@ namespace CorDebug.StandIn
     public StandInThread Thread { get; }
     public StandInFunction Function { get; }
     public uint Offset { get; set; }
-    public IReadOnlyList<ICorDebugValue> Arguments => myArguments;
     public IReadOnlyList<ICorDebugValue> Locals => myLocals;
     public IReadOnlyList<StandInType> TypeArguments { get; set; } = Array.Empty<StandInType>();
     public int? Line => Function.SequencePointAt(Offset)?.StartLine;

@@ -21,7 +21,6 @@ namespace JetBrains.Collections.Viewable
   public interface IViewableProperty<T> : ISource<T>
   {
     T Value { get; set; }
-    ISource<T> Change { get; }
   }
 
   public class Signal<T> : ISignal<T>

@@ -12,7 +12,6 @@ namespace SharpGen.Runtime
   public class ComObject : IUnknown, IDisposable
   {
     public T QueryInterface<T>() where T : class => (T)(object)this;
-    public T QueryInterfaceOrNull<T>() where T : class => this as T;
     public virtual void Dispose() { }
   }
 }

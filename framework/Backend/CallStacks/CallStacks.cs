@@ -73,13 +73,8 @@ namespace Mono.Debugging.Backend.CallStacks
 
   public interface IStackFrameProperties
   {
-    StackFrameOrigin Origin { get; }
     SourceLocation SourceLocation { get; }
     int ILOffset { get; }
-    string Function { get; }
-    StackFrameKind Kind { get; }
-    bool IsHidden { get; }
-    IReadOnlyList<string> ExtraPresentation { get; }
   }
 
   public class StackFrameProperties(
@@ -88,23 +83,11 @@ namespace Mono.Debugging.Backend.CallStacks
     bool isExceptionTrace, bool isHidden, bool hasDebugInfo, string moduleName, string function, string type,
     string namespaceName, StackFrameKind kind, bool includeCallSiteInfo = false, uint token = 0) : IStackFrameProperties
   {
-    public StackFrameOrigin Origin { get; } = origin;
     public SourceLocation SourceLocation { get; } = sourceLocation;
     public int ILOffset { get; } = (int) ip;
-    public string Module { get; } = module;
-    public bool IsAwaitStateMachineMoveNext { get; } = isAwaitStateMachineMoveNext;
-    public bool IsAwaitStateMachineFinished { get; } = isAwaitStateMachineFinished;
-    public bool IsIteratorStateMachineMoveNext { get; } = isIteratorStateMachineMoveNext;
-    public bool IsExceptionTrace { get; } = isExceptionTrace;
-    public bool IsHidden { get; } = isHidden;
-    public bool HasDebugInfo { get; } = hasDebugInfo;
-    public string ModuleName { get; } = moduleName;
     public string Function { get; } = function;
     public string Type { get; } = type;
     public string NamespaceName { get; } = namespaceName;
-    public StackFrameKind Kind { get; } = kind;
-    public bool IncludeCallSiteInfo { get; } = includeCallSiteInfo;
-    public uint Token { get; } = token;
     public IReadOnlyList<string> ExtraPresentation { get; set; } = Array.Empty<string>();
   }
 
@@ -121,27 +104,18 @@ namespace Mono.Debugging.Backend.CallStacks
   {
     bool IsApplicable(IStackFrame<TFrame> frame);
     IStackFrameProperties GetFrameProperties(IStackFrame<TFrame> frame, FramePropertiesCalculationOptions options);
-    Debugger.Common.Ranges.PositionSpan? GetFrameRange(IStackFrame<TFrame> frame, FramePropertiesCalculationOptions options);
   }
 
   public interface IStackFrameExtensionProvider<TFrame>
   {
-    bool IsApplicable(IStackFrame<TFrame> frame);
-    IEnumerable<IStackFrameExtension> GetFrameExtensions(IStackFrame<TFrame> frame);
   }
 
   public interface IFrameValuesProvider<TFrame>
   {
-    bool IsApplicable(IStackFrame<TFrame> frame);
-    IEnumerable<IValueReference> GetLocals(IStackFrame<TFrame> frame);
-    IEnumerable<IValueReference> GetArguments(IStackFrame<TFrame> frame);
-    IValueReference GetThis(IStackFrame<TFrame> frame);
   }
 
   public class GenericFrameValuesProvider<TFrame, TValue>(ILogger logger) : IFrameValuesProvider<TFrame>
   {
-    protected readonly ILogger Logger = logger;
-
     public virtual bool IsApplicable(IStackFrame<TFrame> frame) => frame is IStackFrameInternal;
 
     public virtual IEnumerable<IValueReference> GetLocals(IStackFrame<TFrame> frame) =>
@@ -155,30 +129,12 @@ namespace Mono.Debugging.Backend.CallStacks
 
   public class NativeFrameValuesProvider<TFrame, TValue>(ILogger logger) : IFrameValuesProvider<TFrame>
   {
-    protected readonly ILogger Logger = logger;
-
-    public virtual bool IsApplicable(IStackFrame<TFrame> frame) => frame is not IStackFrameInternal;
-    public IEnumerable<IValueReference> GetLocals(IStackFrame<TFrame> frame) => Enumerable.Empty<IValueReference>();
-    public IEnumerable<IValueReference> GetArguments(IStackFrame<TFrame> frame) => Enumerable.Empty<IValueReference>();
-    public IValueReference GetThis(IStackFrame<TFrame> frame) => null;
   }
 
   [DebuggerSessionComponent(typeof(DebuggerType))]
   public class PrioritizedMembersManager
   {
     private readonly Dictionary<string, List<string>> myMembers = new();
-
-    public void SetPrioritized(string typeName, string memberName, bool prioritized)
-    {
-      lock (myMembers)
-      {
-        if (!myMembers.TryGetValue(typeName, out var list))
-          myMembers[typeName] = list = new List<string>();
-        list.Remove(memberName);
-        if (prioritized)
-          list.Add(memberName);
-      }
-    }
 
     public IReadOnlyList<string> GetPrioritizedMembers(string typeName)
     {

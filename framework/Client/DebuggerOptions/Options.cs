@@ -8,8 +8,6 @@ namespace Mono.Debugging.Client.DebuggerOptions
 
   public interface IEvaluationOptions
   {
-    bool AllowTargetInvoke { get; }
-    int EvaluationTimeout { get; }
     IReadOnlyCollection<string> NamespaceImports { get; }
   }
 

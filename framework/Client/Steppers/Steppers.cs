@@ -156,8 +156,6 @@ namespace Mono.Debugging.Client.Steppers
         Logger.Trace($"Step {kind} on thread {stepContext.GetThreadId()}");
     }
 
-    public bool IsStepping(TThread thread) => myStates.ContainsKey(thread);
-
     // Decides what a completed step does next: true means the debugger breaks here, false that the stepper resumed the debuggee.
     public bool OnStepComplete(TThread thread, TAfterStepState state, Func<TThread, TStepContext> createContext, IStackFrame topFrame = null)
     {

@@ -1,4 +1,3 @@
-using JetBrains.Lifetimes;
 
 namespace Mono.Debugging.Client.Values
 {
@@ -9,7 +8,6 @@ namespace Mono.Debugging.Client.Values
   // Where in the source a value came from (e.g. the call that returned it).
   public interface IValueLocations
   {
-    SourceLocation GetValueLocation(IValue value, Lifetime lifetime);
   }
 }
 

@@ -7,7 +7,6 @@ namespace Debugger.Common.EnC
     public Guid ModuleId { get; set; }
     public byte[] MetadataDelta { get; set; }
     public byte[] ILDelta { get; set; }
-    public byte[] PdbDelta { get; set; }
   }
 
   public readonly record struct ActiveStatement(Guid ModuleId, int MethodToken, int MethodVersion, int ILOffset, bool IsLeaf);

@@ -47,7 +47,6 @@ namespace Debugger.Common.ManagedSymbols
   public interface IManagedImport
   {
     [CanBeNull] string TargetNamespace { get; }
-    [CanBeNull] string Alias { get; }
   }
 
   public sealed class AsyncMethodSteppingInformation

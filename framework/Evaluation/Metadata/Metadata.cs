@@ -12,7 +12,6 @@ namespace Mono.Debugging.Evaluation.Metadata
 
   public interface IDebuggerMetadataBinder<TType>
   {
-    TType ToMetadataType(IStackFrame stackFrame, IReifiedType type);
   }
 
   public abstract class MetadataTools;
@@ -21,6 +20,5 @@ namespace Mono.Debugging.Evaluation.Metadata
   {
     TMethod GetCurrentMetadataMethod(IStackFrame stackFrame);
     ISet<IManagedImport> GetAvailableImports(IStackFrame stackFrame);
-    ISet<string> GetNamespacesFromCorLib(IStackFrame stackFrame);
   }
 }

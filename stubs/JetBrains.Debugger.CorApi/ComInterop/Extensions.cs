@@ -31,9 +31,6 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       catch (COMException) { return null; }
     }
 
-    public static int GetFunctionFromToken(this ICorDebugModule module, MetadataToken token, out ICorDebugFunction function) =>
-      module.GetFunctionFromToken(token.Value, out function);
-
     public static IEnumerable<ILInstruction> EnumerateILInstructions(this ICorDebugFunction function, uint begin, uint end)
     {
       var code = function.GetILCode();

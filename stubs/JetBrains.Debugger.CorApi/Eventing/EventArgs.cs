@@ -17,20 +17,17 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 
   public class CorProcessEventArgs : CorEventArgs
   {
-    public CorProcessEventArgs(ICorDebugProcess process) : base(process) { Process = process; }
-    public ICorDebugProcess Process { get; }
+    public CorProcessEventArgs(ICorDebugProcess process) : base(process) { }
   }
 
   public class CorThreadEventArgs : CorEventArgs
   {
     public CorThreadEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread) : base(appDomain)
     {
-      AppDomain = appDomain;
       myThread = thread;
     }
 
     private readonly ICorDebugThread myThread;
-    public ICorDebugAppDomain AppDomain { get; }
     public override ICorDebugThread Thread => myThread;
   }
 
@@ -69,11 +66,9 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
   {
     public CorAppDomainEventArgs(ICorDebugProcess process, ICorDebugAppDomain appDomain) : base(process)
     {
-      Process = process;
       AppDomain = appDomain;
     }
 
-    public ICorDebugProcess Process { get; }
     public ICorDebugAppDomain AppDomain { get; }
   }
 
@@ -81,11 +76,9 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
   {
     public CorModuleEventArgs(ICorDebugAppDomain appDomain, ICorDebugModule module) : base(appDomain)
     {
-      AppDomain = appDomain;
       Module = module;
     }
 
-    public ICorDebugAppDomain AppDomain { get; }
     public ICorDebugModule Module { get; }
   }
 
@@ -143,7 +136,6 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
     void OnCreateAppDomain(CorAppDomainEventArgs e);
     void OnModuleLoad(CorModuleEventArgs e);
     void OnCreateThread(CorThreadEventArgs e);
-    void OnThreadExit(CorThreadEventArgs e);
     void OnCustomNotification(CorCustomNotificationEventArgs e);
   }
 
@@ -192,9 +184,6 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 
     public void OnCreateThread(ICorDebugAppDomain appDomain, ICorDebugThread thread) =>
       Dispatch(new CorThreadEventArgs(appDomain, thread), myReceiver.OnCreateThread);
-
-    public void OnThreadExit(ICorDebugAppDomain appDomain, ICorDebugThread thread) =>
-      Dispatch(new CorThreadEventArgs(appDomain, thread), myReceiver.OnThreadExit);
 
     public void OnCustomNotification(ICorDebugThread thread, ICorDebugAppDomain appDomain) =>
       Dispatch(new CorCustomNotificationEventArgs(appDomain, thread), myReceiver.OnCustomNotification);

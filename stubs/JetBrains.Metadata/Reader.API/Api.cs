@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.Metadata.Ecma335;
 
@@ -22,19 +21,14 @@ namespace JetBrains.Metadata.Reader.API
   {
     public MetadataToken(uint value) { Value = value; }
     public MetadataToken(int value) : this((uint) value) { }
-    public MetadataToken(MetadataTokenType table, uint rid) : this((uint) table | rid) { }
     public uint Value { get; }
     public MetadataTokenType Table => (MetadataTokenType) (Value & 0xFF000000);
-    public uint Rid => Value & 0x00FFFFFF;
     public EntityHandle Handle => MetadataTokens.EntityHandle((int) Value);
     public static explicit operator MetadataToken(uint value) => new(value);
-    public static explicit operator MetadataToken(int value) => new(value);
     public static MetadataToken Of(EntityHandle handle) => new(MetadataTokens.GetToken(handle));
     public bool Equals(MetadataToken other) => Value == other.Value;
     public override bool Equals(object obj) => obj is MetadataToken t && Equals(t);
     public override int GetHashCode() => (int) Value;
-    public static bool operator ==(MetadataToken a, MetadataToken b) => a.Value == b.Value;
-    public static bool operator !=(MetadataToken a, MetadataToken b) => a.Value != b.Value;
     public override string ToString() => $"0x{Value:X8}";
   }
 
@@ -52,7 +46,6 @@ namespace JetBrains.Metadata.Reader.API
   {
     AssemblyId Id { get; }
     AssemblyNameInfo AssemblyName { get; }
-    string Location { get; }
     IMetadataAssemblyInternals Internals { get; }
     IMetadataTypeInfo[] GetTypes();
     IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName);
@@ -61,14 +54,9 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMetadataAssemblyInternals : IMetadataEntity
   {
-    MetadataReader Reader { get; }
     MethodSpecification GetMethodFromToken(MetadataToken token, TypeDecodeContext context = null);
-    IMetadataType GetTypeFromToken(MetadataToken token, TypeDecodeContext context = null);
     IMetadataTypeInfo GetTypeInfoFromToken(MetadataToken token);
     IMetadataTypeInfo GetTypeInfoFromQualifiedName(string qualifiedName);
-    IMetadataField GetFieldFromToken(MetadataToken token, TypeDecodeContext context = null);
-    string GetUserString(MetadataToken token);
-    IMethodBody GetMethodBody(MetadataToken methodToken);
   }
 
   public interface IMetadataCustomAttribute
@@ -94,13 +82,10 @@ namespace JetBrains.Metadata.Reader.API
     string NamespaceName { get; }
     string FullyQualifiedName { get; }
     string FullName { get; }
-    bool IsResolved { get; }
-    TypeAttributes Attributes { get; }
     IMetadataTypeParameter[] TypeParameters { get; }
     IMetadataClassType Base { get; }
     IMetadataClassType[] Interfaces { get; }
     bool IsValueType { get; }
-    bool IsAbstract { get; }
     IMetadataMethod[] GetMethods();
     IMetadataField[] GetFields();
     IMetadataTypeInfo[] GetNestedTypes();
@@ -108,12 +93,10 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMetadataMethod : IMetadataMember
   {
-    MethodAttributes Attributes { get; }
     IMetadataTypeParameter[] TypeParameters { get; }
     IMetadataParameter[] Parameters { get; }
     IMetadataType ReturnType { get; }
     bool IsStatic { get; }
-    bool IsAbstract { get; }
     bool IsSpecialName { get; }
     bool IsClassConstructor();
     IList<MethodSpecification> ImplementedMethods { get; }
@@ -129,7 +112,6 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMetadataField : IMetadataMember
   {
-    FieldAttributes Attributes { get; }
     IMetadataType Type { get; }
     bool IsStatic { get; }
   }
@@ -138,7 +120,6 @@ namespace JetBrains.Metadata.Reader.API
   {
     string Name { get; }
     int Index { get; }
-    IMetadataTypeInfo TypeOwner { get; }
     IMetadataMethod MethodOwner { get; }
   }
 
@@ -177,7 +158,6 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMethodBody
   {
-    MetadataToken LocalSignatureToken { get; }
     byte[] ILBytes { get; }
     IMethodBodyExceptionHandler[] ExceptionHandlers { get; }
     IMethodBodyLocalVariable[] LocalVariables { get; }
@@ -185,20 +165,15 @@ namespace JetBrains.Metadata.Reader.API
 
   public interface IMethodBodyExceptionHandler
   {
-    ExceptionRegionKind Kind { get; }
-    int TryOffset { get; }
     int TryLength { get; }
     int HandlerOffset { get; }
     int HandlerLength { get; }
-    int FilterOffset { get; }
-    IMetadataType CatchType { get; }
   }
 
   public interface IMethodBodyLocalVariable
   {
     int Index { get; }
     IMetadataType Type { get; }
-    bool IsPinned { get; }
   }
 
   public sealed class MethodSpecification

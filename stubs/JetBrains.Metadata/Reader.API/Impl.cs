@@ -39,8 +39,6 @@ namespace JetBrains.Metadata.Reader.API
     public static MetadataAssembly Load(string path) =>
       ourByPath.GetOrAdd(Path.GetFullPath(path), p => new MetadataAssembly(File.OpenRead(p), p));
 
-    public static MetadataAssembly Load(byte[] image, string location = null) => new(new MemoryStream(image), location);
-
     public MetadataReader Reader { get; }
     public PEReader PEReader => myPe;
     public AssemblyId Id { get; }
@@ -104,22 +102,6 @@ namespace JetBrains.Metadata.Reader.API
           return null;
       }
     }
-
-    public IMetadataField GetFieldFromToken(MetadataToken token, TypeDecodeContext context = null)
-    {
-      if (token.Table == MetadataTokenType.FieldDef)
-        return GetField((FieldDefinitionHandle) token.Handle);
-      if (token.Table != MetadataTokenType.MemberRef) return null;
-      var reference = Reader.GetMemberReference((MemberReferenceHandle) token.Handle);
-      var name = Reader.GetString(reference.Name);
-      var owner = DecodeType(reference.Parent, context) as IMetadataClassType;
-      return owner?.Type.GetFields().FirstOrDefault(f => f.Name == name);
-    }
-
-    public string GetUserString(MetadataToken token) => Reader.GetUserString(MetadataTokens.UserStringHandle((int) token.Rid));
-
-    public IMethodBody GetMethodBody(MetadataToken methodToken) =>
-      methodToken.Table == MetadataTokenType.MethodDef ? GetMethod((MethodDefinitionHandle) methodToken.Handle).GetMethodBody() : null;
 
     public void Dispose() => myPe.Dispose();
     public override string ToString() => AssemblyName.FullName;
@@ -280,7 +262,7 @@ namespace JetBrains.Metadata.Reader.API
       private static IMetadataType Parameter(IMetadataTypeParameter[] parameters, int index, bool method) =>
         new MetadataTypeParameterReferenceType(parameters != null && index < parameters.Length
           ? parameters[index]
-          : new MetadataTypeParameter((method ? "!!" : "!") + index, index, null, null));
+          : new MetadataTypeParameter((method ? "!!" : "!") + index, index, null));
     }
   }
 
@@ -329,7 +311,6 @@ namespace JetBrains.Metadata.Reader.API
     public string NamespaceName { get; }
     public IMetadataTypeInfo DeclaringType { get; }
     public MetadataToken Token => IsResolved ? MetadataToken.Of(myHandle) : default;
-    public TypeAttributes Attributes => IsResolved ? Definition.Attributes : default;
 
     public string FullyQualifiedName => DeclaringType != null ? DeclaringType.FullyQualifiedName + "+" + Name :
       NamespaceName.Length > 0 ? NamespaceName + "." + Name : Name;
@@ -339,7 +320,7 @@ namespace JetBrains.Metadata.Reader.API
     // Created once (even under races): decoded signatures and substitutions refer to these very objects.
     public IMetadataTypeParameter[] TypeParameters => LazyInitializer.EnsureInitialized(ref myTypeParameters, () => !IsResolved ? [] :
       Definition.GetGenericParameters().Select(h => myAssembly.Reader.GetGenericParameter(h))
-        .Select(p => (IMetadataTypeParameter) new MetadataTypeParameter(myAssembly.Reader.GetString(p.Name), p.Index, this, null)).ToArray());
+        .Select(p => (IMetadataTypeParameter) new MetadataTypeParameter(myAssembly.Reader.GetString(p.Name), p.Index, null)).ToArray());
 
     public IMetadataClassType Base
     {
@@ -358,8 +339,6 @@ namespace JetBrains.Metadata.Reader.API
     public IMetadataClassType[] Interfaces => myInterfaces ??= !IsResolved ? [] : Definition.GetInterfaceImplementations()
       .Select(h => myAssembly.DecodeType(myAssembly.Reader.GetInterfaceImplementation(h).Interface, Context))
       .OfType<IMetadataClassType>().ToArray();
-
-    public bool IsAbstract => (Attributes & TypeAttributes.Abstract) != 0;
 
     public bool IsValueType => Base?.Type.FullyQualifiedName is var b && (b == "System.Enum" || b == "System.ValueType") &&
                                FullyQualifiedName != "System.Enum";
@@ -417,7 +396,7 @@ namespace JetBrains.Metadata.Reader.API
       Name = name;
       mySignature = signature;
       myTypeParameters = Enumerable.Range(0, signature.GenericParameterCount)
-        .Select(i => (IMetadataTypeParameter) new MetadataTypeParameter("!!" + i, i, null, this)).ToArray();
+        .Select(i => (IMetadataTypeParameter) new MetadataTypeParameter("!!" + i, i, this)).ToArray();
       if (!signature.Header.IsInstance) Attributes = MethodAttributes.Static;
     }
 
@@ -429,13 +408,12 @@ namespace JetBrains.Metadata.Reader.API
     public IMetadataTypeInfo DeclaringType { get; }
     public MethodAttributes Attributes { get; }
     public bool IsStatic => (Attributes & MethodAttributes.Static) != 0;
-    public bool IsAbstract => (Attributes & MethodAttributes.Abstract) != 0;
     public bool IsSpecialName => (Attributes & MethodAttributes.SpecialName) != 0;
     public bool IsClassConstructor() => Name == ".cctor";
 
     public IMetadataTypeParameter[] TypeParameters => LazyInitializer.EnsureInitialized(ref myTypeParameters, () =>
       Definition.GetGenericParameters().Select(h => myAssembly.Reader.GetGenericParameter(h))
-        .Select(p => (IMetadataTypeParameter) new MetadataTypeParameter(myAssembly.Reader.GetString(p.Name), p.Index, null, this)).ToArray());
+        .Select(p => (IMetadataTypeParameter) new MetadataTypeParameter(myAssembly.Reader.GetString(p.Name), p.Index, this)).ToArray());
 
     private MethodSignature<IMetadataType> Signature =>
       mySignature ??= Definition.DecodeSignature(myAssembly.TypeProvider, TypeDecodeContext.CreateContextFromMethod(this));
@@ -480,17 +458,15 @@ namespace JetBrains.Metadata.Reader.API
 
   public sealed class MetadataTypeParameter : IMetadataTypeParameter
   {
-    public MetadataTypeParameter(string name, int index, IMetadataTypeInfo typeOwner, IMetadataMethod methodOwner)
+    public MetadataTypeParameter(string name, int index, IMetadataMethod methodOwner)
     {
       Name = name;
       Index = index;
-      TypeOwner = typeOwner;
       MethodOwner = methodOwner;
     }
 
     public string Name { get; }
     public int Index { get; }
-    public IMetadataTypeInfo TypeOwner { get; }
     public IMetadataMethod MethodOwner { get; }
     public override string ToString() => Name;
   }
@@ -584,7 +560,6 @@ namespace JetBrains.Metadata.Reader.API
       ILBytes = block.GetILBytes();
     }
 
-    public MetadataToken LocalSignatureToken => myBlock.LocalSignature.IsNil ? default : MetadataToken.Of(myBlock.LocalSignature);
     public byte[] ILBytes { get; }
 
     public IMethodBodyExceptionHandler[] ExceptionHandlers => myHandlers ??= myBlock.ExceptionRegions

@@ -13,7 +13,6 @@ namespace Mono.Debugging.Backend.CallStacks.Async
 {
   public interface IAsyncMethodInfoProvider<TModule, TFrame>
   {
-    TModule RetrieveModuleForStateMachine(AsyncStackFrame<TFrame> frame);
   }
 
   public class AsyncStackFrame<TFrame>(IDebuggerSessionInternal session, ICallStack callStack, int index, TFrame frame,

@@ -4,6 +4,5 @@ namespace Mono.Debugging.Backend.Values.ChildPresenters
   {
     public static string GetThisName() => "this";
     public static string GetNameForIndexedLocal(int index) => $"V_{index}";
-    public static string GetNameForIndexedArgument(int index) => $"A_{index}";
   }
 }

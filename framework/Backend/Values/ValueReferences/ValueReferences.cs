@@ -14,7 +14,6 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
 
   public interface IValueEntity
   {
-    IDebuggerHierarchyObject Parent { get; }
   }
 
   public interface IValueReference : IValueEntity
@@ -24,7 +23,6 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
     ValueOriginKind OriginKind { get; }
     ValueFlags DefaultFlags { get; }
     IStackFrame OriginatingFrame { get; }
-    bool IsWriteable { get; }
     IValueRole GetPrimaryRole(IValueFetchOptions options);
   }
 
@@ -41,7 +39,6 @@ namespace Mono.Debugging.Backend.Values.ValueReferences
   public interface ICachedValueReference<TValue> : IValueReference<TValue>
   {
     TValue GetValueNoCache(IValueFetchOptions options);
-    void ResetCache();
   }
 
   public class FetchedCachedValue<TValue>

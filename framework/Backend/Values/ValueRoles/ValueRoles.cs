@@ -49,10 +49,8 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
 
   public interface IArrayValueRole<TValue> : IValueRole
   {
-    IValueReference<TValue> ValueReference { get; }
     int[] Dimensions { get; }
     IMetadataTypeLite ElementType { get; }
-    IValueReference<TValue> GetElementReference(params int[] indices);
     IEnumerable<IValueReference<TValue>> GetElementReferences();
   }
 

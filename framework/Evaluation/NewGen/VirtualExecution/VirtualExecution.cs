@@ -2,22 +2,18 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JetBrains.Debugger.CorApi.ComInterop;
-using JetBrains.Lifetimes;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.Util;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Client.CallStacks;
-using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Client.Values.Render;
 using Mono.Debugging.Evaluation.NewGen;
-using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFrames;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValueOrigins;
 
 namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 {
   public interface IILCodeExecutor<TValue>
   {
-    TValue ExecuteMethod(IStackFrame frame, ExecutionDataBase executionData, IEvaluationOptions options, Lifetime lf);
   }
 
   public abstract class ExecutionDataBase(IMetadataMethod method, IMethodBody methodBody, byte[] additionalAssemblyToLoad,
@@ -41,7 +37,6 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
 
   public interface IInterpreterValue
   {
-    IMetadataType Type { get; }
   }
 
   public interface IInterpreterContext
@@ -52,7 +47,6 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution
   public interface IInterpreterContext<TValue> : IInterpreterContext
   {
     IInterpreterValue WrapRealValue(TValue value, IMetadataType type);
-    TValue Execute(ILInterpreterStackFrame<TValue> frame, StaticMembersHolder.StaticMembersHolder staticMembers, Lifetime lifetime);
   }
 
   public class InterpreterException(string message) : Exception(message);
@@ -129,8 +123,6 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder
 {
   public class StaticMembersHolder
   {
-    public readonly Dictionary<object, IInterpreterValue> Values = new();
-
     public static StaticMembersHolder Create<TValue>(IInterpreterContext<TValue> context) => new();
   }
 }
@@ -166,13 +158,10 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValu
 {
   public abstract class ArgStackValueOrigin(int index, IMetadataType type)
   {
-    public int Index { get; } = index;
-    public IMetadataType Type { get; } = type;
   }
 
   public class RealArgStackValueOrigin(int index, IMetadataType type, IInterpreterValue value) : ArgStackValueOrigin(index, type)
   {
-    public IInterpreterValue Value { get; } = value;
   }
 }
 
@@ -180,11 +169,9 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFram
 {
   public abstract class ILInterpreterStackFrame<TValue>(IInterpreterContext<TValue> context, IMetadataMethod method, IMethodBody methodBody)
   {
-    private Dictionary<IMetadataTypeParameter, IMetadataType> mySubstitutions;
     public IInterpreterContext<TValue> InterpreterContext { get; } = context;
     public IMetadataMethod MetadataMethod { get; } = method;
     public IMethodBody MethodBody { get; } = methodBody;
-    public Dictionary<IMetadataTypeParameter, IMetadataType> Substitutions => mySubstitutions ??= GetSubstitutionsInternal();
 
     protected abstract Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsInternal();
 

@@ -15,8 +15,6 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
   [DebuggerSessionComponent(typeof(DebuggerType))]
   public class ObjectChildrenRenderer<TValue>
   {
-    public bool IsApplicable(IMetadataTypeLite type, IPresentationOptions options, IUserDataHolder dataHolder) => type != null;
-
     public IEnumerable<IValueEntity> GetChildren(IObjectValueRole<TValue> valueRole, IMetadataTypeLite instanceType,
       IPresentationOptions options, IUserDataHolder dataHolder, CancellationToken token) =>
       valueRole.GetInstanceFieldReferences(true);
@@ -66,10 +64,5 @@ namespace Mono.Debugging.Backend.Values.Render.ChildrenRenderers
 
   public class ChunkValueGroup(int start, int length, Func<int, int, IEnumerable<IValueEntity>> getChildren) : IValueEntity
   {
-    public int Start { get; } = start;
-    public int Length { get; } = length;
-    public string Name => $"[{Start}..{Start + Length - 1}]";
-    public IDebuggerHierarchyObject Parent => null;
-    public IEnumerable<IValueEntity> GetChildren() => getChildren(Start, Length);
   }
 }

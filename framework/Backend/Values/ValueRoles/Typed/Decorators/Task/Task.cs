@@ -65,20 +65,12 @@ namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
   [DebuggerSessionComponent(typeof(DebuggerType))]
   public class FramesFilterer
   {
-    private readonly IEnumerable<IFrameFilter> myFilters;
-
-    public FramesFilterer(IEnumerable<IFrameFilter> filters) => myFilters = filters;
-
-    public IEnumerable<IStackFrame> Filter(IEnumerable<IStackFrame> frames) => frames.Where(f => !myFilters.Any(x => x.SkipFrame(f)));
   }
 
   public abstract class TaskIdManager<TValue>(IDebuggerSessionInternal session, ITypeUniverse typeUniverse,
     BestFrameSelector frameSelector, IValueFactory<TValue> valueFactory)
   {
     private readonly Dictionary<ulong, int> myLastIds = new();
-    protected readonly IDebuggerSessionInternal Session = session;
-    protected readonly ITypeUniverse TypeUniverse = typeUniverse;
-    protected readonly BestFrameSelector FrameSelector = frameSelector;
     protected readonly IValueFactory<TValue> ValueFactory = valueFactory;
 
     protected abstract ulong GetAppDomainId(TaskDecorator<TValue> task);
@@ -104,11 +96,7 @@ namespace Mono.Debugging.Backend.Values.ValueRoles.Typed.Decorators.Task
     FramesFilterer framesFilterer, IThreadsManager threadsManager, TaskIdManager<TValue> taskIdManager,
     IAsyncMethodInfoProvider<TModule, TFrame> asyncMethodInfoProvider)
   {
-    protected readonly IDebuggerSessionInternal Session = session;
-    protected readonly FramesFilterer FramesFilterer = framesFilterer;
-    protected readonly IThreadsManager ThreadsManager = threadsManager;
     protected readonly TaskIdManager<TValue> TaskIdManager = taskIdManager;
-    protected readonly IAsyncMethodInfoProvider<TModule, TFrame> AsyncMethodInfoProvider = asyncMethodInfoProvider;
 
     protected abstract bool IsDeadLocked(IThread thread);
 
