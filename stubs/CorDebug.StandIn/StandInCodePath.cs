@@ -12,9 +12,7 @@ namespace CorDebug.StandIn
     private static readonly Guid ourAsyncSteppingInfo = new("54FD2AC5-E925-401A-9C2A-F94F171072F8");
 
     // Offsets of its sequence points, hidden ones too: the runtime's stepper stops at each.
-    internal IEnumerable<uint> StopOffsets =>
-      Module.Symbols?.GetMethodDebugInformation(MetadataTokens.MethodDefinitionHandle(Token)).GetSequencePoints()
-        .Select(p => (uint) p.Offset) ?? Enumerable.Empty<uint>();
+    internal IReadOnlyList<uint> StopOffsets { get; }
 
     // The resume offsets of its awaits in itself (the PDB's async stepping information).
     internal IEnumerable<uint> ResumeOffsets

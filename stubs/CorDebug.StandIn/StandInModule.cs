@@ -302,8 +302,10 @@ namespace CorDebug.StandIn
         IL = Array.Empty<byte>();
         LocalTypes = new List<StandInType>();
       }
-      SequencePoints = module.Symbols?.GetMethodDebugInformation(handle).GetSequencePoints().Where(p => !p.IsHidden)
-        .OrderBy(p => p.Offset).ToList() ?? new List<SequencePoint>();
+      var points = module.Symbols?.GetMethodDebugInformation(handle).GetSequencePoints().OrderBy(p => p.Offset).ToList()
+        ?? new List<SequencePoint>();
+      StopOffsets = points.Select(p => (uint) p.Offset).ToList();
+      SequencePoints = points.Where(p => !p.IsHidden).ToList();
       Code = new StandInCode(this);
     }
 
