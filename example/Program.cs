@@ -1,13 +1,14 @@
-// The start, doing the IDE's part: a session built by the framework's container runs example/Debuggee on the stand-in
-// runtime, pauses it, prints its call stack and the top frame's locals, continues and ends the session.
+// The start, doing the IDE's part: a session built by the framework's container runs example/Debuggee under the
+// installed runtime's debugging services, stops it in Main, prints its call stack and Main's locals, steps over a line,
+// evaluates an expression, continues and ends the session.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Autofac;
-using CorDebug.StandIn;
 using JetBrains.Lifetimes;
 using JetBrains.Util.Logging;
 using Mono.Debugging.Autofac;
@@ -17,6 +18,7 @@ using Mono.Debugging.Backend.Values.ValueReferences;
 using Mono.Debugging.Client;
 using Mono.Debugging.Win32;
 using Mono.Debugging.Win32.CallStacks;
+using Mono.Debugging.Win32.CorAppDomainsInfo;
 using Mono.Debugging.Backend.Threads;
 using Mono.Debugging.Win32.Frames;
 using Mono.Debugging.Win32.Threads;
@@ -32,23 +34,34 @@ session.TargetEvent += (_, e) => events.Add(e);
 TargetEventArgs WaitFor(TargetEventType type) => events.GetConsumingEnumerable().First(e => e.Type == type);
 
 var debuggee = Path.Combine(AppContext.BaseDirectory, "Debuggee.dll");
-session.Run(new DebuggerStartInfo { Command = "dotnet", Arguments = $"\"{debuggee}\"", WorkingDirectory = AppContext.BaseDirectory });
+var go = Path.Combine(Path.GetTempPath(), $"debuggee-go-{Guid.NewGuid():N}");
+session.Run(new DebuggerStartInfo { Command = "dotnet", Arguments = $"\"{debuggee}\" 30000 \"{go}\"", WorkingDirectory = AppContext.BaseDirectory });
 var pid = (int) session.GetProcessInfo().Id!.Value;
 Console.WriteLine($"Debuggee runs, pid {pid}");
 
-// The driver tells the stand-in runtime what the debuggee does: Main reaches the line that adds to the counter, with
-// the counter made.
-var model = StandInRuntime.Find(pid);
-var source = File.ReadAllLines(Path.Combine(SourceDirectory(), "Debuggee", "Program.cs")).ToList();
-model.Reach(model.MainThread, "Debuggee.Program", "Main", source.FindIndex(l => l.Contains("var total = counter.Add")) + 1);
-model.WaitIdle(TimeSpan.FromSeconds(30));
-var counter = model.NewObject("Debuggee.Counter");
-counter.SetField("Name", model.Value("counter"));
-model.MainThread.Top.SetLocal(0, counter);
-
+// Once the debuggee's module has loaded, the example pauses it where it waits for the go file and places a method
+// breakpoint on Program.Square (the IDE places its breakpoints as modules load); its first hit pauses the session.
+CorModuleInfo module;
+while ((module = session.AppDomainsManager.GetAllAppDomains().SelectMany(d => d.GetAllModules()).FirstOrDefault(m => m.Path.EndsWith("Debuggee.dll"))) == null)
+  Thread.Sleep(10);
 session.Stop();
+WaitFor(TargetEventType.TargetStopped);
+var breakpoint = new LifetimeDefinition();
+session.QueuedTasks.Invoke(() =>
+{
+  session.BreakpointsManager.AddMethodBreakpointForModule(breakpoint.Lifetime, "Debuggee.Program", "Square", _ => { }, (_, _, _) =>
+  {
+    breakpoint.Terminate();
+    session.Stop();
+  }, module);
+});
+session.Continue();
+File.WriteAllText(go, "");
+WaitFor(TargetEventType.TargetStopped);
+File.Delete(go);
+session.StepOut();
 var stop = WaitFor(TargetEventType.TargetStopped);
-Console.WriteLine($"Paused on thread {stop.Thread.Id}");
+var source = File.ReadAllLines(Path.Combine(SourceDirectory(), "Debuggee", "Program.cs")).ToList();
 session.QueuedTasks.Invoke(() =>
 {
   var properties = container.Resolve<IEnumerable<IStackFramePropertiesProvider<ICorFrame>>>();
@@ -60,7 +73,7 @@ session.QueuedTasks.Invoke(() =>
     Console.WriteLine($"  {location?.MethodName} at {Path.GetFileName(location?.FileName?.OriginUrl)}:{location?.Line}");
   }
   var presenter = container.Resolve<ValuePresenter<ICorValue>>();
-  Console.WriteLine("Locals of the top frame:");
+  Console.WriteLine("Locals of Main:");
   foreach (IValueReference<ICorValue> local in container.Resolve<CorStackFrameValuesProvider>().GetLocals(frames[0]))
     Console.WriteLine($"  {local.DefaultName} = {presenter.GetText(local, session.EvaluationOptions)}" + string.Concat(presenter
       .GetChildren(local, session.EvaluationOptions).Cast<IValueReference<ICorValue>>().Select(c => $", {c.DefaultName} = {presenter.GetText(c, session.EvaluationOptions)}")));
@@ -80,7 +93,7 @@ session.QueuedTasks.Invoke(() =>
   const string expression = "Square(3) + counter.Count";
   var options = session.EvaluationOptions.CloneWith(o => o.AllowTargetInvoke = false);
   var value = container.Resolve<CorNRefactoryExpressionEvaluator>().Evaluate(stepped.Thread.CallStack.TopFrame, expression, options).Value;
-  Console.WriteLine($"Evaluated {expression} = {CorPrimitives.Read(value.GetExactType().Type(), ((ICorDebugGenericValue) value).GetValue())}");
+  Console.WriteLine($"Evaluated {expression} = {CorPrimitives.Read(value.GetExactType().Type(), value.QIStrong<ICorDebugGenericValue>().GetValue())}");
 });
 
 session.Continue();

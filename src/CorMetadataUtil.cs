@@ -107,8 +107,9 @@ namespace Mono.Debugging.Win32
       return (frame, method);
     }
 
+    // On Linux the main thread's id is the process id; the runtime enumerates threads in no set order there.
     public static bool IsMainThread(this ICorDebugThread thread, CorDebuggerSession session) =>
-      session.CorProcess.GetThreads().FirstOrDefault()?.GetThreadId() == thread.GetThreadId();
+      (OperatingSystem.IsLinux() ? session.CorProcess.GetPid() : session.CorProcess.GetThreads().FirstOrDefault()?.GetThreadId()) == thread.GetThreadId();
 
     public static ICorDebugFrame TryGetActiveFrame(this ICorDebugThread thread)
     {

@@ -69,8 +69,12 @@ namespace Debuggee
       }
     }
 
+    // args: how long to sleep at the end (ms); a file to wait for first, which the debugger side creates once it has placed
+    // its breakpoints.
     public static int Main(string[] args)
     {
+      while (args.Length > 1 && !System.IO.File.Exists(args[1]))
+        Thread.Sleep(10);
       var counter = new Counter();
       var point = new Point(3, 4);
       var buffer = new Buffer4();

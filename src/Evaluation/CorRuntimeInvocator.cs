@@ -49,7 +49,7 @@ namespace Mono.Debugging.Win32.Evaluation
 
     private static ICorDebugValue Dereference(ICorDebugValue value)
     {
-      while (value is ICorDebugReferenceValue reference && reference.GetValue() != 0)
+      while (value.QI<ICorDebugReferenceValue>() is { } reference && reference.GetValue() != 0)
         value = reference.Dereference();
       return value.Unwrap();
     }

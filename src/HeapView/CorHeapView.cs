@@ -105,7 +105,7 @@ namespace Mono.Debugging.Win32.HeapView
 
     public CorHeapView(CorDebuggerSession session) => mySession = session;
 
-    public bool IsSupported => mySession.CorProcess is ICorDebugProcess5;
+    public bool IsSupported => mySession.CorProcess.Is<ICorDebugProcess5>();
 
     [Injected]
     public IValueServicesFacade<ICorValue> ValueServices { get; protected internal set; }

@@ -9,7 +9,7 @@ namespace Mono.Debugging.Win32.MixedMode
 {
   // The runtime's native debug event callback: every Win32 debug event of the process is queued to
   // the events processing thread, which decides whether LLDB or the runtime continues it.
-  public class UnManagedCallbackHandler : ICorDebugUnmanagedCallback
+  public class UnManagedCallbackHandler : SharpGen.Runtime.ComObject, ICorDebugUnmanagedCallback
   {
     private readonly MixedModeEventsProcessingThread myProcessingThread;
     private readonly ILogger myLogger;

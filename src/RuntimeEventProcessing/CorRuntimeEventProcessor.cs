@@ -20,6 +20,7 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
   public class CorRuntimeEventProcessor
   {
+    private const uint CORDEBUG_JIT_ENABLE_ENC = 7;
     private readonly CorDebuggerSession mySession;
     private readonly Lazy<IEnumerable<IBreakpointHandler>> myBreakpointHandlers;
     private readonly Lazy<IEnumerable<ICorLibLoadListener>> myCorLibLoadListeners;
@@ -46,6 +47,13 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     public void OnModuleLoad(CorModuleEventArgs e)
     {
       var moduleInfo = mySession.AppDomainsManager.GetOrCreateModuleInfo(e.Module);
+      // user code (a module with symbols) is where Just My Code steps stop; Edit and Continue needs it compiled for EnC
+      if (moduleInfo.Symbols != null && e.Module.QI<ICorDebugModule2>() is { } module2)
+      {
+        if (mySession.Options.EditAndContinueEnabled)
+          module2.SetJITCompilerFlags(CORDEBUG_JIT_ENABLE_ENC);
+        module2.SetJMCStatus(true, 0, null);
+      }
       if (moduleInfo.IsCorLib)
         foreach (var listener in myCorLibLoadListeners.Value)
           listener.OnCorLibLoaded(moduleInfo);

@@ -38,7 +38,7 @@ namespace Mono.Debugging.Win32.TasksView
       while (blocking.Next(1, items, out var fetched) == 0 && fetched == 1)
       {
         var monitor = items[0].pBlockingObject;
-        if (monitor is ICorDebugReferenceValue reference)
+        if (monitor.QI<ICorDebugReferenceValue>() is { } reference)
           monitor = reference.Dereference();
         if (monitor.QI<ICorDebugHeapValue3>() is { } heapValue && heapValue.GetThreadOwningMonitorLock(out var owner, out _) == 0)
           yield return owner;

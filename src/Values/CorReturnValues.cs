@@ -37,7 +37,7 @@ namespace Mono.Debugging.Win32.Values
     // After a step out of a call, the value it returned as the caller holds it while standing right after the call.
     public static void Record(CorDebuggerSession session, ICorDebugThread thread, IStackFrame topFrame)
     {
-      if (thread.GetActiveFrame() is not ICorDebugILFrame frame || frame.QI<ICorDebugILFrame3>() is not { } frame3)
+      if (thread.GetActiveFrame()?.QI<ICorDebugILFrame>() is not { } frame || frame.QI<ICorDebugILFrame3>() is not { } frame3)
         return;
       var ip = frame.GetIPAndMappingResult().IP;
       var function = frame.GetFunction();

@@ -31,7 +31,7 @@ namespace Mono.Debugging.Win32
     public ICorDebugValue CreateValue(IStackFrame frame, CorElementType type, byte[] bytes)
     {
       HResultsEx.AssertSucceeded(frame.CreateEval().CreateValue(type, null, out var value), "eval.CreateValue");
-      HResultsEx.AssertSucceeded(((ICorDebugGenericValue) value).SetValue(bytes), "value.SetValue");
+      HResultsEx.AssertSucceeded(value.QIStrong<ICorDebugGenericValue>().SetValue(bytes), "value.SetValue");
       return value;
     }
   }
@@ -59,21 +59,18 @@ namespace Mono.Debugging.Win32.Values
     public IValueRole GetPrimaryRole(IValueReference<ICorValue> reference, IValueFetchOptions options)
     {
       var value = reference.GetValue(options)?.Value;
-      while (value is ICorDebugReferenceValue pointer)
+      while (value.QI<ICorDebugReferenceValue>() is { } pointer)
       {
         if (pointer.GetValue() == 0) return CorNullValueRole.Instance;
         value = pointer.Dereference();
       }
       value = value?.Unwrap();
-      return value switch
-      {
-        null or ICorDebugVoidValue => CorNullValueRole.Instance,
-        ICorDebugStringValue s => new CorStringValueRole(s),
-        ICorDebugArrayValue a => new CorArrayValueRole(this, reference, a),
-        ICorDebugObjectValue o => new CorObjectValueRole(this, reference, o),
-        ICorDebugGenericValue g => new CorPrimitiveValueRole(g),
-        _ => throw new NotSupportedException($"No role for the value {value}"),
-      };
+      if (value is null or ICorDebugVoidValue) return CorNullValueRole.Instance;
+      if (value.QI<ICorDebugStringValue>() is { } s) return new CorStringValueRole(s);
+      if (value.QI<ICorDebugArrayValue>() is { } a) return new CorArrayValueRole(this, reference, a);
+      if (value.QI<ICorDebugObjectValue>() is { } o) return new CorObjectValueRole(this, reference, o);
+      if (value.QI<ICorDebugGenericValue>() is { } g) return new CorPrimitiveValueRole(g);
+      throw new NotSupportedException($"No role for the value {value}");
     }
 
     public bool IsValid(ICorValue value) => value?.Value != null;

@@ -1,5 +1,6 @@
 // Stand-in for the maker's ICorDebug wrapper library: the CLR debugging API's entry for opening a runtime found in a
 // target (ICLRDebugging), with the data target and library provider that the debugger hands it.
+using System.Runtime.InteropServices;
 using SharpGen.Runtime;
 
 namespace JetBrains.Debugger.CorApi.ComInterop
@@ -11,6 +12,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     CORDB_PLATFORM_POSIX_AMD64, CORDB_PLATFORM_POSIX_X86, CORDB_PLATFORM_POSIX_ARM, CORDB_PLATFORM_POSIX_ARM64
   }
 
+  [Guid("FE06DC28-49FB-4636-A4A3-E80DB4AE116C")]
   public interface ICorDebugDataTarget : IUnknown
   {
     int GetPlatform(out CorDebugPlatform platform);
@@ -18,11 +20,13 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     int GetThreadContext(uint threadId, uint contextFlags, uint contextSize, byte[] context);
   }
 
+  [Guid("E04E2FF1-DCFD-45D5-BCD1-16FFF2FAF7BA")]
   public interface ICLRDebuggingLibraryProvider2 : IUnknown
   {
     int ProvideLibrary2(string fileName, int timestamp, int sizeOfImage, out string resolvedPath);
   }
 
+  [Guid("D28F3C5A-9634-4206-A509-477552EEFB10")]
   public interface ICLRDebugging : IUnknown
   {
     int OpenVirtualProcess(ulong moduleBaseAddress, ICorDebugDataTarget dataTarget,

@@ -11,7 +11,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 {
   public static class ComInteropEx
   {
-    public static T QueryInterfaceOrNull<T>(this IUnknown obj) where T : class => obj as T;
+    public static T QueryInterfaceOrNull<T>(this IUnknown obj) where T : class => obj.QI<T>();
 
     public static (int, IEnumerable<ICorDebugChain>) GetChainsSafe(this ICorDebugThread thread)
     {
@@ -67,19 +67,19 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 
     public static ICorDebugType Type(this ICorDebugValue value) => value.GetExactType();
 
-    public static bool IsBoxed(this ICorDebugValue value) => value is ICorDebugBoxValue;
+    public static bool IsBoxed(this ICorDebugValue value) => value.Is<ICorDebugBoxValue>();
 
-    public static ICorDebugValue Unwrap(this ICorDebugValue value) => value is ICorDebugBoxValue box ? box.GetObject() : value;
+    public static ICorDebugValue Unwrap(this ICorDebugValue value) => value.QI<ICorDebugBoxValue>() is { } box ? box.GetObject() : value;
 
     public static ICorDebugHandleValue GetPinnedHandleValue(this ICorDebugValue value) =>
-      value is ICorDebugHeapValue2 heap && heap.CreateHandle(CorDebugHandleType.HANDLE_PINNED, out var handle) >= 0 ? handle : null;
+      value.QI<ICorDebugHeapValue2>() is { } heap && heap.CreateHandle(CorDebugHandleType.HANDLE_PINNED, out var handle) >= 0 ? handle : null;
 
     public static void CopyTo(this ICorDebugValue source, ICorDebugValue target)
     {
-      if (source is ICorDebugReferenceValue sourceRef && target is ICorDebugReferenceValue targetRef)
+      if (source.QI<ICorDebugReferenceValue>() is { } sourceRef && target.QI<ICorDebugReferenceValue>() is { } targetRef)
         Marshal.ThrowExceptionForHR(targetRef.SetValue(sourceRef.GetValue()));
       else
-        Marshal.ThrowExceptionForHR(((ICorDebugGenericValue) target).SetValue(((ICorDebugGenericValue) source).GetValue()));
+        Marshal.ThrowExceptionForHR(target.QIStrong<ICorDebugGenericValue>().SetValue(source.QIStrong<ICorDebugGenericValue>().GetValue()));
     }
 
     public static int ReadFromMemory(this ICorDebugGenericValue value, ICorDebugProcess process, long address)

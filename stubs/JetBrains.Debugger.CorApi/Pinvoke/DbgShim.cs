@@ -1,42 +1,212 @@
-// Stand-in for the maker's ICorDebug wrapper library (JetBrains.Debugger.CorApi.Pinvoke): the dbgshim API (launch,
-// runtime-startup registration, attach), serving the stand-in runtime of CorDebug.StandIn.
+// Stand-in for the maker's ICorDebug wrapper library (JetBrains.Debugger.CorApi.Pinvoke): the dbgshim API, doing
+// dbgshim's work on Linux over the CLR debugging services that the debuggee's runtime ships (libmscordbi beside its
+// libcoreclr): launch held before managed code (the diagnostics server's suspend), the runtime-startup handshake
+// (two named semaphores), resume (the diagnostics IPC), the debugger object for a pid, and ICLRDebugging for dumps.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
-using CorDebug.StandIn;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Threading;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Util;
+using Microsoft.Diagnostics.NETCore.Client;
 
 namespace JetBrains.Debugger.CorApi.Pinvoke
 {
   public delegate void RuntimeStartupCallback(ICorDebug corDebug, int hresult);
 
-  public static class DbgShim
+  public static unsafe class DbgShim
   {
+    private const int E_INVALIDARG = unchecked((int) 0x80070057), E_FAIL = unchecked((int) 0x80004005);
+    private static readonly TimeSpan StartupTimeout = TimeSpan.FromSeconds(60);
+    private static readonly ConcurrentDictionary<IntPtr, bool> ourLoadedLibraries = new();
+    private static readonly ConcurrentDictionary<long, CancellationTokenSource> ourRegistrations = new();
+    private static long ourLastToken;
+
     public static int CreateProcessForLaunch(FileSystemPath dbgShim, string commandLine, bool suspend,
       IDictionary<string, string> environment, string currentDirectory, Action<string, bool> output,
-      out int processId, out IntPtr resumeHandle) =>
-      StandInRuntime.Launch(commandLine, suspend, environment, currentDirectory, output, out processId, out resumeHandle);
+      out int processId, out IntPtr resumeHandle)
+    {
+      processId = 0;
+      resumeHandle = IntPtr.Zero;
+      var words = Regex.Matches(commandLine, "(?:\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value.Replace("\"", "")).ToList();
+      if (words.Count == 0) return E_INVALIDARG;
+      var info = new ProcessStartInfo(words[0], words.Skip(1))
+      {
+        UseShellExecute = false, WorkingDirectory = currentDirectory ?? "",
+        RedirectStandardOutput = output != null, RedirectStandardError = output != null
+      };
+      if (environment != null)
+      {
+        info.Environment.Clear();
+        foreach (var (name, value) in environment) info.Environment[name] = value;
+      }
+      if (suspend) info.Environment["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
+      Process process;
+      try { process = Process.Start(info)!; }
+      catch (System.ComponentModel.Win32Exception e) { return unchecked((int) 0x80070000) | (e.NativeErrorCode & 0xffff); }
+      if (output != null)
+      {
+        process.OutputDataReceived += (_, e) => { if (e.Data != null) output(e.Data + "\n", false); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data != null) output(e.Data + "\n", true); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+      }
+      processId = process.Id;
+      resumeHandle = process.Id;
+      return 0;
+    }
 
-    public static int ResumeProcess(IntPtr resumeHandle) => StandInRuntime.Resume(resumeHandle);
+    // Lets a runtime held in its diagnostics server go on, once the server listens.
+    public static int ResumeProcess(IntPtr resumeHandle)
+    {
+      var pid = (int) resumeHandle;
+      var deadline = DateTime.UtcNow + StartupTimeout;
+      while (!Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{pid}-*").Any())
+      {
+        if (!IsAlive(pid) || DateTime.UtcNow > deadline) return E_FAIL;
+        Thread.Sleep(10);
+      }
+      try { new DiagnosticsClient(pid).ResumeRuntime(); }
+      catch (Exception e) { return e.HResult < 0 ? e.HResult : E_FAIL; }
+      return 0;
+    }
 
     public static int CloseResumeHandle(IntPtr resumeHandle) => 0;
 
+    // The runtime posts the first semaphore when its debugger transport is up and waits on the second: the callback gets
+    // the debugger object, and the runtime goes on once the debugger has attached to it (or the wait timed out).
     public static int RegisterForRuntimeStartup(FileSystemPath dbgShim, int processId, RuntimeStartupCallback callback,
-      out IntPtr unregisterToken) =>
-      StandInRuntime.RegisterForStartup(processId, (corDebug, hr) => callback(corDebug, hr), out unregisterToken);
+      out IntPtr unregisterToken)
+    {
+      var id = Interlocked.Increment(ref ourLastToken);
+      unregisterToken = (IntPtr) id;
+      string key;
+      try { key = $"{processId:x8}{ulong.Parse(File.ReadAllText($"/proc/{processId}/stat").Split(')')[1].Split(' ')[20]):x16}"; }
+      catch (IOException) { return E_INVALIDARG; }
+      var (startedName, continueName) = ("/clrst" + key, "/clrco" + key);
+      var started = OpenSemaphore(startedName);
+      var resume = OpenSemaphore(continueName);
+      if (started == IntPtr.Zero || resume == IntPtr.Zero) return E_FAIL;
+      var cancellation = ourRegistrations[id] = new CancellationTokenSource();
+      new Thread(() =>
+      {
+        try
+        {
+          while (sem_trywait(started) != 0)
+          {
+            if (cancellation.IsCancellationRequested || !IsAlive(processId)) return;
+            Thread.Sleep(10);
+          }
+          var hr = CreateDebuggingInterfaceForProcess(dbgShim, processId, out var corDebug);
+          callback(corDebug, hr);
+          (corDebug as CorDebugNative)?.Attached.Task.Wait(StartupTimeout);
+          sem_post(resume);
+        }
+        finally
+        {
+          foreach (var (semaphore, name) in new[] { (started, startedName), (resume, continueName) })
+          {
+            sem_close(semaphore);
+            sem_unlink(name);
+          }
+        }
+      }) { IsBackground = true, Name = $"Runtime startup of {processId}" }.Start();
+      return 0;
+    }
 
-    public static int UnregisterForRuntimeStartup(IntPtr unregisterToken) => StandInRuntime.UnregisterForStartup(unregisterToken);
+    public static int UnregisterForRuntimeStartup(IntPtr unregisterToken)
+    {
+      if (ourRegistrations.TryRemove((long) unregisterToken, out var cancellation)) cancellation.Cancel();
+      return 0;
+    }
 
     public static int CreateDebuggingInterfaceForProcess(FileSystemPath dbgShim, int processId, out ICorDebug corDebug)
     {
-      corDebug = StandInRuntime.IsRunning(processId) ? new StandInCorDebug() : null;
-      return corDebug == null ? StandInRuntime.E_INVALIDARG : 0;
+      corDebug = null;
+      var runtime = FindRuntime(processId);
+      if (runtime == null) return E_INVALIDARG;
+      var create = (delegate* unmanaged<int, int, char*, IntPtr, IntPtr*, int>) GetExport(runtime.Value.Directory, "CoreCLRCreateCordbObjectEx");
+      IntPtr cordb;
+      var hr = create(4, processId, null, (IntPtr) runtime.Value.Base, &cordb);
+      if (hr < 0) return hr;
+      hr = Marshal.QueryInterface(cordb, typeof(ICorDebug).GUID, out var pointer);
+      Marshal.Release(cordb);
+      corDebug = hr < 0 ? null : CorNativeObject.Wrap<ICorDebug>(pointer);
+      return hr;
     }
 
     public static int CLRCreateInstance(out ICLRDebugging clrDebugging)
     {
-      clrDebugging = new StandInClrDebugging();
+      clrDebugging = new ClrDebuggingNative();
       return 0;
+    }
+
+    // The folder and load address of the process's libcoreclr.so.
+    private static (string Directory, ulong Base)? FindRuntime(int processId)
+    {
+      string[] maps;
+      try { maps = File.ReadAllLines($"/proc/{processId}/maps"); }
+      catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+      var lines = maps.Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(f => f.Length >= 6 && f[5].EndsWith("/libcoreclr.so")).ToList();
+      if (lines.Count == 0) return null;
+      return (Path.GetDirectoryName(lines[0][5]), lines.Min(f => Convert.ToUInt64(f[0].Split('-')[0], 16)));
+    }
+
+    // An export of the libmscordbi of a runtime folder; the library's DllMain runs once, as the loader on Windows does.
+    internal static IntPtr GetExport(string runtimeDirectory, string name)
+    {
+      var library = NativeLibrary.Load(Path.Combine(runtimeDirectory, "libmscordbi.so"));
+      if (ourLoadedLibraries.TryAdd(library, true))
+        ((delegate* unmanaged<IntPtr, int, IntPtr, int>) NativeLibrary.GetExport(library, "DllMain"))(library, 1, IntPtr.Zero);
+      return NativeLibrary.GetExport(library, name);
+    }
+
+    internal static bool IsAlive(int pid) => File.Exists($"/proc/{pid}/stat") && !File.ReadAllText($"/proc/{pid}/stat").Split(')')[1].StartsWith(" Z");
+
+    private static IntPtr OpenSemaphore(string name)
+    {
+      const int O_CREAT = 0x40, O_EXCL = 0x80;
+      var semaphore = sem_open(name, O_CREAT | O_EXCL, 438 /* 0666 */, 0);
+      if (semaphore == -1 /* SEM_FAILED */ && sem_unlink(name) == 0) semaphore = sem_open(name, O_CREAT | O_EXCL, 438, 0);
+      return semaphore == -1 ? IntPtr.Zero : semaphore;
+    }
+
+    [DllImport("libc")] private static extern IntPtr sem_open(string name, int oflag, uint mode, uint value);
+    [DllImport("libc")] private static extern int sem_trywait(IntPtr semaphore);
+    [DllImport("libc")] private static extern int sem_post(IntPtr semaphore);
+    [DllImport("libc")] private static extern int sem_close(IntPtr semaphore);
+    [DllImport("libc")] private static extern int sem_unlink(string name);
+  }
+
+  // ICLRDebugging as dbgshim gives it: opens the runtime found in a target through the libmscordbi that the library
+  // provider finds, over the debugger's data target.
+  internal sealed unsafe class ClrDebuggingNative : SharpGen.Runtime.ComObject, ICLRDebugging
+  {
+    private struct ClrDebuggingVersion { public ushort StructVersion, Major, Minor, Build, Revision; }
+
+    public int OpenVirtualProcess(ulong moduleBaseAddress, ICorDebugDataTarget dataTarget,
+      ICLRDebuggingLibraryProvider2 libraryProvider, out ICorDebugProcess process)
+    {
+      process = null;
+      var hr = libraryProvider.ProvideLibrary2("libmscordbi.so", 0, 0, out var dbi);
+      if (hr < 0) return hr;
+      hr = libraryProvider.ProvideLibrary2("libmscordaccore.so", 0, 0, out var dac);
+      if (hr < 0) return hr;
+      var open = (delegate* unmanaged<ulong, IntPtr, char*, ClrDebuggingVersion*, Guid*, IntPtr*, int*, int>)
+        DbgShim.GetExport(Path.GetDirectoryName(dbi), "OpenVirtualProcessImpl2");
+      var version = new ClrDebuggingVersion { Major = 4 };
+      var iid = typeof(ICorDebugProcess).GUID;
+      IntPtr result;
+      int flags;
+      fixed (char* dacPath = dac)
+        hr = open(moduleBaseAddress, ManagedCallbackNative.CreateDataTarget(dataTarget), dacPath, &version, &iid, &result, &flags);
+      process = hr < 0 ? null : CorNativeObject.Wrap<ICorDebugProcess>(result);
+      return hr;
     }
   }
 }

@@ -31,7 +31,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop.WindowsShell
   }
 
   // The installed packages' apps and the debuggers registered for packages, as the shell keeps them.
-  public class PackageShell : IPackageDebugSettings, IApplicationActivationManager
+  public class PackageShell : ComObject, IPackageDebugSettings, IApplicationActivationManager
   {
     private const int E_NOTFOUND = unchecked((int)0x80070490);
     private record App(string PackageFullName, string FileName, string[] Arguments);

@@ -36,7 +36,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
     // A primitive is read into the matching .NET value; anything else stays a debuggee value.
     private static object Load(ICorDebugValue value) =>
-      value is ICorDebugGenericValue generic && value.GetExactType().Type() is var type &&
+      value.QI<ICorDebugGenericValue>() is { } generic && value.GetExactType().Type() is var type &&
       type is >= CorElementType.ELEMENT_TYPE_BOOLEAN and <= CorElementType.ELEMENT_TYPE_R8 or CorElementType.ELEMENT_TYPE_I or CorElementType.ELEMENT_TYPE_U
         ? CorPrimitives.Read(type, generic.GetValue())
         : value;
@@ -94,7 +94,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
             var token = (uint) I4();
             var value = stack.Pop();
             if (!mayChangeState) throw new InterpreterException("A field store would change the debuggee's state");
-            ((ICorDebugGenericValue) Field(stack.Pop(), token)).SetValue(CorPrimitives.Bytes(value));
+            Field(stack.Pop(), token).QIStrong<ICorDebugGenericValue>().SetValue(CorPrimitives.Bytes(value));
             break;
           }
           case 0xFE:
@@ -121,12 +121,12 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     private static ICorDebugValue Field(object target, uint token)
     {
       var value = (ICorDebugValue) target;
-      while (value is ICorDebugReferenceValue reference)
+      while (value.QI<ICorDebugReferenceValue>() is { } reference)
       {
         if (reference.GetValue() == 0) throw new ExpectedInterpreterException("System.NullReferenceException");
         value = reference.Dereference();
       }
-      var obj = (ICorDebugObjectValue) value.Unwrap();
+      var obj = value.Unwrap().QIStrong<ICorDebugObjectValue>();
       HResultsEx.AssertSucceeded(obj.GetClass(out var cls), "GetClass");
       HResultsEx.AssertSucceeded(obj.GetFieldValue(cls, token, out var field), "GetFieldValue");
       return field;
