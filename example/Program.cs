@@ -40,7 +40,7 @@ var pid = (int) session.GetProcessInfo().Id!.Value;
 Console.WriteLine($"Debuggee runs, pid {pid}");
 
 // Once the debuggee's module has loaded, the example pauses it where it waits for the go file and places a method
-// breakpoint on Program.Square (the IDE places its breakpoints as modules load); its first hit pauses the session.
+// breakpoint on Program.Square (the IDE places its breakpoints as modules load), which goes once hit.
 CorModuleInfo module;
 while ((module = session.AppDomainsManager.GetAllAppDomains().SelectMany(d => d.GetAllModules()).FirstOrDefault(m => m.Path.EndsWith("Debuggee.dll"))) == null)
   Thread.Sleep(10);
@@ -49,15 +49,12 @@ WaitFor(TargetEventType.TargetStopped);
 var breakpoint = new LifetimeDefinition();
 session.QueuedTasks.Invoke(() =>
 {
-  session.BreakpointsManager.AddMethodBreakpointForModule(breakpoint.Lifetime, "Debuggee.Program", "Square", _ => { }, (_, _, _) =>
-  {
-    breakpoint.Terminate();
-    session.Stop();
-  }, module);
+  session.BreakpointsManager.AddMethodBreakpointForModule(breakpoint.Lifetime, "Debuggee.Program", "Square", _ => { }, null, module);
 });
 session.Continue();
 File.WriteAllText(go, "");
-WaitFor(TargetEventType.TargetStopped);
+WaitFor(TargetEventType.TargetHitBreakpoint);
+session.QueuedTasks.Invoke(breakpoint.Terminate);
 File.Delete(go);
 session.StepOut();
 var stop = WaitFor(TargetEventType.TargetStopped);

@@ -2,9 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using CorDebug.StandIn;
+using System.Threading;
 using Mono.Debugging.Client;
 using Xunit;
+using static Tests.DebugSession;
 
 namespace Tests
 {
@@ -28,16 +29,16 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.StartDebuggee();
+      child.StandardOutput.ReadLine(); // Main has run to its sleep
       debug.Session.AttachToProcess(child.Id);
-      var process = StandInRuntime.Find(child.Id);
-      var worker = process.AddThread();
-      Assert.True(process.WaitIdle(DebugSession.Timeout));
       debug.Session.Stop();
 
       var stopped = debug.WaitFor(TargetEventType.TargetStopped);
       Assert.Equal(child.Id, stopped.Process.Id);
-      Assert.Equal(process.MainThread.Id, (uint) stopped.Thread.Id);
-      Assert.Equal(new long[] { process.MainThread.Id, worker.Id }.Order(), debug.Session.ThreadsManager.Threads.Select(t => t.Id).Order());
+      Assert.Equal(child.Id, stopped.Thread.Id);
+      var threads = debug.Session.ThreadsManager.Threads.Select(t => t.Id).ToList();
+      Assert.Contains(child.Id, threads);
+      Assert.Subset(Directory.GetDirectories($"/proc/{child.Id}/task").Select(d => long.Parse(Path.GetFileName(d))).ToHashSet(), threads.ToHashSet());
     }
 
     [Fact]
@@ -52,12 +53,12 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.Launch();
-      debug.Session.Stop();
+      var stopped = debug.Pause();
 
-      var stopped = debug.WaitFor(TargetEventType.TargetStopped);
       Assert.Equal(child.Id, stopped.Process.Id);
-      Assert.Equal(StandInRuntime.Find(child.Id).MainThread.Id, (uint) stopped.Thread.Id);
-      Assert.True(StandInRuntime.Find(child.Id).IsStopped);
+      Assert.Equal(child.Id, stopped.Thread.Id);
+      Assert.Equal("Program.Main", debug.Session.QueuedTasks.Invoke(() => debug.Frames(stopped).Select(debug.Location).First(l => l.Method.StartsWith("Program.")).Method));
+      Assert.Equal("S (sleeping)", File.ReadAllLines($"/proc/{child.Id}/status").First(l => l.StartsWith("State:")).Split('\t')[1]);
     }
 
     [Fact]
@@ -65,13 +66,11 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.Launch();
-      var process = StandInRuntime.Find(child.Id);
-      debug.Session.Stop();
-      debug.WaitFor(TargetEventType.TargetStopped);
 
+      // continued, Main runs on to its end
+      Assert.Equal(("Waits.Start", Line("public static void Start()") + 1), debug.Top(debug.RunTo("Debuggee.Waits", "Start")));
       debug.Session.Continue();
-      Assert.True(process.WaitIdle(DebugSession.Timeout));
-      Assert.False(process.IsStopped);
+      Assert.True(debug.Session.ThreadsManager.ProcessState.Value.IsRunning);
       debug.Session.Exit();
       debug.WaitFor(TargetEventType.TargetExited);
       Assert.True(child.WaitForExit(DebugSession.Timeout));
@@ -84,8 +83,7 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.Launch();
-      debug.Session.Stop();
-      debug.WaitFor(TargetEventType.TargetStopped);
+      debug.Pause();
 
       debug.Session.Detach();
       Assert.False(child.WaitForExit(500));

@@ -87,9 +87,31 @@ namespace Debuggee
       var sum = 0;
       foreach (var i in CountAsync(3).ToBlockingEnumerable())
         sum += i;
+      total += new Frames().Outer(3);
+      Host.Run(() => Throw(0, "not handled by user code"));
       Console.WriteLine($"total {total} sum {sum} name {counter.Name}");
-      Thread.Sleep(args.Length > 0 ? int.Parse(args[0]) : 30000);
+      lock (Waits.Held)
+      {
+        Waits.Start();
+        Thread.Sleep(args.Length > 0 ? int.Parse(args[0]) : 30000);
+      }
       return 0;
+    }
+
+    public static void Throw(int x, string message) => throw new ArgumentException(message + " " + x);
+
+    // Ends the process: what an evaluation that crashes the debuggee calls.
+    public static int Crash()
+    {
+      Environment.Exit(3);
+      return 0;
+    }
+
+    // Tells the debugger that it waits for another thread, as an evaluated property that needs one does.
+    public static int WaitForOtherThread()
+    {
+      System.Diagnostics.Debugger.NotifyOfCrossThreadDependency();
+      return 1;
     }
   }
 }
@@ -126,6 +148,8 @@ namespace Debuggee
     private int myFactor = 2;
     private Names2 myNames;
 
+    public Frames() => myNames[0] = "a";
+
     public int Outer(int x) => Inner(x, "tag");
 
     public int Inner<T>(int x, T tag)
@@ -153,5 +177,36 @@ namespace Debuggee
         System.Diagnostics.Debugger.BreakForUserUnhandledException(e);
       }
     }
+  }
+}
+
+namespace Debuggee
+{
+  // What the tasks view finds: two threads that wait for each other's monitor, a third that waits for the one Main holds
+  // while it sleeps, a task that has not run and an async iterator.
+  public static class Waits
+  {
+    public static readonly object First = new(), Second = new(), Held = new();
+    public static Task Pending;
+    public static IAsyncEnumerable<int> Iterator;
+
+    public static void Start()
+    {
+      Pending = new Task(() => { });
+      Iterator = Program.CountAsync(2);
+      var bothTaken = new Barrier(2);
+      Wait(First, Second, bothTaken);
+      Wait(Second, First, bothTaken);
+      new Thread(() => { lock (Held) { } }) { IsBackground = true }.Start();
+    }
+
+    private static void Wait(object mine, object other, Barrier bothTaken) => new Thread(() =>
+    {
+      lock (mine)
+      {
+        bothTaken.SignalAndWait();
+        lock (other) { }
+      }
+    }) { IsBackground = true }.Start();
   }
 }

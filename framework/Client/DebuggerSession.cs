@@ -210,7 +210,12 @@ namespace Mono.Debugging.Client
       return result;
     }
 
-    public void Detach() => QueuedTasks.Invoke(OnDetach);
+    // The debugger's breakpoints go before it detaches (the runtime refuses to detach with breakpoints in place).
+    public void Detach() => QueuedTasks.Invoke(() =>
+    {
+      BreakpointsManager?.RemoveAll();
+      OnDetach();
+    });
     public void Exit() => QueuedTasks.Invoke(OnExit);
     public ProcessInfo GetProcessInfo() => QueuedTasks.Invoke(OnGetProcessInfo);
 

@@ -94,6 +94,7 @@ namespace Mono.Debugging.Client.Breakpoints
   public interface IBreakpointsManager
   {
     System.Collections.Generic.IEnumerable<Catchpoint> GetCatchpoints();
+    void RemoveAll();
   }
 }
 

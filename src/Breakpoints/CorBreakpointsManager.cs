@@ -48,6 +48,13 @@ namespace Mono.Debugging.Win32.Breakpoints
       lock (myBreakpoints) myCatchpoints = [..myCatchpoints, catchpoint];
     }
 
+    public void RemoveAll()
+    {
+      foreach (var breakpoint in myBreakpoints.Keys)
+        breakpoint.Activate(false);
+      myBreakpoints.Clear();
+    }
+
     [CanBeNull]
     public BreakEvent GetBreakpoint(ICorDebugBreakpoint breakpoint) => myBreakpoints.GetValueOrDefault(breakpoint);
 

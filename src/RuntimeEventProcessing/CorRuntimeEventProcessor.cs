@@ -83,7 +83,8 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
       }
 
       var breakEvent = mySession.BreakpointsManager.GetBreakpoint(e.Breakpoint);
-      if (breakEvent is MethodBreakpoint methodBreakpoint)
+      // a method breakpoint with a hit handler lets the process go on; one without stops as a breakpoint does
+      if (breakEvent is MethodBreakpoint { OnHit: not null } methodBreakpoint)
       {
         methodBreakpoint.OnHit(thread, e.Breakpoint, methodBreakpoint);
         return;

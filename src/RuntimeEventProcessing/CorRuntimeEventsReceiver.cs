@@ -19,7 +19,7 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     }
 
     // A failed handling is logged; the process is still continued as the event says, so it doesn't hang stopped.
-    private void OnMainThread<T>(T e, Action<T> handler) => mySession.QueuedTasks.Invoke(() =>
+    private void OnMainThread<T>(T e, Action<T> handler) where T : CorEventArgs => mySession.QueuedTasks.Invoke(() =>
     {
       try
       {
@@ -29,6 +29,8 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
       {
         mySession.HandleException(ex);
       }
+      if (e.Continue)
+        mySession.ThreadsManager.ForgetThreads();
     });
 
     public void OnBreakpoint(CorBreakpointEventArgs e) => OnMainThread(e, myProcessor.OnBreakpoint);

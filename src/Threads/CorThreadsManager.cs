@@ -74,12 +74,18 @@ namespace Mono.Debugging.Win32.Threads
       DoContinue();
     }
 
-    private void DoContinue()
+    // What was read of the threads at a stop goes once the process runs on: the runtime's objects of that stop are dead.
+    public void ForgetThreads()
     {
       lock (myThreads)
         myThreads.Clear();
       ActiveThread = null;
       mySession.IncrementDebuggeeTimestamp();
+    }
+
+    private void DoContinue()
+    {
+      ForgetThreads();
       ProcessState.Value = new CorProcessState(true);
       mySession.CorProcess.Continue(0);
     }
