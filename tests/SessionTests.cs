@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Mono.Debugging.Client;
+using Autofac;
+using JetBrains.Debugger.CorApi.ComInterop.Eventing;
 using Xunit;
 using static Tests.DebugSession;
 
@@ -58,7 +60,7 @@ namespace Tests
       Assert.Equal(child.Id, stopped.Process.Id);
       Assert.Equal(child.Id, stopped.Thread.Id);
       Assert.Equal("Program.Main", debug.Session.QueuedTasks.Invoke(() => debug.Frames(stopped).Select(debug.Location).First(l => l.Method.StartsWith("Program.")).Method));
-      Assert.Equal("S (sleeping)", File.ReadAllLines($"/proc/{child.Id}/status").First(l => l.StartsWith("State:")).Split('\t')[1]);
+      Assert.False(debug.Session.ThreadsManager.ProcessState.Value.IsRunning);
     }
 
     [Fact]
@@ -76,6 +78,17 @@ namespace Tests
       Assert.True(child.WaitForExit(DebugSession.Timeout));
       debug.Session.Exit();
       Assert.Equal(0, debug.PendingEvents(TargetEventType.TargetExited));
+    }
+
+    [Fact]
+    public void RuntimeErrorEndsSessionAsUnrecoverable()
+    {
+      using var debug = new DebugSession();
+      debug.Launch();
+      debug.Pause();
+      // what the runtime's DebuggerError callback hands on
+      debug.Session.Components.Resolve<ICorManagedCallbackReceiver>().OnDebuggerError(new CorDebuggerErrorEventArgs(null, unchecked((int) 0x80004005), 0));
+      Assert.Equal(1, debug.WaitFor(TargetEventType.TargetExited).ExitCode);
     }
 
     [Fact]

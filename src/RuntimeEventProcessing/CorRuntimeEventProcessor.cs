@@ -136,6 +136,13 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
         sinks.OnException(this, e);
     }
 
+    // The runtime could not handle an event of the process: the session ends as after an unrecoverable error.
+    public void OnDebuggerError(CorDebuggerErrorEventArgs e)
+    {
+      e.Continue = false;
+      mySession.TerminateOnUnrecoverableError(new TargetExitedErrorReport());
+    }
+
     // An exited process is not continued, and its ICorDebug may be terminated.
     public void OnProcessExit(CorProcessEventArgs e)
     {

@@ -45,5 +45,6 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     public void OnModuleLoad(CorModuleEventArgs e) => OnMainThread(e, myProcessor.OnModuleLoad);
     public void OnCreateThread(CorThreadEventArgs e) => OnMainThread(e, myProcessor.OnCreateThread);
     public void OnCustomNotification(CorCustomNotificationEventArgs e) => OnMainThread(e, myProcessor.OnCustomNotification);
+    public void OnDebuggerError(CorDebuggerErrorEventArgs e) => OnMainThread(e, myProcessor.OnDebuggerError);
   }
 }

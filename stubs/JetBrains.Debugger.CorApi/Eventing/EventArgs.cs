@@ -20,6 +20,18 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
     public CorProcessEventArgs(ICorDebugProcess process) : base(process) { }
   }
 
+  public class CorDebuggerErrorEventArgs : CorProcessEventArgs
+  {
+    public CorDebuggerErrorEventArgs(ICorDebugProcess process, int errorHR, uint errorCode) : base(process)
+    {
+      ErrorHR = errorHR;
+      ErrorCode = errorCode;
+    }
+
+    public int ErrorHR { get; }
+    public uint ErrorCode { get; }
+  }
+
   public class CorThreadEventArgs : CorEventArgs
   {
     public CorThreadEventArgs(ICorDebugAppDomain appDomain, ICorDebugThread thread) : base(appDomain)
@@ -137,6 +149,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
     void OnModuleLoad(CorModuleEventArgs e);
     void OnCreateThread(CorThreadEventArgs e);
     void OnCustomNotification(CorCustomNotificationEventArgs e);
+    void OnDebuggerError(CorDebuggerErrorEventArgs e);
   }
 
   public sealed class ManagedCallbackEventSink : ComObject, ICorDebugManagedCallback
@@ -187,5 +200,9 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 
     public void OnCustomNotification(ICorDebugThread thread, ICorDebugAppDomain appDomain) =>
       Dispatch(new CorCustomNotificationEventArgs(appDomain, thread), myReceiver.OnCustomNotification);
+
+    // The process is in a state it can't go on from after the runtime's error, so it is not continued.
+    public void OnDebuggerError(ICorDebugProcess process, int errorHR, uint errorCode) =>
+      myReceiver.OnDebuggerError(new CorDebuggerErrorEventArgs(process, errorHR, errorCode));
   }
 }
