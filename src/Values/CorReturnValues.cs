@@ -34,15 +34,16 @@ namespace Mono.Debugging.Win32.Values
 
   public static class CorReturnValues
   {
-    // After a step out of a call, the value it returned as the caller holds it while standing right after the call.
+    // After a step out of a call, the value it returned as the caller holds it while standing at the return address,
+    // whose IL offset is the call's.
     public static void Record(CorDebuggerSession session, ICorDebugThread thread, IStackFrame topFrame)
     {
       if (thread.GetActiveFrame()?.QI<ICorDebugILFrame>() is not { } frame || frame.QI<ICorDebugILFrame3>() is not { } frame3)
         return;
       var ip = frame.GetIPAndMappingResult().IP;
       var function = frame.GetFunction();
-      var call = function.EnumerateILInstructions(0, ip).LastOrDefault();
-      if (call is not { Code.Value: OpcodeValue.Call or OpcodeValue.CallVirt, Operand: MetadataToken token } || call.Offset + call.Size != ip ||
+      var call = function.EnumerateILInstructions(0, ip + 1).LastOrDefault();
+      if (call is not { Code.Value: OpcodeValue.Call or OpcodeValue.CallVirt, Operand: MetadataToken token } || call.Offset != ip ||
           frame3.GetReturnValueForILOffset((uint) call.Offset, out var value) < 0)
         return;
       var method = session.GetMetadataForModule(function.GetModule())?.GetMethodFromToken(token)?.Method;

@@ -81,9 +81,11 @@ namespace Mono.Debugging.Win32.Values.ValueReferences
       if (objectAddress == 0)
         return SimpleCorValue.Create(null);
       var value = myProcess.GetObject(objectAddress);
-      if (value?.GetPinnedHandleValue() is { } handle)
-        myPinnedValues.Add(handle);
-      return SimpleCorValue.Create(value);
+      if (value?.GetPinnedHandleValue() is not { } handle)
+        return SimpleCorValue.Create(value);
+      myPinnedValues.Add(handle);
+      // the runtime's object for an address reads a string's length wrongly; the handle's target reads it right
+      return SimpleCorValue.Create(handle);
     }
   }
 }
