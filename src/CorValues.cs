@@ -1,5 +1,8 @@
 using System;
+using System.Runtime.InteropServices;
 using JetBrains.Debugger.CorApi.ComInterop;
+using Mono.Debugging.Autofac;
+using Mono.Debugging.Client.ObjectId;
 
 namespace Mono.Debugging.Win32
 {
@@ -33,5 +36,27 @@ namespace Mono.Debugging.Win32
         value = value.Unwrap();
       return value?.QI<T>();
     }
+  }
+
+  // Object ids over strong handles: a handle keeps its object alive and stays valid while the process runs, when the values
+  // read at a stop die; the object's address, read through the handle, identifies it.
+  [DebuggerSessionComponent(typeof(CorDebuggerType))]
+  public class CorObjectIdManager : ObjectIdManager<ICorValue>
+  {
+    protected override object CreateHandle(ICorValue value)
+    {
+      Marshal.ThrowExceptionForHR(CorValueUtil.GetRealObject<ICorDebugHeapValue2>(value.Value, null, false)
+        .CreateHandle(CorDebugHandleType.HANDLE_STRONG, out var handle));
+      return handle;
+    }
+
+    protected override object ReadHandle(object handle) =>
+      ((ICorDebugHandleValue) handle).GetAddress(out _) < 0 ? null : Address(((ICorDebugHandleValue) handle).Dereference());
+
+    protected override object GetIdentity(ICorValue value) => Address(value.Value);
+
+    protected override void ReleaseHandle(object handle) => ((ICorDebugHandleValue) handle).Dispose();
+
+    private static object Address(ICorDebugValue value) => CorValueUtil.GetRealObject<ICorDebugValue>(value, null, false)?.GetAddress();
   }
 }

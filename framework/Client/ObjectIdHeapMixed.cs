@@ -4,6 +4,8 @@ namespace Mono.Debugging.Client.ObjectId
 {
   public interface IObjectIdListener
   {
+    void OnObjectIdAdded(string label) { }
+    void OnObjectIdRemoved(string label);
   }
 
   // Named handles ("object ids") that keep debuggee objects identifiable across stops.
@@ -11,39 +13,73 @@ namespace Mono.Debugging.Client.ObjectId
   {
     string GetObjectId(TValue value);
     string MakeObjectId(TValue value, string label, bool notify);
+    void RemoveObjectId(string label);
     void RefreshHandles();
     void RegisterObjectIdListener(IObjectIdListener listener, Lifetime lifetime);
   }
 
-  // Keeps the labelled values as they are; a back end with real handles registers its own manager.
+  // Each id holds its object through a handle and remembers what identifies the object the handle held when last read; a
+  // back end with real handles registers its own manager that creates and reads them.
   [Autofac.DebuggerSessionComponent]
   public class ObjectIdManager<TValue> : IObjectIdManager<TValue>
   {
-    private readonly System.Collections.Generic.Dictionary<string, TValue> myIds = new();
+    private readonly System.Collections.Generic.Dictionary<string, (object Handle, object Identity)> myIds = new();
     private readonly System.Collections.Generic.List<IObjectIdListener> myListeners = new();
 
     public string GetObjectId(TValue value)
     {
-      foreach (var (label, v) in myIds)
-        if (Equals(v, value))
+      var identity = GetIdentity(value);
+      foreach (var (label, id) in myIds)
+        if (Equals(id.Identity, identity))
           return label;
       return null;
     }
 
     public string MakeObjectId(TValue value, string label, bool notify)
     {
-      myIds[label] = value;
+      RemoveObjectId(label);
+      var handle = CreateHandle(value);
+      myIds[label] = (handle, ReadHandle(handle));
+      if (notify)
+        foreach (var listener in myListeners.ToArray())
+          listener.OnObjectIdAdded(label);
       return label;
     }
 
+    public void RemoveObjectId(string label)
+    {
+      if (!myIds.Remove(label, out var id))
+        return;
+      ReleaseHandle(id.Handle);
+      foreach (var listener in myListeners.ToArray())
+        listener.OnObjectIdRemoved(label);
+    }
+
+    // Reads each handle again after the debuggee has run: its object may have moved, or be gone, and its id with it.
     public void RefreshHandles()
     {
+      foreach (var (label, id) in System.Linq.Enumerable.ToArray(myIds))
+        if (ReadHandle(id.Handle) is { } identity)
+          myIds[label] = (id.Handle, identity);
+        else
+          RemoveObjectId(label);
     }
 
     public void RegisterObjectIdListener(IObjectIdListener listener, Lifetime lifetime)
     {
       myListeners.Add(listener);
       lifetime.OnTermination(() => myListeners.Remove(listener));
+    }
+
+    protected virtual object CreateHandle(TValue value) => value;
+
+    // What identifies the object that the handle holds now, null when it holds none.
+    protected virtual object ReadHandle(object handle) => handle;
+
+    protected virtual object GetIdentity(TValue value) => value;
+
+    protected virtual void ReleaseHandle(object handle)
+    {
     }
   }
 }
