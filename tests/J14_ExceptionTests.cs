@@ -9,6 +9,7 @@ using JetBrains.Debugger.CorApi.ComInterop;
 using Mono.Debugging.Backend.CallStacks;
 using Mono.Debugging.Backend.Threads;
 using Mono.Debugging.Client;
+using Mono.Debugging.Client.DebuggerOptions;
 using Mono.Debugging.Win32;
 using Mono.Debugging.Win32.CallStacks;
 using Mono.Debugging.Win32.CallStacks.Exceptions;
@@ -25,7 +26,7 @@ namespace Tests
   public class J14_ExceptionTests
   {
     // A launched session, paused where Main waits, with the catchpoints added.
-    private static DebugSession Start(Action<Mono.Debugging.Client.DebuggerOptions.DebuggerSessionOptions> options, params Catchpoint[] catchpoints)
+    private static DebugSession Start(Action<DebuggerSessionOptions> options, params Catchpoint[] catchpoints)
     {
       var debug = new DebugSession(options);
       debug.Launch();
