@@ -56,6 +56,8 @@ namespace Tests
       using var debug = new DebugSession();
       var frame = StopInMain(debug);
 
+      // the getter runs in the debuggee, then the local is read from the frame as it is after that run
+      Assert.Equal(12, Evaluate(debug, frame, "counter.Count + point.X", _ => { }));
       Assert.Equal(17, Evaluate(debug, frame, "point.Y * 2 + counter.myCount", NoInvokes));
       Assert.Equal(8, Evaluate(debug, frame, "counter.Count - 1", NoInvokes));
       Assert.Equal(true, Evaluate(debug, frame, "Square(point.X) > 8", NoInvokes));

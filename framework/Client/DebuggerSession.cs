@@ -36,6 +36,7 @@ namespace Mono.Debugging.Client
     DebugeeRuntime DebugeeRuntime { get; }
     IThreadsManager ThreadsManager { get; }
     IThread ActiveThread { get; }
+    long DebuggeeTimestamp { get; }
     void StepLine();
   }
 
@@ -255,6 +256,8 @@ namespace Mono.Debugging.Client
     }
 
     public void IncrementDebuggeeTimestamp() => Interlocked.Increment(ref myDebuggeeTimestamp);
+
+    public long DebuggeeTimestamp => Interlocked.Read(ref myDebuggeeTimestamp);
 
     public InterceptContinueCookie CreateContinueInterceptorCookie()
     {

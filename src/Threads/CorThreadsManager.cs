@@ -124,7 +124,8 @@ namespace Mono.Debugging.Win32.Threads
         .Select(f => f.ToCorFrame(mySession.DebugKind))
         .Where(f => f != null)
         .Select((f, i) => (IStackFrame<ICorFrame>) new StackFrame<ICorFrame>(mySession, callStack, i, f, appDomainId,
-          frame => new CorFramePhysicalAdapter(frame, myValueServices, mySession)))
+          frame => new CorFramePhysicalAdapter(frame, myValueServices, mySession),
+          index => ((CorCallStack) mySession.ThreadsManager.GetThread(Thread).CallStack).Frames[index].Frame))
         .ToArray();
     }
 

@@ -31,14 +31,19 @@ namespace Mono.Debugging.Backend.CallStacks
   {
     private readonly ulong myAppDomainId;
     private readonly Lazy<IFramePhysicalAdapter> myPhysicalAdapter;
+    private readonly Func<int, TFrame> myReadAgain;
+    private TFrame myFrame;
+    private long myTimestamp;
 
     public StackFrame(IDebuggerSessionInternal session, ICallStack callStack, int index, TFrame frame, ulong appDomainId,
-      Func<StackFrame<TFrame>, IFramePhysicalAdapter> createPhysicalAdapter)
+      Func<StackFrame<TFrame>, IFramePhysicalAdapter> createPhysicalAdapter, Func<int, TFrame> readAgain = null)
     {
       DebuggerSession = session;
       CallStack = callStack;
       Index = index;
-      Frame = frame;
+      myFrame = frame;
+      myTimestamp = session.DebuggeeTimestamp;
+      myReadAgain = readAgain;
       myAppDomainId = appDomainId;
       myPhysicalAdapter = new Lazy<IFramePhysicalAdapter>(() => createPhysicalAdapter(this));
     }
@@ -46,7 +51,20 @@ namespace Mono.Debugging.Backend.CallStacks
     public IDebuggerSessionInternal DebuggerSession { get; }
     public ICallStack CallStack { get; }
     public int Index { get; }
-    public TFrame Frame { get; }
+    // A frame of a live debuggee is read again once the debuggee has run since (an evaluation runs it): the runtime's frame
+    // objects of the earlier stop are dead by then.
+    public TFrame Frame
+    {
+      get
+      {
+        if (myReadAgain != null && DebuggerSession.DebuggeeTimestamp != myTimestamp)
+        {
+          myTimestamp = DebuggerSession.DebuggeeTimestamp;
+          myFrame = myReadAgain(Index);
+        }
+        return myFrame;
+      }
+    }
     public IFramePhysicalAdapter PhysicalAdapter => myPhysicalAdapter.Value;
 
     public IStackFrame CallerFrame =>
