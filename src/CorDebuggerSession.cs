@@ -380,11 +380,12 @@ namespace Mono.Debugging.Win32
 
     /// <summary>
     /// Incrementing the debuggee timestamp makes values cached for the previous stop stale; the
-    /// object-id handles are refreshed along with it.
+    /// object-id handles are refreshed along with it, and the threads (whose frames may be dead,
+    /// e.g. after SetIP) are read anew.
     /// </summary>
     public void ResetTimeStampHandlesAndThreads()
     {
-      IncrementDebuggeeTimestamp();
+      ThreadsManager.ForgetThreads();
       ObjectIdManager.RefreshHandles();
     }
 
@@ -725,6 +726,8 @@ namespace Mono.Debugging.Win32
       // reset follows, since earlier values are no longer valid.
       EventProcessor.FrameIPChanged(new FrameIPChangeArg(thread, func(), (int) previousIL, ilOffset));
       ResetTimeStampHandlesAndThreads();
+      // an unwind's continue forgot the active thread
+      ThreadsManager.SetActiveThread(ourThread);
       
       // Only a source-line move deactivates the stepper; a raw IL-offset move leaves any active
       // step in place.
@@ -895,10 +898,10 @@ namespace Mono.Debugging.Win32
         MixedModeHost.AsCor().HandleTargetEvent(base.SendTargetEvent, new TargetEventArgs(TargetEventType.TargetStopped)
         {
           IsStopEvent = true,
-          Thread = ActiveThread
+          Thread = ThreadsManager.ActiveThread
         }, false);
       else
-        base.RaiseStopEvent();
+        SendTargetEvent(new TargetEventArgs(TargetEventType.TargetStopped) { IsStopEvent = true, Thread = ThreadsManager.ActiveThread });
     }
 
     protected override void DoCancelStatefulOperations()

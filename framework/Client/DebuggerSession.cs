@@ -183,6 +183,7 @@ namespace Mono.Debugging.Client
     public void StepLine() => Step(OnStepLine);
     public void NextLine() => Step(OnNextLine);
     public void StepOut() => Step(OnStepOut);
+    public void StepInstruction() => Step(OnStepInstruction);
     public void NextInstruction() => Step(OnNextInstruction);
     public void SmartStepLine(SmartStepIntoInfo info) => Step(() => OnSmartStepLine(info));
 
