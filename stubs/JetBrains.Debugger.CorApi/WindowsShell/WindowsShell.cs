@@ -67,16 +67,21 @@ namespace JetBrains.Debugger.CorApi.ComInterop.WindowsShell
       var startInfo = new ProcessStartInfo(app.FileName, app.Arguments) { UseShellExecute = false };
       if (arguments != null)
         startInfo.ArgumentList.Add(arguments);
+      var hasDebugger = myDebuggers.TryGetValue(app.PackageFullName, out var debugger);
+      // Under a debugger the app is held before managed code, as a launch is, until the debugger has its ids.
+      if (hasDebugger)
+        startInfo.Environment["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
       using var process = Process.Start(startInfo);
       processId = (uint)process.Id;
-      if (!myDebuggers.TryGetValue(app.PackageFullName, out var debugger))
+      if (!hasDebugger)
         return 0;
       try
       {
         var (file, debuggerArguments) = SplitCommandLine(debugger);
-        Process.Start(new ProcessStartInfo(file, $"{debuggerArguments} -p {process.Id} -tid {process.Threads[0].Id}")
-          { UseShellExecute = false })?.Dispose();
-        return 0;
+        using var launcher = Process.Start(new ProcessStartInfo(file, $"{debuggerArguments} -p {process.Id} -tid {process.Threads[0].Id}")
+          { UseShellExecute = false });
+        launcher.WaitForExit();
+        return Pinvoke.DbgShim.ResumeProcess(process.Id);
       }
       catch (Win32Exception e)
       {
