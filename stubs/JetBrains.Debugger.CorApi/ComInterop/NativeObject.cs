@@ -149,6 +149,18 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return hr;
     }
 
+    // ICorDebug*Enum::Next (slot 7) over items of a native layout, each converted to the wrapper's shape.
+    protected int Next<TNative, T>(uint celt, T[] values, out uint fetched, Func<TNative, T> convert) where TNative : unmanaged
+    {
+      var items = new TNative[celt];
+      uint count = 0;
+      int hr;
+      fixed (TNative* buffer = items) hr = Call(7, (nint) celt, (nint) buffer, (nint) (&count));
+      for (var i = 0; i < count; i++) values[i] = convert(items[i]);
+      fetched = count;
+      return hr;
+    }
+
     protected static IntPtr[] Pointers<T>(T[] values) => values == null ? Array.Empty<IntPtr>() : Array.ConvertAll(values, v => PointerOf(v));
   }
 }
