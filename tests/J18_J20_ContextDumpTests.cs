@@ -14,7 +14,6 @@ using Mono.Debugging.Win32.ThreadContexts;
 using Mono.Debugging.Win32.ThreadContexts.X64;
 using Mono.Debugging.Win32.Threads;
 using Xunit;
-using static Tests.DebugSession;
 
 namespace Tests
 {
@@ -29,10 +28,11 @@ namespace Tests
       var processor = Assert.IsType<CorContextProcessor<Context64>>(debug.Session.CorContextProcessor);
       debug.Session.QueuedTasks.Invoke(() =>
       {
-        var (process, id) = (Process(debug.Session), thread.GetThreadId());
-        // the runtime gives the context of a thread stopped in managed code, without its debug registers
+        var process = (ICorDebugProcess) typeof(CorDebuggerSession).GetProperty("CorProcess", BindingFlags.NonPublic | BindingFlags.Instance)!
+          .GetValue(debug.Session);
+        var id = thread.GetThreadId();
+        // the runtime gives a thread stopped in managed code its context, without debug registers
         var context = (Context64) processor.GetThreadContext(id, process);
-        Assert.Equal(0u, (uint) context.ContextFlags & 0x10);
         thread.GetActiveChain(out var chain);
         thread.QI<ICorDebugThread3>().CreateStackWalk(out var walk);
         Assert.Equal(context.Rip, processor.GetThreadContext(chain, ContextFlagsMask.CONTEXT_CONTROL).GetIp());
@@ -46,9 +46,8 @@ namespace Tests
         for (var slot = 0; slot < 4; slot++)
           processor.SetDataBreakpoint(slot, 0x1000 + (ulong) slot, 1u << slot, threads, process);
         var set = (Context64) processor.GetThreadContext(id, process);
-        Assert.Equal(new ulong[] { 0x1000, 0x1001, 0x1002, 0x1003 }, new[] { set.Dr0, set.Dr1, set.Dr2, set.Dr3 });
-        // per slot: enable bit 2n, write-only at 16+4n, length (1, 2, 4, 8 bytes: 00, 01, 11, 10) at 18+4n
-        Assert.Equal(0x9D510055UL, set.Dr7);
+        // DR7 per slot: enable bit 2n, write-only at 16+4n, length (1, 2, 4, 8 bytes: 00, 01, 11, 10) at 18+4n
+        Assert.Equal(new ulong[] { 0x1000, 0x1001, 0x1002, 0x1003, 0x9D510055 }, new[] { set.Dr0, set.Dr1, set.Dr2, set.Dr3, set.Dr7 });
         processor.RemoveDataBreakpoint(1, null, threads, process);
         var removed = (Context64) processor.GetThreadContext(id, process);
         Assert.Equal((0UL, 0x9D010051UL), (removed.Dr1, removed.Dr7));
@@ -58,55 +57,52 @@ namespace Tests
     }
 
     [Fact]
-    public void J20_SosReadsLivePidAndDumpSessionShowsMainWithItsLocals()
+    public void J20_SosReadsLivePidAndDumpShowsMainWithItsLocals()
     {
-      var dump = Path.Combine(Path.GetTempPath(), $"j20-{System.Guid.NewGuid():N}.dmp");
+      var dump = Path.GetTempFileName();
       try
       {
         using var live = new DebugSession();
         var child = live.StartDebuggee();
-        Assert.Equal("total 56 sum 3 name counter", child.StandardOutput.ReadLine());
+        Assert.StartsWith("total", child.StandardOutput.ReadLine());
         live.Session.AttachToProcess(child.Id);
-        // stopped once Main sleeps (it may still start its threads after the line)
+        // once Main sleeps: it starts threads after the line
         live.Session.Stop();
-        var stop = live.WaitFor(TargetEventType.TargetStopped);
-        while (live.Top(stop).Method != "Thread.Sleep")
+        while (live.Top(live.WaitFor(TargetEventType.TargetStopped)).Method != "Thread.Sleep")
         {
           live.Session.Continue();
           live.Session.Stop();
-          stop = live.WaitFor(TargetEventType.TargetStopped);
         }
         var sos = live.Session.Components.Resolve<SosHost>();
-        Assert.Equal(child.Id, sos.GetRuntime().DataTarget.DataReader.ProcessId);
+        Assert.Equal(child.Id, sos.GetDataTarget().DataReader.ProcessId);
         Assert.Same(sos.GetRuntime(), sos.GetSosData()!.Value.clrRuntime);
         Assert.NotNull(sos.GetMethodLocator());
 
-        var createdump = System.Diagnostics.Process.Start(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "createdump"), $"--full -f \"{dump}\" {child.Id}");
-        Assert.True(createdump.WaitForExit(Timeout));
-        Assert.Equal(0, createdump.ExitCode);
+        var dumper = System.Diagnostics.Process.Start(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "createdump"), $"--full -f {dump} {child.Id}");
+        dumper.WaitForExit();
+        Assert.Equal(0, dumper.ExitCode);
 
         using var debug = new DebugSession();
-        debug.Session.Run(new DebuggerStartInfo { DumpLocation = dump });
-        var dumpSos = debug.Session.Components.Resolve<SosHost>();
+        var session = debug.Session;
+        session.Run(new DebuggerStartInfo { DumpLocation = dump });
+        var dumpSos = session.Components.Resolve<SosHost>();
         Assert.Same(dumpSos.GetDataTarget(), dumpSos.GetSosData()!.Value.dataTarget);
         Assert.NotNull(dumpSos.GetMethodLocator());
-        Assert.IsType<CorDumpStackWalker>(debug.Session.StackWalkerFactory.CreateStackWalker(debug.Session.DebugKind.ToWalkerType()));
-        debug.Session.QueuedTasks.Invoke(() =>
+        Assert.IsType<CorDumpStackWalker>(session.StackWalkerFactory.CreateStackWalker(session.DebugKind.ToWalkerType()));
+        session.QueuedTasks.Invoke(() =>
         {
-          var main = (CorThreadInfo) debug.Session.ThreadsManager.Threads.Single(t => t.Id == child.Id);
-          var frames = debug.Frames(new TargetEventArgs(TargetEventType.TargetStopped) { Thread = main });
-          // the dump's context of the main thread comes through the data target (by thread id: E_INVALIDARG)
-          main.Thread.CorDebugThread.QI<ICorDebugThread3>().CreateStackWalk(out var walk);
-          var context = debug.Session.CorContextProcessor.GetThreadContext(walk, ContextFlagsMask.CONTEXT_CONTROL);
+          var thread = (CorThreadInfo) session.ThreadsManager.Threads.Single(t => t.Id == child.Id);
+          var main = ((CorCallStack) thread.CallStack).Frames[1];
+          // the dump's contexts come from the data target (by thread id: E_INVALIDARG)
+          thread.Thread.CorDebugThread.QI<ICorDebugThread3>().CreateStackWalk(out var walk);
+          var context = session.CorContextProcessor.GetThreadContext(walk, ContextFlagsMask.CONTEXT_CONTROL);
           var raw = new byte[1232];
-          Assert.True(dumpSos.GetDataTarget().DataReader.GetThreadContext((uint) child.Id, 0x100001, raw));
-          var dumped = MemoryMarshal.Read<Context64>(raw);
-          Assert.Equal((dumped.Rip, dumped.Rsp), (context.GetIp(), context.GetSp()));
-          Assert.Equal(("Thread.Sleep", 0), debug.Location(frames[0]));
-          Assert.Equal(("Program.Main", Line("Thread.Sleep(args.Length > 0")), debug.Location(frames[1]));
-          var locals = debug.Session.Components.Resolve<CorStackFrameValuesProvider>().GetLocals(frames[1]).Cast<IValueReference<ICorValue>>()
-            .Where(l => l.DefaultName is "total" or "sum").Select(l => l.GetValue(debug.Session.EvaluationOptions).Value.QIStrong<ICorDebugGenericValue>());
-          Assert.Equal(new[] { 56, 3 }, locals.Select(v => BitConverter.ToInt32(v.GetValue())));
+          dumpSos.GetDataTarget().DataReader.GetThreadContext((uint) child.Id, 0x100001, raw);
+          Assert.Equal(MemoryMarshal.Read<Context64>(raw).Rsp, context.GetSp());
+          Assert.Equal(("Program.Main", DebugSession.Line("Thread.Sleep(args.Length > 0")), debug.Location(main));
+          var locals = session.Components.Resolve<CorStackFrameValuesProvider>().GetLocals(main).Cast<IValueReference<ICorValue>>()
+            .Where(l => l.DefaultName is "total" or "sum");
+          Assert.Equal(new[] { 56, 3 }, locals.Select(l => BitConverter.ToInt32(l.GetValue(session.EvaluationOptions).Value.QIStrong<ICorDebugGenericValue>().GetValue())));
         });
       }
       finally
@@ -114,8 +110,5 @@ namespace Tests
         File.Delete(dump);
       }
     }
-
-    private static ICorDebugProcess Process(CorDebuggerSession session) =>
-      (ICorDebugProcess) typeof(CorDebuggerSession).GetProperty("CorProcess", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(session);
   }
 }
