@@ -89,14 +89,22 @@ namespace Mono.Debugging.Win32.Breakpoints
       foreach (var typeHandle in reader.TypeDefinitions)
       {
         var type = reader.GetTypeDefinition(typeHandle);
-        var ns = reader.GetString(type.Namespace);
-        if ((ns.Length == 0 ? "" : ns + ".") + reader.GetString(type.Name) != clrTypeName)
+        if (ClrTypeName(reader, type) != clrTypeName)
           continue;
         foreach (var methodHandle in type.GetMethods())
           if (reader.GetString(reader.GetMethodDefinition(methodHandle).Name) == methodName)
             result.Add((uint) MetadataTokens.GetToken(methodHandle));
       }
       return result;
+    }
+
+    // A nested type's name is its declaring type's, then '+' and its own.
+    private static string ClrTypeName(MetadataReader reader, TypeDefinition type)
+    {
+      var ns = reader.GetString(type.Namespace);
+      var declaring = type.GetDeclaringType();
+      return (declaring.IsNil ? ns.Length == 0 ? "" : ns + "." : ClrTypeName(reader, reader.GetTypeDefinition(declaring)) + "+") +
+        reader.GetString(type.Name);
     }
   }
 }

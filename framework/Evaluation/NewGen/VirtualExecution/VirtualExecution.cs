@@ -156,12 +156,16 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.ArithmeticHandling
 
 namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValueOrigins
 {
-  public abstract class ArgStackValueOrigin(int index, IMetadataType type)
+  // An argument of the code run: by default the paused frame's argument of that index, read when the code runs.
+  public class ArgStackValueOrigin(int index, IMetadataType type)
   {
+    public int Index { get; } = index;
+    public IMetadataType Type { get; } = type;
   }
 
   public class RealArgStackValueOrigin(int index, IMetadataType type, IInterpreterValue value) : ArgStackValueOrigin(index, type)
   {
+    public IInterpreterValue Value { get; } = value;
   }
 }
 
@@ -175,7 +179,11 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFram
 
     protected abstract Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsInternal();
 
-    protected virtual ArgStackValueOrigin CreateArgStackValue(int i) => throw new NotImplementedException();
+    public ArgStackValueOrigin GetArgStackValue(int i) => CreateArgStackValue(i);
+
+    protected virtual ArgStackValueOrigin CreateArgStackValue(int i) =>
+      new(i, MetadataMethod.IsStatic ? MetadataMethod.Parameters[i].Type
+        : i == 0 ? MetadataMethod.DeclaringType.ToClassType() : MetadataMethod.Parameters[i - 1].Type);
   }
 
   public abstract class ILInterpreterRealStackFrame<TValue>(IInterpreterContext<TValue> context, IMetadataMethod method, IMethodBody methodBody)
@@ -187,5 +195,10 @@ namespace Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFram
     public TValue ThisObject { get; } = thisObject;
 
     protected override Dictionary<IMetadataTypeParameter, IMetadataType> GetSubstitutionsInternal() => new();
+
+    // The code's first argument is the object.
+    protected override ArgStackValueOrigin CreateArgStackValue(int i) => base.CreateArgStackValue(i) is var origin && i == 0
+      ? new RealArgStackValueOrigin(0, origin.Type, InterpreterContext.WrapRealValue(ThisObject, origin.Type))
+      : origin;
   }
 }

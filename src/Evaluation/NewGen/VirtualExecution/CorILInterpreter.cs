@@ -88,13 +88,13 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
           case 0x5B: Binary("/"); break;
           case 0x5D: Binary("%"); break;
           case 0x65: stack.Push(ClrArithmetic.Instance.Binary("-", 0, stack.Pop())); break;
-          case 0x7B: stack.Push(Load(Field(stack.Pop(), (uint) I4()))); break;
+          case 0x7B: stack.Push(Load(Field(stack.Pop(), method.Assembly, (uint) I4()))); break;
           case 0x7D:
           {
             var token = (uint) I4();
             var value = stack.Pop();
             if (!mayChangeState) throw new InterpreterException("A field store would change the debuggee's state");
-            Field(stack.Pop(), token).QIStrong<ICorDebugGenericValue>().SetValue(CorPrimitives.Bytes(value));
+            Field(stack.Pop(), method.Assembly, token).QIStrong<ICorDebugGenericValue>().SetValue(CorPrimitives.Bytes(value));
             break;
           }
           case 0xFE:
@@ -109,8 +109,10 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
       void Call(uint token)
       {
-        if (token >> 24 != 0x06) throw new InterpreterException($"The call of 0x{token:X8} outside the module is not interpreted");
-        var callee = CorMetadataUtil.GetMetadataMethod(session, module, token);
+        // The token is resolved in the metadata of the code run: compiled evaluation code names the module's methods by name.
+        var callee = method.Assembly.Internals.GetMethodFromToken(new MetadataToken(token))?.Method;
+        if (callee?.DeclaringType?.Assembly.Id != session.GetMetadataForModule(module).Assembly.Id)
+          throw new InterpreterException($"The call of 0x{token:X8} outside the module is not interpreted");
         var calleeArgs = new object[callee.Parameters.Length + (callee.IsStatic ? 0 : 1)];
         for (var i = calleeArgs.Length - 1; i >= 0; i--) calleeArgs[i] = stack.Pop();
         var result = Run(module, callee, callee.GetMethodBody(), calleeArgs);
@@ -118,7 +120,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       }
     }
 
-    private static ICorDebugValue Field(object target, uint token)
+    // A field of code compiled apart from the debuggee is the object's field of the same name.
+    private ICorDebugValue Field(object target, IMetadataAssembly code, uint token)
     {
       var value = (ICorDebugValue) target;
       while (value.QI<ICorDebugReferenceValue>() is { } reference)
@@ -128,6 +131,14 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       }
       var obj = value.Unwrap().QIStrong<ICorDebugObjectValue>();
       HResultsEx.AssertSucceeded(obj.GetClass(out var cls), "GetClass");
+      var metadata = session.GetMetadataForModule(cls.GetModule());
+      if (metadata.Assembly.Id != code.Id)
+      {
+        var name = code.GetTypes().SelectMany(t => t.GetFields()).FirstOrDefault(f => f.Token.Value == token)?.Name ??
+          throw new InterpreterException($"The field 0x{token:X8} is not interpreted");
+        HResultsEx.AssertSucceeded(cls.GetToken(out var typeToken), "GetToken");
+        token = metadata.GetTypeInfoFromToken(new MetadataToken(typeToken)).GetFields().Single(f => f.Name == name).Token.Value;
+      }
       HResultsEx.AssertSucceeded(obj.GetFieldValue(cls, token, out var field), "GetFieldValue");
       return field;
     }

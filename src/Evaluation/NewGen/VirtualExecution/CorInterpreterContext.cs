@@ -14,6 +14,7 @@ using Mono.Debugging.Evaluation;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution.ArithmeticHandling;
 using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackFrames;
+using Mono.Debugging.Evaluation.NewGen.VirtualExecution.InterpreterStackValueOrigins;
 
 namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 {
@@ -46,18 +47,24 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
     public IValueFetchOptions Options => (IValueFetchOptions) myOptions;
 
-    public IInterpreterValue WrapRealValue(ICorDebugValue value, IMetadataType type) => throw new NotImplementedException();
+    public IInterpreterValue WrapRealValue(ICorDebugValue value, IMetadataType type) => new CorInterpreterValue(value, type);
 
-    // The method runs over the type context's object, else over the paused frame's arguments.
+    // The method runs over the values its frame gives (the type context's object, an async frame's state machine), else
+    // over the paused frame's arguments.
     public ICorDebugValue Execute(ILInterpreterStackFrame<ICorDebugValue> frame,
       Mono.Debugging.Evaluation.NewGen.VirtualExecution.StaticMembersHolder.StaticMembersHolder staticMembers, Lifetime lifetime)
     {
       var ilFrame = myFrame.CorILFrame();
       var method = frame.MetadataMethod;
-      var arguments = frame is TypeContextRealILInterpreterStackFrame<ICorDebugValue> typed ? new[] { typed.ThisObject }
-        : Enumerable.Range(0, method.Parameters.Length + (method.IsStatic ? 0 : 1)).Select(i => ilFrame.GetArgument(i).Value);
+      var arguments = Enumerable.Range(0, method.Parameters.Length + (method.IsStatic ? 0 : 1)).Select(i => frame.GetArgStackValue(i) switch
+      {
+        RealArgStackValueOrigin { Value: CorInterpreterValue real } => real.Value,
+        var origin => ilFrame.GetArgument(origin.Index).Value,
+      });
       return new CorILInterpreter((CorDebuggerSession) myFrame.DebuggerSession, myFrame, true)
         .Run(ilFrame.GetFunction().GetModule(), method, frame.MethodBody, arguments);
     }
   }
+
+  public sealed record CorInterpreterValue(ICorDebugValue Value, IMetadataType Type) : IInterpreterValue;
 }
