@@ -5,8 +5,10 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Autofac;
+using JetBrains.Debugger.CorApi.Pinvoke;
 using JetBrains.Lifetimes;
 using JetBrains.Util.Logging;
 using Mono.Debugging.Autofac;
@@ -40,6 +42,7 @@ namespace Tests
     private readonly BlockingCollection<TargetEventArgs> myEvents = new();
     private readonly List<Process> myChildren = new();
     private readonly string myGoFile = Path.Combine(Path.GetTempPath(), $"debuggee-go-{Guid.NewGuid():N}");
+    private readonly ManualResetEventSlim myExited = new();
     private bool myPaused;
 
     public DebugSession(Action<DebuggerSessionOptions> options = null)
@@ -47,7 +50,11 @@ namespace Tests
       Session = (CoreClrDebuggerSession) DebuggerSessionContainer.CreateSession(GenericCoreClrDebuggerType.Instance,
         myLifetime.Lifetime, Logger.GetLogger("Tests"));
       options?.Invoke(Session.Options);
-      Session.TargetEvent += (_, e) => myEvents.Add(e);
+      Session.TargetEvent += (_, e) =>
+      {
+        myEvents.Add(e);
+        if (e.Type == TargetEventType.TargetExited) myExited.Set();
+      };
     }
 
     public CoreClrDebuggerSession Session { get; }
@@ -64,9 +71,17 @@ namespace Tests
       return Track(Process.GetProcessById((int) Session.GetProcessInfo().Id!.Value));
     }
 
-    // A debuggee that runs all of Main and sleeps, not under the debugger.
-    public Process StartDebuggee() =>
-      Track(Process.Start(new ProcessStartInfo("dotnet", $"\"{DebuggeeDll}\" 120000") { RedirectStandardOutput = true }));
+    // A debuggee not under the debugger that has run all of Main (it has printed its totals) and sleeps; started as a
+    // launch is (the runtime's debugging services reap what they debug, which Process would take for its own child).
+    public Process StartDebuggee()
+    {
+      using var printed = new ManualResetEventSlim();
+      Marshal.ThrowExceptionForHR(DbgShim.CreateProcessForLaunch(null, $"dotnet \"{DebuggeeDll}\" 120000", false, null, null,
+        (line, _) => { if (line.StartsWith("total")) printed.Set(); }, out var pid, out _));
+      var process = Track(Process.GetProcessById(pid));
+      if (!printed.Wait(Timeout)) throw new TimeoutException("The debuggee has not run its Main");
+      return process;
+    }
 
     private Process Track(Process process)
     {
@@ -144,18 +159,27 @@ namespace Tests
     // Where the thread of a stop is, read on the main thread.
     public (string Method, int Line) Top(TargetEventArgs stop) => Session.QueuedTasks.Invoke(() => Location(Frames(stop)[0]));
 
+    // The session ends its debuggee as the IDE does (a debuggee it has let go of is killed), so that the runtime's debugging
+    // services end with it; then the pipes that a killed runtime leaves go.
     public void Dispose()
     {
+      if (myChildren.Count > 0 && !Session.HasExited && !myExited.IsSet)
+      {
+        try { Session.Exit(); }
+        catch (Exception) { }
+        myExited.Wait(TimeSpan.FromSeconds(10));
+      }
       foreach (var child in myChildren)
       {
         try { child.Kill(true); child.WaitForExit(10000); }
         catch (InvalidOperationException) { }
+      }
+      myLifetime.Terminate();
+      foreach (var child in myChildren)
         foreach (var file in Directory.EnumerateFiles(Path.GetTempPath(), $"clr-debug-pipe-{child.Id}-*")
                    .Concat(Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{child.Id}-*")))
           File.Delete(file);
-      }
       File.Delete(myGoFile);
-      myLifetime.Terminate();
     }
   }
 }

@@ -74,13 +74,18 @@ namespace Tests
       Assert.Equal(9, Evaluate(debug, frame, "counter.Count", NoInvokes));
     }
 
-    // Paused inside Thread.Sleep, the runtime refuses func-eval on the thread.
+    // Paused inside Thread.Sleep, the runtime refuses func-eval on the thread (0x80131C26).
     [Fact]
     public void RefusedEvalFallsBackToInterpreterOnlyWithTryInterpret()
     {
       using var debug = new DebugSession();
       debug.Launch();
       var stop = debug.Pause();
+      while (!debug.Top(stop).Method.Contains("Sleep"))
+      {
+        debug.Session.Continue();
+        stop = debug.Pause();
+      }
       var main = debug.Session.QueuedTasks.Invoke(() => debug.Frames(stop).First(f => debug.Location(f).Method == "Program.Main"));
 
       Assert.Equal(4, Evaluate(debug, main, "Square(2)", o => o.TryInterpret = true));

@@ -42,7 +42,6 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.StartDebuggee();
-      child.StandardOutput.ReadLine();
       using (var lifetime = new LifetimeDefinition())
       {
         // the host sets up its channel and unmanaged callback; the runtime on Linux has no interop debugging

@@ -31,7 +31,6 @@ namespace Tests
     {
       using var debug = new DebugSession();
       var child = debug.StartDebuggee();
-      child.StandardOutput.ReadLine(); // Main has run to its sleep
       debug.Session.AttachToProcess(child.Id);
       debug.Session.Stop();
 

@@ -27,37 +27,48 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
     private static readonly ConcurrentDictionary<long, CancellationTokenSource> ourRegistrations = new();
     private static long ourLastToken;
 
+    // The process is spawned as dbgshim's runtime does it, not through System.Diagnostics.Process: the runtime's debugging
+    // services wait for (and reap) the processes they debug, which Process would take for its own children's exits.
     public static int CreateProcessForLaunch(FileSystemPath dbgShim, string commandLine, bool suspend,
       IDictionary<string, string> environment, string currentDirectory, Action<string, bool> output,
       out int processId, out IntPtr resumeHandle)
     {
       processId = 0;
       resumeHandle = IntPtr.Zero;
-      var words = Regex.Matches(commandLine, "(?:\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value.Replace("\"", "")).ToList();
-      if (words.Count == 0) return E_INVALIDARG;
-      var info = new ProcessStartInfo(words[0], words.Skip(1))
-      {
-        UseShellExecute = false, WorkingDirectory = currentDirectory ?? "",
-        RedirectStandardOutput = output != null, RedirectStandardError = output != null
-      };
-      if (environment != null)
-      {
-        info.Environment.Clear();
-        foreach (var (name, value) in environment) info.Environment[name] = value;
-      }
-      if (suspend) info.Environment["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
-      Process process;
-      try { process = Process.Start(info)!; }
-      catch (System.ComponentModel.Win32Exception e) { return unchecked((int) 0x80070000) | (e.NativeErrorCode & 0xffff); }
+      var argv = Regex.Matches(commandLine, "(?:\"[^\"]*\"|[^\\s\"])+").Select(m => m.Value.Replace("\"", "")).Append(null).ToArray();
+      if (argv.Length == 1) return E_INVALIDARG;
+      var variables = environment == null
+        ? Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>().ToDictionary(e => (string) e.Key, e => (string) e.Value)
+        : new Dictionary<string, string>(environment);
+      if (suspend) variables["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
+      var envp = variables.Select(v => $"{v.Key}={v.Value}").Append(null).ToArray();
+      var actions = stackalloc byte[256]; // posix_spawn_file_actions_t
+      posix_spawn_file_actions_init(actions);
+      if (!string.IsNullOrEmpty(currentDirectory)) posix_spawn_file_actions_addchdir_np(actions, currentDirectory);
+      var pipes = new int[4];
       if (output != null)
-      {
-        process.OutputDataReceived += (_, e) => { if (e.Data != null) output(e.Data + "\n", false); };
-        process.ErrorDataReceived += (_, e) => { if (e.Data != null) output(e.Data + "\n", true); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-      }
-      processId = process.Id;
-      resumeHandle = process.Id;
+        for (var i = 0; i < 2; i++)
+        {
+          fixed (int* ends = &pipes[2 * i]) pipe(ends);
+          posix_spawn_file_actions_adddup2(actions, pipes[2 * i + 1], 1 + i);
+          posix_spawn_file_actions_addclose(actions, pipes[2 * i]);
+        }
+      var error = posix_spawnp(out var pid, argv[0], actions, IntPtr.Zero, argv, envp);
+      posix_spawn_file_actions_destroy(actions);
+      if (output != null)
+        for (var i = 0; i < 2; i++)
+        {
+          close(pipes[2 * i + 1]);
+          var (stream, isStdErr) = (new StreamReader(new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(pipes[2 * i], true), FileAccess.Read)), i == 1);
+          new Thread(() =>
+          {
+            while (stream.ReadLine() is { } line) output(line + "\n", isStdErr);
+          }) { IsBackground = true }.Start();
+        }
+      if (error != 0) return unchecked((int) 0x80070000) | (error & 0xffff);
+      new Thread(() => waitpid(pid, out _, 0)) { IsBackground = true, Name = $"Exit of {pid}" }.Start();
+      processId = pid;
+      resumeHandle = pid;
       return 0;
     }
 
@@ -176,6 +187,15 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       return semaphore == -1 ? IntPtr.Zero : semaphore;
     }
 
+    [DllImport("libc")] private static extern int posix_spawnp(out int pid, string file, byte* fileActions, IntPtr attributes, string[] argv, string[] envp);
+    [DllImport("libc")] private static extern int posix_spawn_file_actions_init(byte* fileActions);
+    [DllImport("libc")] private static extern int posix_spawn_file_actions_destroy(byte* fileActions);
+    [DllImport("libc")] private static extern int posix_spawn_file_actions_addchdir_np(byte* fileActions, string path);
+    [DllImport("libc")] private static extern int posix_spawn_file_actions_adddup2(byte* fileActions, int fd, int newFd);
+    [DllImport("libc")] private static extern int posix_spawn_file_actions_addclose(byte* fileActions, int fd);
+    [DllImport("libc")] private static extern int pipe(int* fds);
+    [DllImport("libc")] private static extern int close(int fd);
+    [DllImport("libc")] private static extern int waitpid(int pid, out int status, int options);
     [DllImport("libc")] private static extern IntPtr sem_open(string name, int oflag, uint mode, uint value);
     [DllImport("libc")] private static extern int sem_trywait(IntPtr semaphore);
     [DllImport("libc")] private static extern int sem_post(IntPtr semaphore);

@@ -64,28 +64,28 @@ namespace JetBrains.Debugger.CorApi.ComInterop.WindowsShell
       processId = 0;
       if (!myApps.TryGetValue(appUserModelId, out var app))
         return E_NOTFOUND;
-      var startInfo = new ProcessStartInfo(app.FileName, app.Arguments) { UseShellExecute = false };
-      if (arguments != null)
-        startInfo.ArgumentList.Add(arguments);
+      var commandLine = string.Join(" ", app.Arguments.Append(arguments).Where(a => a != null).Prepend(app.FileName).Select(a => $"\"{a}\""));
       var hasDebugger = myDebuggers.TryGetValue(app.PackageFullName, out var debugger);
-      // Under a debugger the app is held before managed code, as a launch is, until the debugger has its ids.
-      if (hasDebugger)
-        startInfo.Environment["DOTNET_DefaultDiagnosticPortSuspend"] = "1";
-      using var process = Process.Start(startInfo);
-      processId = (uint)process.Id;
+      // Under a debugger the app is held before managed code, as a launch is, until the debugger has its ids; it is started
+      // as a launch is, too.
+      var hr = Pinvoke.DbgShim.CreateProcessForLaunch(null, commandLine, hasDebugger, null, null, null, out var pid, out _);
+      if (hr < 0)
+        return hr;
+      processId = (uint)pid;
       if (!hasDebugger)
         return 0;
       try
       {
         var (file, debuggerArguments) = SplitCommandLine(debugger);
-        using var launcher = Process.Start(new ProcessStartInfo(file, $"{debuggerArguments} -p {process.Id} -tid {process.Threads[0].Id}")
+        // the app's main thread: its id is the process id on Linux
+        using var launcher = Process.Start(new ProcessStartInfo(file, $"{debuggerArguments} -p {pid} -tid {pid}")
           { UseShellExecute = false });
         launcher.WaitForExit();
-        return Pinvoke.DbgShim.ResumeProcess(process.Id);
+        return Pinvoke.DbgShim.ResumeProcess(pid);
       }
       catch (Win32Exception e)
       {
-        process.Kill();
+        Process.GetProcessById(pid).Kill();
         return e.HResult;
       }
     }
