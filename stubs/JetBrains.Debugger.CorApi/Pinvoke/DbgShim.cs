@@ -96,9 +96,8 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
     {
       var id = Interlocked.Increment(ref ourLastToken);
       unregisterToken = (IntPtr) id;
-      string key;
-      try { key = $"{processId:x8}{ulong.Parse(File.ReadAllText($"/proc/{processId}/stat").Split(')')[1].Split(' ')[20]):x16}"; }
-      catch (IOException) { return E_INVALIDARG; }
+      if (StartTime(processId) is not { } startTime) return E_INVALIDARG;
+      var key = $"{processId:x8}{startTime:x16}";
       var (startedName, continueName) = ("/clrst" + key, "/clrco" + key);
       var started = OpenSemaphore(startedName);
       var resume = OpenSemaphore(continueName);
@@ -141,6 +140,13 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       corDebug = null;
       var runtime = FindRuntime(processId);
       if (runtime == null) return E_INVALIDARG;
+      // The runtime's debugger transport is up once its pipe exists: an attach before that races with the runtime's startup.
+      var deadline = DateTime.UtcNow + StartupTimeout;
+      while (!File.Exists(Path.Combine(Path.GetTempPath(), $"clr-debug-pipe-{processId}-{StartTime(processId)}-in")))
+      {
+        if (!IsAlive(processId) || DateTime.UtcNow > deadline) return E_FAIL;
+        Thread.Sleep(10);
+      }
       var create = (delegate* unmanaged<int, int, char*, IntPtr, IntPtr*, int>) GetExport(runtime.Value.Directory, "CoreCLRCreateCordbObjectEx");
       IntPtr cordb;
       var hr = create(4, processId, null, (IntPtr) runtime.Value.Base, &cordb);
@@ -177,7 +183,17 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       return NativeLibrary.GetExport(library, name);
     }
 
-    internal static bool IsAlive(int pid) => File.Exists($"/proc/{pid}/stat") && !File.ReadAllText($"/proc/{pid}/stat").Split(')')[1].StartsWith(" Z");
+    // A process's start time (field 22 of its stat, in clock ticks), which the runtime's names for it carry.
+    private static ulong? StartTime(int pid) => Stat(pid) is { } stat ? ulong.Parse(stat.Split(' ')[20]) : null;
+
+    internal static bool IsAlive(int pid) => Stat(pid) is { } stat && !stat.StartsWith(" Z");
+
+    // The fields of /proc/<pid>/stat after the command name.
+    private static string Stat(int pid)
+    {
+      try { return File.ReadAllText($"/proc/{pid}/stat").Split(')')[1]; }
+      catch (IOException) { return null; }
+    }
 
     private static IntPtr OpenSemaphore(string name)
     {
