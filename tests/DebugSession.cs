@@ -176,10 +176,16 @@ namespace Tests
       }
       myLifetime.Terminate();
       foreach (var child in myChildren)
-        foreach (var file in Directory.EnumerateFiles(Path.GetTempPath(), $"clr-debug-pipe-{child.Id}-*")
-                   .Concat(Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{child.Id}-*")))
-          File.Delete(file);
+        RemoveRuntimeFiles(child.Id);
       File.Delete(myGoFile);
+    }
+
+    // The debugger pipes and diagnostics socket that a killed runtime leaves behind.
+    public static void RemoveRuntimeFiles(int pid)
+    {
+      foreach (var file in Directory.EnumerateFiles(Path.GetTempPath(), $"clr-debug-pipe-{pid}-*")
+                 .Concat(Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{pid}-*")))
+        File.Delete(file);
     }
   }
 }

@@ -50,7 +50,11 @@ namespace Tests
       }
       finally
       {
-        debuggee.Kill();
+        // ended through the session, so that the runtime's debugging services let go of it
+        mySession.Exit();
+        if (!debuggee.WaitForExit(10000))
+          debuggee.Kill();
+        DebugSession.RemoveRuntimeFiles(debuggee.Id);
       }
     }
 
