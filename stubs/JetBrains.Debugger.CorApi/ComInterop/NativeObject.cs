@@ -82,6 +82,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
       return hr;
     }
 
+    // A member whose last parameter is an interface pointer out parameter.
     protected int GetObject<T>(int slot, out T value) where T : class
     {
       IntPtr result = IntPtr.Zero;
@@ -94,6 +95,14 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     {
       IntPtr result = IntPtr.Zero;
       var hr = Call(slot, a, (nint) (&result));
+      value = hr < 0 ? null : Wrap<T>(result);
+      return hr;
+    }
+
+    protected int GetObject<T>(int slot, nint a, nint b, out T value) where T : class
+    {
+      IntPtr result = IntPtr.Zero;
+      var hr = Call(slot, a, b, (nint) (&result));
       value = hr < 0 ? null : Wrap<T>(result);
       return hr;
     }

@@ -75,12 +75,7 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
     public static int ResumeProcess(IntPtr resumeHandle)
     {
       var pid = (int) resumeHandle;
-      var deadline = DateTime.UtcNow + StartupTimeout;
-      while (!Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{pid}-*").Any())
-      {
-        if (!IsAlive(pid) || DateTime.UtcNow > deadline) return E_FAIL;
-        Thread.Sleep(10);
-      }
+      if (!WaitUntil(pid, () => Directory.EnumerateFiles(Path.GetTempPath(), $"dotnet-diagnostic-{pid}-*").Any())) return E_FAIL;
       try { new DiagnosticsClient(pid).ResumeRuntime(); }
       catch (Exception e) { return e.HResult < 0 ? e.HResult : E_FAIL; }
       return 0;
@@ -140,12 +135,8 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       var runtime = FindRuntime(processId);
       if (runtime == null) return E_INVALIDARG;
       // The runtime's debugger transport is up once its pipe exists: an attach before that races with the runtime's startup.
-      var deadline = DateTime.UtcNow + StartupTimeout;
-      while (!File.Exists(Path.Combine(Path.GetTempPath(), $"clr-debug-pipe-{processId}-{StartTime(processId)}-in")))
-      {
-        if (!IsAlive(processId) || DateTime.UtcNow > deadline) return E_FAIL;
-        Thread.Sleep(10);
-      }
+      var pipe = Path.Combine(Path.GetTempPath(), $"clr-debug-pipe-{processId}-{StartTime(processId)}-in");
+      if (!WaitUntil(processId, () => File.Exists(pipe))) return E_FAIL;
       var create = (delegate* unmanaged<int, int, char*, IntPtr, IntPtr*, int>) GetExport(runtime.Value.Directory, "CoreCLRCreateCordbObjectEx");
       IntPtr cordb;
       var hr = create(4, processId, null, (IntPtr) runtime.Value.Base, &cordb);
@@ -180,6 +171,18 @@ namespace JetBrains.Debugger.CorApi.Pinvoke
       if (ourLoadedLibraries.TryAdd(library, true))
         ((delegate* unmanaged<IntPtr, int, IntPtr, int>) NativeLibrary.GetExport(library, "DllMain"))(library, 1, IntPtr.Zero);
       return NativeLibrary.GetExport(library, name);
+    }
+
+    // False when the process ended or the startup timeout passed first.
+    private static bool WaitUntil(int pid, Func<bool> condition)
+    {
+      var deadline = DateTime.UtcNow + StartupTimeout;
+      while (!condition())
+      {
+        if (!IsAlive(pid) || DateTime.UtcNow > deadline) return false;
+        Thread.Sleep(10);
+      }
+      return true;
     }
 
     // A process's start time (field 22 of its stat, in clock ticks), which the runtime's names for it carry.
