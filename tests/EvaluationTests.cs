@@ -165,8 +165,9 @@ namespace Tests
           .OfType<CorHeapValueReference>().Single(r => r.ExactValueAddress == address));
       });
 
-      var info = session.QueuedTasks.Invoke(() => Read(debug, session.DebuggingHelper.GetDelegateMethodInfo(frame, square).Value));
-      Assert.Equal("Debuggee.Program.Square", info);
+      // The debuggee holds no helper: the first call loads the debugger's own, the second finds it loaded.
+      for (var i = 0; i < 2; i++)
+        Assert.Equal("Debuggee.Program.Square", session.QueuedTasks.Invoke(() => Read(debug, session.DebuggingHelper.GetDelegateMethodInfo(frame, square).Value)));
 
       session.DebugeeRuntime.Version = new Version(3, 1);
       Assert.Throws<InvalidOperationException>(() => { session.DebuggingHelper.GetDelegateMethodInfo(frame, square); });

@@ -122,16 +122,6 @@ namespace Debuggee
   {
     public static readonly int Max = Environment.ProcessorCount * 100;
   }
-
-  // What the debugger calls in the debuggee: the address is that of a pinned delegate.
-  public static class DebuggingHelpers
-  {
-    public static string GetDelegateMethodInfo(long address)
-    {
-      var method = Unsafe.As<long, Delegate>(ref address).Method;
-      return method.DeclaringType + "." + method.Name;
-    }
-  }
 }
 
 namespace Debuggee
