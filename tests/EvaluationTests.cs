@@ -36,7 +36,7 @@ namespace Tests
     {
       value = CorValueUtil.GetRealObject<ICorDebugValue>(value, debug.Session, true);
       return value.QI<ICorDebugStringValue>() is { } text
-        ? new CorStringValueRole(text).GetString()
+        ? new CorStringValueRole(text, null).GetString()
         : new CorPrimitiveValueRole(value.QIStrong<ICorDebugGenericValue>()).GetPrimitive();
     }
 
@@ -63,6 +63,10 @@ namespace Tests
       Assert.Equal(true, Evaluate(debug, frame, "Square(point.X) > 8", NoInvokes));
       Assert.Equal(4, Evaluate(debug, frame, "Echo(point.Y)", NoInvokes));
       Assert.Equal(8, Evaluate(debug, frame, "Math.Max(point.X, 8)", NoInvokes));
+      // a string's members as any object's; a string literal is made in the debuggee
+      Assert.Equal(7, Evaluate(debug, frame, "counter.Name.Length", _ => { }));
+      Assert.Equal("COUNTER", Evaluate(debug, frame, "counter.Name.ToUpper()", _ => { }));
+      Assert.Equal("eval", Evaluate(debug, frame, "Echo(\"eval\")", _ => { }));
     }
 
     [Fact]
@@ -111,6 +115,7 @@ namespace Tests
         var thread = frame.CallStack.Thread;
 
         Assert.Equal("made", Read(debug, session.NewString(frame, options, frame.CreateEval(), "made")));
+        Assert.Equal("", Read(debug, session.NewString(frame, options, frame.CreateEval(), "")));
         Assert.Equal("System.Int32[]", TypeName(session.NewArray(session, CorElementType.ELEMENT_TYPE_I4, null, 3, thread, frame.CreateEval(), options)));
         // (With Point as element type the runtime's eval ends in an ArgumentOutOfRangeException of the debuggee.)
         var counterType = counterClass.GetParameterizedType(CorElementType.ELEMENT_TYPE_CLASS, []);

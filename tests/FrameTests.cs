@@ -100,9 +100,9 @@ namespace Tests
       Assert.Equal(new[] { "args: {System.String[2]}" }, stop.Show(stop.Args(main)));
       Assert.Equal("[0]: \"120000\"", stop.Children(stop.Args(main)[0]).First());
 
-      Assert.Equal(new[] { "y: 6" }, stop.Show(stop.Locals()));
+      Assert.Equal(new[] { "y: 6", "label: \"\"" }, stop.Show(stop.Locals()));
       stop.Locals()[0].SetValue(stop.Debug.Session.Components.Resolve<CorValueFactory>().CreatePrimitive(stop.Frames[0], 42), Options);
-    }, nextLines: 2, checkNext: stop => Assert.Equal(new[] { "y: 42" }, stop.Show(stop.Locals())));
+    }, nextLines: 3, checkNext: stop => Assert.Equal(new[] { "y: 42", "label: \"\"" }, stop.Show(stop.Locals())));
 
     // string.Concat(str0, str1), called by Program.Throw: CoreLib has no PDB, so no line and no local names.
     [Fact]

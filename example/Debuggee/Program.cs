@@ -145,6 +145,7 @@ namespace Debuggee
     public int Inner<T>(int x, T tag)
     {
       var y = x * myFactor;
+      var label = "";
       return y;
     }
   }

@@ -87,7 +87,8 @@ namespace Mono.Debugging.Evaluation
 
     private TValue Member(TValue target, string name, IStackFrame frame, IValueFetchOptions options)
     {
-      var role = Role(target, frame, options) as IObjectValueRole<TValue> ?? throw new EvaluatorException($"'{name}' is not a member of a value without members");
+      var primary = Role(target, frame, options);
+      var role = (primary is IStringValueRole text ? text.AsObject() : primary) as IObjectValueRole<TValue> ?? throw new EvaluatorException($"'{name}' is not a member of a value without members");
       var member = role.GetInstanceFieldReferences(true).FirstOrDefault(f => f.DefaultName == name) ?? role.GetInstancePropertyReference(name, true);
       return (member ?? throw new EvaluatorException($"'{role.Type}' does not contain a definition for '{name}'")).GetValue(options);
     }

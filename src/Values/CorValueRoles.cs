@@ -24,8 +24,10 @@ namespace Mono.Debugging.Win32
   [DebuggerSessionComponent(typeof(CorDebuggerType))]
   public class CorValueFactory : IValueFactory<ICorValue>
   {
-    public ICorValue CreatePrimitive(IStackFrame frame, object primitive) =>
-      SimpleCorValue.Create(CreateValue(frame, CorPrimitives.ElementType(primitive.GetType()), CorPrimitives.Bytes(primitive)));
+    // A string is made in the debuggee as the session's NewString makes it.
+    public ICorValue CreatePrimitive(IStackFrame frame, object primitive) => SimpleCorValue.Create(primitive is string text
+      ? ((CorDebuggerSession) frame.DebuggerSession).NewString(frame, frame.DebuggerSession.EvaluationOptions, frame.CreateEval(), text)
+      : CreateValue(frame, CorPrimitives.ElementType(primitive.GetType()), CorPrimitives.Bytes(primitive)));
 
     // A primitive value made in the debuggee (through an eval of the frame's thread) holding the bytes.
     public ICorDebugValue CreateValue(IStackFrame frame, CorElementType type, byte[] bytes)
@@ -66,7 +68,7 @@ namespace Mono.Debugging.Win32.Values
       }
       value = value?.Unwrap();
       if (value is null or ICorDebugVoidValue) return CorNullValueRole.Instance;
-      if (value.QI<ICorDebugStringValue>() is { } s) return new CorStringValueRole(s);
+      if (value.QI<ICorDebugStringValue>() is { } s) return new CorStringValueRole(s, () => new CorObjectValueRole(this, reference, s.QIStrong<ICorDebugObjectValue>()));
       if (value.QI<ICorDebugArrayValue>() is { } a) return new CorArrayValueRole(this, reference, a);
       if (value.QI<ICorDebugObjectValue>() is { } o) return new CorObjectValueRole(this, reference, o);
       if (value.QI<ICorDebugGenericValue>() is { } g) return new CorPrimitiveValueRole(g);
@@ -86,11 +88,15 @@ namespace Mono.Debugging.Win32.Values
     public object GetPrimitive() => CorPrimitives.Read(value.GetExactType().Type(), value.GetValue());
   }
 
-  public sealed class CorStringValueRole(ICorDebugStringValue value) : IStringValueRole
+  public sealed class CorStringValueRole(ICorDebugStringValue value, Func<IValueRole> objectRole) : IStringValueRole
   {
+    public IValueRole AsObject() => objectRole();
+
     public string GetString()
     {
       HResultsEx.AssertSucceeded(value.GetLength(out var length), "string.GetLength");
+      if (length == 0)
+        return "";
       var chars = new char[length];
       HResultsEx.AssertSucceeded(value.GetString(length, out var read, chars), "string.GetString");
       return new string(chars, 0, (int) read);

@@ -41,6 +41,8 @@ namespace Mono.Debugging.Backend.Values.ValueRoles
   public interface IStringValueRole : IValueRole
   {
     string GetString();
+    // The string as an object: its members are reached as any object's.
+    IValueRole AsObject();
   }
 
   public interface INullValueRole : IValueRole
