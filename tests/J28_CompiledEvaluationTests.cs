@@ -26,7 +26,7 @@ namespace Tests
 {
   public class J28_CompiledEvaluationTests
   {
-    // A compiler's code for expressions in Counter.Add, on a counter and in ComputeAsync, whose state machine C# can't
+    // A compiler's code for expressions in Counter.Add, on a counter (its field read through a member reference) and in ComputeAsync, whose state machine C# can't
     // name (Machine stands in). Beside the tests, it finds Debuggee.dll.
     private static IMetadataTypeInfo Compile()
     {
@@ -38,7 +38,7 @@ namespace Tests
         public static class Eval
         {
           public static int InAdd(Debuggee.Counter c, int value) => value * 2 + c.Count;
-          public static int OnCounter(Debuggee.Counter c) => c.Count * 3;
+          public static int OnCounter(Debuggee.Counter c) => c.Name != null ? c.Count * 3 : 0;
           public static int InComputeAsync(Machine m) => m.x + 1;
         }
         """)], references, new(OutputKind.DynamicallyLinkedLibrary)).Emit(image);

@@ -2,6 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection.Metadata.Ecma335;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.UI.Interop;
@@ -51,7 +52,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var pc = 0;
       int I4() { pc += 4; return BinaryPrimitives.ReadInt32LittleEndian(il.AsSpan(pc - 4)); }
       sbyte I1() => (sbyte) il[pc++];
-      bool IsTrue(object v) => v switch { bool b => b, ICorDebugReferenceValue r => r.GetValue() != 0, null => false, _ => Convert.ToInt64(v) != 0 };
+      bool IsTrue(object v) => v switch { bool b => b, ICorDebugValue r when r.QI<ICorDebugReferenceValue>() is { } reference => reference.GetValue() != 0, null => false, _ => Convert.ToInt64(v) != 0 };
       void Binary(string op) { var b = stack.Pop(); stack.Push(ClrArithmetic.Instance.Binary(op, stack.Pop(), b)); }
       while (true)
       {
@@ -134,7 +135,10 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var metadata = session.GetMetadataForModule(cls.GetModule());
       if (metadata.Assembly.Id != code.Id)
       {
-        var name = code.GetTypes().SelectMany(t => t.GetFields()).FirstOrDefault(f => f.Token.Value == token)?.Name ??
+        // A definition of the compiled code, or a reference (to the debuggee's type) known by its name.
+        var name = (code is MetadataAssembly { Reader: var reader } && token >> 24 == 0x0A
+                     ? reader.GetString(reader.GetMemberReference(MetadataTokens.MemberReferenceHandle((int) (token & 0xFFFFFF))).Name)
+                     : code.GetTypes().SelectMany(t => t.GetFields()).FirstOrDefault(f => f.Token.Value == token)?.Name) ??
           throw new InterpreterException($"The field 0x{token:X8} is not interpreted");
         HResultsEx.AssertSucceeded(cls.GetToken(out var typeToken), "GetToken");
         token = metadata.GetTypeInfoFromToken(new MetadataToken(typeToken)).GetFields().Single(f => f.Name == name).Token.Value;
