@@ -122,12 +122,13 @@ namespace Tests
       stop => Assert.Equal(new[] { "myElement0: 0", "[0]: 0", "[1]: 7", "[2]: 0", "[3]: 0" }, stop.Children(stop.Locals(1)[2])));
 
     [Fact]
-    public void J25_ReturnedValueLocationIsTheCallingLine() => Stopped("Debuggee.Counter", "Add", stop =>
+    // Echo is called in the middle of its statement, after counter.Add.
+    public void J25_ReturnedValueLocationIsTheCallingLine() => Stopped("Debuggee.Program", "Echo", stop =>
     {
       var returned = (IValueReference<ICorValue>) stop.Debug.Session.ReturnValueManager.ReturnValues.Single();
-      Assert.Equal("Add returned: 9", stop.Show(returned));
+      Assert.Equal("Echo returned: 4", stop.Show(returned));
       var location = stop.Debug.Session.Components.Resolve<CorValueLocations>().GetValueLocation(new Value<ICorValue>(returned), stop.Debug.Session.Lifetime);
-      Assert.Equal(("Debuggee.Counter.Add", Line("var total = counter.Add")), (location.MethodName, location.Line));
+      Assert.Equal(("Debuggee.Program.Echo", Line("var total = counter.Add")), (location.MethodName, location.Line));
     }, stepOut: true);
   }
 }

@@ -34,17 +34,19 @@ namespace Mono.Debugging.Win32.Values
 
   public static class CorReturnValues
   {
-    // After a step out of a call, the value it returned as the caller holds it while standing at the return address,
-    // whose IL offset is the call's.
+    // After a step out of a call, the value it returned as the caller holds it. The runtime may report the caller's IP
+    // approximately, at the start of the call's statement: the call that returned is the first from the IP on whose
+    // return value the runtime gives.
     public static void Record(CorDebuggerSession session, ICorDebugThread thread, IStackFrame topFrame)
     {
       if (thread.GetActiveFrame()?.QI<ICorDebugILFrame>() is not { } frame || frame.QI<ICorDebugILFrame3>() is not { } frame3)
         return;
       var ip = frame.GetIPAndMappingResult().IP;
       var function = frame.GetFunction();
-      var call = function.EnumerateILInstructions(0, ip + 1).LastOrDefault();
-      if (call is not { Code.Value: OpcodeValue.Call or OpcodeValue.CallVirt, Operand: MetadataToken token } || call.Offset != ip ||
-          frame3.GetReturnValueForILOffset((uint) call.Offset, out var value) < 0)
+      ICorDebugValue value = null;
+      var call = function.EnumerateILInstructions(ip, uint.MaxValue).FirstOrDefault(i =>
+        i is { Code.Value: OpcodeValue.Call or OpcodeValue.CallVirt, Operand: MetadataToken } && frame3.GetReturnValueForILOffset((uint) i.Offset, out value) >= 0);
+      if (call is not { Operand: MetadataToken token })
         return;
       var method = session.GetMetadataForModule(function.GetModule())?.GetMethodFromToken(token)?.Method;
       var symbols = session.GetModuleSymbols(function.GetModule())?.GetSymbolMethod(function, SymbolsSourceType.Default);
