@@ -1,10 +1,13 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection.Metadata;
 using System.Threading.Tasks;
 using Autofac;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Lifetimes;
 using Mono.Debugging.Client;
 using Mono.Debugging.Win32.Evaluation.TreeVisitor;
+using Mono.Debugging.Win32.Utils;
 using Xunit;
 
 namespace Tests
@@ -28,6 +31,10 @@ namespace Tests
       bool? Disabled(ICorDebugFunction5 f) => f.AreOptimizationsDisabled(out var disabled) == 0 ? disabled : null;
 
       Assert.True(session.QueuedTasks.Invoke(() => Disabled(Break("IsNullOrWhiteSpace"))));
+      // where a module's DebuggableAttribute can't be read: symbols make user code, none external code, not loaded unknown
+      var external = session.Components.Resolve<CorExternalCodeInfoProvider>();
+      Assert.Equal([ExternalCodeInfo.UserCode, ExternalCodeInfo.ExternalCode, ExternalCodeInfo.Unknown],
+        new[] { "Debuggee", "System.Private.CoreLib", "Absent" }.Select(name => external.GetExternalCodeInfoUsingAssembly(new AssemblyNameInfo(name))));
 
       // placed while running, in a hit handler (a process that really runs refuses it: 0x80131302)
       var queued = new TaskCompletionSource<(ICorDebugFunction5, bool?)>();

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Reflection.Metadata;
 using JetBrains.Lifetimes;
 using JetBrains.Util;
@@ -11,12 +10,10 @@ namespace Mono.Debugging.Client
   // User code is the code of the assemblies that have symbols next to them; the rest of the frames are external.
   public abstract class ExternalCodeInfoProvider<TFrame, TType>
   {
-    private readonly ConcurrentDictionary<string, ExternalCodeInfo> myAssemblies = new();
-
     public abstract ExternalCodeInfo GetFrameInfo(TFrame frame);
 
-    public ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) =>
-      assemblyName == null ? ExternalCodeInfo.Unknown : (myAssemblies.TryGetValue(assemblyName.Name, out var info) ? info : ExternalCodeInfo.Unknown);
+    // An assembly that isn't loaded is unknown.
+    public abstract ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName);
   }
 
   // Calls into the debuggee's helper methods (e.g. to find a delegate's target) from a stopped frame.

@@ -1,6 +1,9 @@
+using System.Linq;
+using System.Reflection.Metadata;
 using JetBrains.Debugger.CorApi.ComInterop;
 using Mono.Debugging.Autofac;
 using Mono.Debugging.Client;
+using Mono.Debugging.Win32.CorAppDomainsInfo;
 using Mono.Debugging.Win32.Frames;
 
 namespace Mono.Debugging.Win32.Utils
@@ -18,9 +21,15 @@ namespace Mono.Debugging.Win32.Utils
       var module = frame?.GetFunctionSafe()?.GetModule();
       if (module == null)
         return ExternalCodeInfo.Unknown;
-      return mySession.AppDomainsManager.GetOrCreateModuleInfo(module).Symbols != null
-        ? ExternalCodeInfo.UserCode
-        : ExternalCodeInfo.ExternalCode;
+      return Of(mySession.AppDomainsManager.GetOrCreateModuleInfo(module));
     }
+
+    // An assembly is judged as its loaded module is.
+    public override ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) => Of(mySession.AppDomainsManager.GetAllAppDomains()
+      .SelectMany(domain => domain.GetAllModules())
+      .FirstOrDefault(info => assemblyName != null && info.Metadata?.MetadataAssembly.AssemblyName?.Name == assemblyName.Name));
+
+    private static ExternalCodeInfo Of(CorModuleInfo info) =>
+      info == null ? ExternalCodeInfo.Unknown : info.Symbols != null ? ExternalCodeInfo.UserCode : ExternalCodeInfo.ExternalCode;
   }
 }
