@@ -71,6 +71,11 @@ namespace Tests
         $"Debuggee.Program.Main Program.cs:{Line("total += new Frames().Outer(3)")}",
       }, stop.Frames.Select(f => (StackFrameProperties) provider.GetFrameProperties(f, new FramePropertiesCalculationOptions(default)))
         .Select(p => $"{p.NamespaceName}.{p.Type.Split('.').Last()}.{p.Function} {Path.GetFileName(p.SourceLocation?.FileName.OriginUrl)}:{p.SourceLocation?.Line}"));
+      // what the call stack shows of the frame beside its location
+      var inner = (StackFrameProperties) provider.GetFrameProperties(stop.Frames[0], new FramePropertiesCalculationOptions(default));
+      var token = stop.Debug.Module().Metadata.MetadataAssembly.GetTypeInfoFromQualifiedName("Debuggee.Frames").GetMethods().Single(m => m.Name == "Inner").Token.Value;
+      Assert.Equal(("Debuggee.dll", "Managed", StackFrameOrigin.User, StackFrameKind.IL, false, token),
+        (Path.GetFileName(inner.ModuleName), inner.Module, inner.Origin, inner.Kind, inner.IsHidden, inner.Token));
       var range = provider.GetFrameRange(stop.Frames[0], new FramePropertiesCalculationOptions(default)).Value;
       Assert.Equal((Line("public int Inner") + 1, Line("return y;") + 1), (range.StartLine, range.EndLine));
     }, nextLines: 1);

@@ -106,6 +106,12 @@ namespace Mono.Debugging.Backend.CallStacks
     public string Function { get; } = function;
     public string Type { get; } = type;
     public string NamespaceName { get; } = namespaceName;
+    public StackFrameOrigin Origin { get; } = origin;
+    public string Module { get; } = module;
+    public string ModuleName { get; } = moduleName;
+    public StackFrameKind Kind { get; } = kind;
+    public bool IsHidden { get; } = isHidden;
+    public uint Token { get; } = token;
     public IReadOnlyList<string> ExtraPresentation { get; set; } = Array.Empty<string>();
   }
 
