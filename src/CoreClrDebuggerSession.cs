@@ -45,7 +45,7 @@ namespace Mono.Debugging.Win32
       if (IsDumpDebug)
       {
         Options.DebugKind = DebuggerOptions.DebugKind.VMLessSymbols;
-        var dump = SosHost.GetDataTarget();
+        var dump = SosHost.GetDataTarget() ?? throw new DebuggerStartupException(new FileNotFoundException($"Could not open the dump {DumpLocation}"), true);
         var clr = dump.ClrVersions[0];
         SetICorDebugProcess(new ClrDebugging.ClrDebugging().OpenVirtualProcess(dump.DataReader, clr,
           new DumpBinaryLocator(Path.GetDirectoryName(clr.ModuleInfo.FileName)), Lifetime));

@@ -62,6 +62,9 @@ namespace Tests
       var dump = Path.GetTempFileName();
       try
       {
+        using (var missing = new DebugSession())
+          Assert.Throws<DebuggerStartupException>(() => missing.Session.Run(new DebuggerStartInfo { DumpLocation = dump + ".absent" }));
+
         using var live = new DebugSession();
         var child = live.StartDebuggee();
         live.Session.AttachToProcess(child.Id);
