@@ -26,8 +26,8 @@ namespace Tests
 {
   public class J28_CompiledEvaluationTests
   {
-    // A compiler's code for expressions in Counter.Add, on a counter (its field read through a member reference) and in ComputeAsync, whose state machine C# can't
-    // name (Machine stands in). Beside the tests, it finds Debuggee.dll.
+    // A compiler's code for expressions in Counter.Add, on a counter (its field read through a member reference) and in
+    // ComputeAsync, whose state machine C# can't name (Machine stands in). Beside the tests, it finds Debuggee.dll.
     private static IMetadataTypeInfo Compile()
     {
       var references = new[] { "System.Private.CoreLib", "System.Runtime", "Debuggee" }

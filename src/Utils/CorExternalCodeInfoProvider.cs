@@ -25,9 +25,9 @@ namespace Mono.Debugging.Win32.Utils
     }
 
     // An assembly is judged as its loaded module is.
-    public override ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) => Of(mySession.AppDomainsManager.GetAllAppDomains()
-      .SelectMany(domain => domain.GetAllModules())
-      .FirstOrDefault(info => assemblyName != null && info.Metadata?.MetadataAssembly.AssemblyName?.Name == assemblyName.Name));
+    public override ExternalCodeInfo GetExternalCodeInfoUsingAssembly(AssemblyNameInfo assemblyName) => assemblyName == null ? ExternalCodeInfo.Unknown
+      : Of(mySession.AppDomainsManager.GetAllAppDomains().SelectMany(domain => domain.GetAllModules())
+        .FirstOrDefault(info => info.Metadata?.MetadataAssembly.AssemblyName?.Name == assemblyName.Name));
 
     private static ExternalCodeInfo Of(CorModuleInfo info) =>
       info == null ? ExternalCodeInfo.Unknown : info.Symbols != null ? ExternalCodeInfo.UserCode : ExternalCodeInfo.ExternalCode;

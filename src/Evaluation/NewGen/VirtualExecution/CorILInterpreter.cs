@@ -2,7 +2,7 @@ using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Metadata.Ecma335;
+using System.Reflection.Metadata;
 using JetBrains.Debugger.CorApi.ComInterop;
 using JetBrains.Metadata.Reader.API;
 using JetBrains.UI.Interop;
@@ -136,8 +136,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       if (metadata.Assembly.Id != code.Id)
       {
         // A definition of the compiled code, or a reference (to the debuggee's type) known by its name.
-        var name = (code is MetadataAssembly { Reader: var reader } && token >> 24 == 0x0A
-                     ? reader.GetString(reader.GetMemberReference(MetadataTokens.MemberReferenceHandle((int) (token & 0xFFFFFF))).Name)
+        var name = (code is MetadataAssembly { Reader: var reader } && new MetadataToken(token) is { Table: MetadataTokenType.MemberRef, Handle: var handle }
+                     ? reader.GetString(reader.GetMemberReference((MemberReferenceHandle) handle).Name)
                      : code.GetTypes().SelectMany(t => t.GetFields()).FirstOrDefault(f => f.Token.Value == token)?.Name) ??
           throw new InterpreterException($"The field 0x{token:X8} is not interpreted");
         HResultsEx.AssertSucceeded(cls.GetToken(out var typeToken), "GetToken");
