@@ -92,6 +92,7 @@ namespace Mono.Debugging.Win32
         switch (dataTarget.ClrVersions.Length)
         {
           case 0:
+            dataTarget.Dispose();
             throw new InvalidOperationException("Data target contains no CLR data");
           case 1:
             break;
@@ -100,7 +101,16 @@ namespace Mono.Debugging.Win32
             break;
         }
 
-        var clrRuntime = GetRuntime(dataTarget);
+        ClrRuntime clrRuntime;
+        try
+        {
+          clrRuntime = GetRuntime(dataTarget);
+        }
+        catch
+        {
+          dataTarget.Dispose();
+          throw;
+        }
         var clrRuntimeType = clrRuntime.GetType();
 
         // The method locator is reached by reflection through a non-public instance method, so its

@@ -89,8 +89,9 @@ namespace Mono.Debugging.Win32
         GetPipeName(incrementalNamedPipeIdPostfix),
         PipeDirection.In))
       {
-        // Connect has no timeout; only the outer wait limits how long it blocks.
-        streamReader.Connect();
+        // Connect gives up after the same limit, so a launcher that never connects frees this
+        // thread and debugging is disabled again.
+        streamReader.Connect(TimeOutMs);
         LogEx.Trace(logger)?.Log("Connected successfully");
 
         // Reads with a single call into a 42-byte buffer; text is UTF-16, so at most 21 characters

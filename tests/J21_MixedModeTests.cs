@@ -77,6 +77,25 @@ namespace Tests
       // Of the threads the native side reports, those the runtime knows are not tracked as native.
       session.QueuedTasks.Invoke(() => { tracker.OnThreadsChange(Created(workerId)); tracker.OnThreadsChange(Created(4242)); });
       Assert.Equal(new long[] { 4242 }, session.QueuedTasks.Invoke(() => tracker.GetNativeThreads().ToArray()));
+
+      // An in-band event the native side holds is continued only after each event postponed meanwhile has been handed over.
+      ((MixedModeDebuggerWorkerOptions) session.Components.Resolve<IMixedModeDebuggerWorkerOptions>()).IsMixedModeEnabled = true;
+      session.QueuedTasks.Invoke(() => session.MixedModeHost.AsCor().SetUpMixedMode());
+      var events = new MixedModeEventsProcessingThread(session, channel, tracker);
+      var accessViolation = new DEBUG_EVENT { dwDebugEventCode = (uint) DebugEventCode.EXCEPTION_DEBUG_EVENT };
+      accessViolation.u.Exception.ExceptionRecord.ExceptionCode = 0xC0000005;
+      events.AddWindowsEvent(accessViolation, false);
+      events.AddWindowsEvent(Exited(1), true);
+      events.AddWindowsEvent(Exited(2), true);
+      events.AddLLDBContinueFromDebugEvent();
+      events.AddLLDBContinueFromDebugEvent();
+      events.AddWindowsEvent(Exited(3), true);
+      events.AddLLDBContinueFromDebugEvent();
+      Assert.Equal(new uint[] { 0, 1, 2, 3 }, Enumerable.Range(0, 4).Select(_ => channel.Written().dwThreadId).ToArray());
+      session.QueuedTasks.Invoke(() => { });
+      Assert.False(session.IsRunning);
+      events.AddLLDBContinueFromDebugEvent();
+      Assert.True(SpinWait.SpinUntil(() => session.IsRunning, DebugSession.Timeout));
     }
 
     [Fact]
@@ -127,6 +146,9 @@ namespace Tests
     private static DEBUG_EVENT Created(uint threadId) =>
       new() { dwDebugEventCode = (uint) DebugEventCode.CREATE_THREAD_DEBUG_EVENT, dwThreadId = threadId };
 
+    private static DEBUG_EVENT Exited(uint threadId) =>
+      new() { dwDebugEventCode = (uint) DebugEventCode.EXIT_THREAD_DEBUG_EVENT, dwThreadId = threadId };
+
     // A session built by the container with mixed mode on.
     private static CoreClrDebuggerSession MixedModeSession(Lifetime lifetime)
     {
@@ -141,12 +163,17 @@ namespace Tests
       private static long ourId = Environment.ProcessId * 1000L;
       private readonly BlockingCollection<Request> myRequests = new();
       public readonly BlockingCollection<object> Answers = new();
+      private readonly BlockingCollection<DEBUG_EVENT> myWritten = new();
 
       public Channel() : base(Interlocked.Increment(ref ourId)) { }
 
       public void Send(Request request) => myRequests.Add(request);
 
       public object Answer() => Answers.TryTake(out var answer, DebugSession.Timeout) ? answer : throw new TimeoutException();
+
+      public DEBUG_EVENT Written() => myWritten.TryTake(out var written, DebugSession.Timeout) ? written : throw new TimeoutException();
+
+      public override void WriteEventToBeProcessedByLldb(DEBUG_EVENT @event) => myWritten.Add(@event);
 
       public override Request? GetLLDBRequest() => myRequests.TryTake(out var request, 100) ? request : null;
 

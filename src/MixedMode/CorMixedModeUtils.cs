@@ -122,8 +122,10 @@ namespace Mono.Debugging.Win32.MixedMode
         // DuplicateHandle takes the target process handle as its third argument, so the handle is
         // duplicated from this process into the lldb process. The resulting value is only valid
         // inside that process.
-        void* source = (void*) Process.GetProcessById((int) lldbPid).Handle;
-        IntPtr handle1 = Process.GetCurrentProcess().Handle;
+        using var lldbProcess = Process.GetProcessById((int) lldbPid);
+        using var currentProcess = Process.GetCurrentProcess();
+        void* source = (void*) lldbProcess.Handle;
+        IntPtr handle1 = currentProcess.Handle;
         void* lpTargetHandle;
         // DUPLICATE_SAME_ACCESS makes the copy keep the source handle's access rights, so the
         // access mask of 0 is ignored. On failure the Win32 error code is put into the thrown

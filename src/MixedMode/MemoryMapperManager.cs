@@ -95,6 +95,10 @@ namespace Mono.Debugging.Win32.MixedMode {
 
     public void Dispose() {
       myMemMapFile.Dispose();
+      myAskContextMemoryMappedFile.Dispose();
+      myCorDebugEventAvailable.Dispose();
+      myAskContextEvent.Dispose();
+      myAnswerContextEvent.Dispose();
     }
   }
 }

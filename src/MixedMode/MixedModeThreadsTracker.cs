@@ -80,15 +80,9 @@ public class MixedModeThreadsTracker
 			if (threadIds is not null && !threadIds.Contains(threadId))
 				continue;
 
-			// SuspendThread returns the previous suspend count, so 0 means this call was the only
-			// suspension.
+			// SuspendThread returns the previous suspend count; every suspension made here is listed,
+			// so restoring undoes exactly it.
 			uint suspendResult = Kernel32Dll.SuspendThread((void*)handle);
-			if (suspendResult == 0)
-			{
-				//has not been suspended
-				Kernel32Dll.ResumeThread((void*)handle);
-				continue;
-			}
 
 			// uint.MaxValue is the failure value of SuspendThread.
 			if (suspendResult == uint.MaxValue)

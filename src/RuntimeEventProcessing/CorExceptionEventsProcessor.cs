@@ -470,10 +470,10 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
 			// and FileNotFoundException for a FileNotFoundException, IndexOf gives 2, 1 and 0, so
 			// the FileNotFoundException catchpoint goes first. An unlisted name sorts last.
 			return breakpoints
-				.Where(cp => cp.Enabled && (cp.IncludeSubclasses && exceptions.Contains(cp.ExceptionName.NormalizeTypeName()) || exceptions[0] == cp.ExceptionName))
+				.Where(cp => cp.Enabled && (cp.IncludeSubclasses && exceptions.Contains(cp.ExceptionName.NormalizeTypeName()) || exceptions[0] == cp.ExceptionName.NormalizeTypeName()))
 				.OrderBy(cp =>
 				{
-					var i = exceptions.IndexOf(cp.ExceptionName);
+					var i = exceptions.IndexOf(cp.ExceptionName.NormalizeTypeName());
 					return i < 0
 						? int.MaxValue
 						: i;

@@ -64,7 +64,7 @@ namespace Mono.Debugging.Win32.Snapshot
                 default:
                     // Only IL, native and internal frames can be captured. Any other frame type
                     // throws.
-                    throw new ArgumentException("Unknown type of ICorFrame: " + frame.GetType().Name);
+                    throw new ArgumentException("Unknown type of ICorFrame: " + corFrame.GetType().Name);
 
             }
         }

@@ -47,7 +47,7 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
 			}
 			else if (mySetThreadStateLLDBCommand.NeedsHandling())
 			{
-				var finished = new ManualResetEvent(initialState: false);
+				using var finished = new ManualResetEvent(initialState: false);
 				// Handling, scheduled continue and queuing the continue happen in this order on
 				// the main thread before the pending state command is cleared.
 				mySession.QueuedTasks.QueueRuntimeEventToMainThread(nameof(ContinueDebugEventLLDBCommand), () =>

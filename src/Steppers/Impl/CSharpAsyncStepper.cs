@@ -113,6 +113,7 @@ public class CSharpAsyncStepper : IBreakpointHandler,
               var ilCode = function?.GetILCode();
               if (ilCode != null)
               {
+                myAsyncResumeBreakpoint?.Activate(false);
                 HResultsEx.AssertSucceeded(ilCode.CreateBreakpoint((uint)resumeOffset, out myAsyncResumeBreakpoint), "Can't set resume breakpoint");
                 myAsyncResumeBreakpoint!.Activate(true);
                 // The state machine id is captured before continuing so the resume hit can be
@@ -240,6 +241,7 @@ public class CSharpAsyncStepper : IBreakpointHandler,
 
       var function = module.GetFunctionFromToken(notifyWaitCompletion.Token.Value);
       myLogger.Trace($"Set breakpoint {function}");
+      myTaskNotifyWaitBreakpoint?.Activate(false);
       HResultsEx.AssertSucceeded(function.CreateBreakpoint(out myTaskNotifyWaitBreakpoint), "Can't activate task wait breakpoint");
       myTaskNotifyWaitBreakpoint.Activate(true);
 

@@ -35,5 +35,5 @@ internal class CorThisReference : CorArgumentReferenceBase
 
   public override ValueOriginKind OriginKind => ValueOriginKind.Context;
 
-  public override ValueFlags DefaultFlags => ValueFlags.CanSetValue;
+  public override ValueFlags DefaultFlags => ValueFlags.IsReadOnly;
 }

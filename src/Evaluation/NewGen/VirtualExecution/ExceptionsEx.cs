@@ -244,6 +244,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         if (corDebugFrame == null)
         {
           builder.AppendLine("<Null frame>");
+          i++;
           continue;
         }
 
@@ -251,6 +252,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         if (corDebugFunction == null)
         {
           builder.AppendLine("<Can't get function>");
+          i++;
           continue;
         }
 
@@ -260,8 +262,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         var methodMetadata = CorMetadataUtil.GetMetadataMethod(session, corDebugModule, methodToken) ??
                              throw new InvalidOperationException("Can't get method metadata");
 
-        // The last-frame test counts every frame, including null frames and frames without a
-        // function, while i counts only frames that get this far.
+        // i is the frame's index, null frames and frames without a function counted too.
         AppendStackFrame(builder, session, methodMetadata, i == corDebugFrames.Count - 1, false, _ =>
         {
           var srcLocation = GetFrameSrcLocation(session, corDebugFrame, session.DebugKind);
