@@ -87,23 +87,23 @@ namespace Mono.Debugging.Win32
       public (DataTarget dataTarget, ClrRuntime clrRuntime, IAbstractMethodLocator methodLocator) Initialize()
       {
         var dataTarget = Start();
-        // Zero runtimes is an error; with several, only a warning is logged and the first one is
-        // used.
-        switch (dataTarget.ClrVersions.Length)
-        {
-          case 0:
-            dataTarget.Dispose();
-            throw new InvalidOperationException("Data target contains no CLR data");
-          case 1:
-            break;
-          default:
-            myLogger.Warn("Data target contains multiple runtimes");
-            break;
-        }
-
         ClrRuntime clrRuntime;
+        // A target that gives no runtime is released before the error goes on.
         try
         {
+          // Zero runtimes is an error; with several, only a warning is logged and the first one is
+          // used.
+          switch (dataTarget.ClrVersions.Length)
+          {
+            case 0:
+              throw new InvalidOperationException("Data target contains no CLR data");
+            case 1:
+              break;
+            default:
+              myLogger.Warn("Data target contains multiple runtimes");
+              break;
+          }
+
           clrRuntime = GetRuntime(dataTarget);
         }
         catch

@@ -92,7 +92,7 @@ namespace Tests
       events.AddWindowsEvent(Exited(3), true);
       events.AddLLDBContinueFromDebugEvent();
       Assert.Equal(new uint[] { 0, 1, 2, 3 }, Enumerable.Range(0, 4).Select(_ => channel.Written().dwThreadId).ToArray());
-      session.QueuedTasks.Invoke(() => { });
+      session.QueuedTasks.Invoke(() => { }); // what the events thread queued for the main thread has run
       Assert.False(session.IsRunning);
       events.AddLLDBContinueFromDebugEvent();
       Assert.True(SpinWait.SpinUntil(() => session.IsRunning, DebugSession.Timeout));
