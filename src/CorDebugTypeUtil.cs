@@ -82,7 +82,7 @@ namespace Mono.Debugging.Win32 {
 
       var corCall = new CorNewObjectNoConstructorCall(session, debugClass, typeArgs, stackFrame.CallStack.Thread, options, eval);
 
-      return session.RuntimeInvoke(stackFrame, (CorCall)corCall, options);
+      return session.RuntimeInvoke(stackFrame, corCall, options);
     }
   }
 }

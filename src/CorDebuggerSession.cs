@@ -613,7 +613,7 @@ namespace Mono.Debugging.Win32
       }
       finally
       {
-        Logger.Trace("RuntimeInvoke" + (StringUtil.IsNullOrEmpty(s) ? "Completed" : string.Format("FAILED[{0}]", (object) s)) + ".");
+        Logger.Trace("RuntimeInvoke" + (StringUtil.IsNullOrEmpty(s) ? "Completed" : string.Format("FAILED[{0}]", s)) + ".");
       }
     }
 
@@ -635,17 +635,17 @@ namespace Mono.Debugging.Win32
     public ICorDebugValue NewString(IStackFrame frame, IValueFetchOptions options, ICorDebugEval corEval, string value)
     {
       return NewSpecialObject(
-        (CorCall) new CorNewStringCall(this, value, frame.CallStack.Thread, options, corEval));
+        new CorNewStringCall(this, value, frame.CallStack.Thread, options, corEval));
     }
 
     public ICorDebugValue NewArray(CorDebuggerSession session, CorElementType elemType, [CanBeNull] ICorDebugClass corElemClass, int size, IThread thread, ICorDebugEval eval, IValueFetchOptions options)
     {
-      return NewSpecialObject((CorCall) new CorNewArrayCall(session, elemType, corElemClass, size, thread, options, eval));
+      return NewSpecialObject(new CorNewArrayCall(session, elemType, corElemClass, size, thread, options, eval));
     }
 
     public ICorDebugValue NewParametrizedArray(CorDebuggerSession session, ICorDebugType elemType, int size, IThread thread, ICorDebugEval eval, IValueFetchOptions options)
     {
-      return NewSpecialObject((CorCall) new CorNewParametrizedArrayCall(session, elemType, size, thread, options, eval));
+      return NewSpecialObject(new CorNewParametrizedArrayCall(session, elemType, size, thread, options, eval));
     }
 
     public ICorDebugValue NewObjectNoCtor(ICorDebugClass corDebugClass, ICorThread corThread, ICorDebugType[] typeArgs = null)
@@ -654,7 +654,7 @@ namespace Mono.Debugging.Win32
       // Target invokes are forced on for a clone of the options, so creating the object never
       // depends on the current setting.
       var options = Options.EvaluationOptions.MutableCloneWith(x => x.AllowTargetInvoke = true);
-      return NewSpecialObject((CorCall) new CorNewObjectNoConstructorCall(
+      return NewSpecialObject(new CorNewObjectNoConstructorCall(
             this,
             corDebugClass,
             typeArgs ?? Array.Empty<ICorDebugType>(),
@@ -677,7 +677,7 @@ namespace Mono.Debugging.Win32
     protected override void OnSetNextStatement(long threadId, IVirtualPathSymbolManager pathSymbolManager, int line, int column, ref bool raiseNotification)
     {
       CorDebugUtil.AssertMTA();
-      IThread<ICorThread> iCorThread = ThreadsManager.GetThreadById(threadId) ?? throw new InvalidOperationException(string.Format("No thread with id {0}", (object) threadId));
+      IThread<ICorThread> iCorThread = ThreadsManager.GetThreadById(threadId) ?? throw new InvalidOperationException(string.Format("No thread with id {0}", threadId));
       var (icorDebugILFrame, symbolMethod) = iCorThread.Thread.CorDebugThread.GetActiveFrameInformation(this);
       ICorDebugModule module = icorDebugILFrame.GetFunction().GetModule();
       CorModuleInfo moduleInfo = AppDomainsManager.GetOrCreateModuleInfo(module);
@@ -694,7 +694,7 @@ namespace Mono.Debugging.Win32
     protected override int OnSetNextStatement(long threadId, int ilOffset, ref bool raiseNotification)
     {
       CorDebugUtil.AssertMTA();
-      IThread<ICorThread> iCorThread = ThreadsManager.GetThreadById(threadId) ?? throw new InvalidOperationException(string.Format("No thread with id {0}", (object) threadId));
+      IThread<ICorThread> iCorThread = ThreadsManager.GetThreadById(threadId) ?? throw new InvalidOperationException(string.Format("No thread with id {0}", threadId));
       var (icorDebugILFrame, _) = iCorThread.Thread.CorDebugThread.GetActiveFrameInformation(this);
       SetIp(ilOffset, icorDebugILFrame, iCorThread.Thread, false, ref raiseNotification);
       return ilOffset;
@@ -857,7 +857,7 @@ namespace Mono.Debugging.Win32
       if (coreLibModuleSafe != null)
         return coreLibModuleSafe;
       string name = appDomain.GetName();
-      throw new InvalidOperationException(string.Format("Could not find corelib module for appdomain {0}", (object) name));
+      throw new InvalidOperationException(string.Format("Could not find corelib module for appdomain {0}", name));
     }
 
     [CanBeNull]

@@ -16,7 +16,7 @@ namespace Mono.Debugging.Win32
     public static ICorDebugEval CreateEval(this IStackFrame<ICorFrame> stackFrame)
     {
       // Evals are created on the thread that owns the frame.
-      var corFrameAdapter = (CorFramePhysicalAdapter) ((IStackFrame) stackFrame).ToInternal().PhysicalAdapter;
+      var corFrameAdapter = (CorFramePhysicalAdapter) stackFrame.ToInternal().PhysicalAdapter;
 
       return corFrameAdapter.Thread.CreateEval();
     }
