@@ -561,7 +561,7 @@ namespace Mono.Debugging.Win32
     public ICorDebugValue RuntimeInvoke(IStackFrame stackFrame, CorCall callArg, IValueFetchOptions options)
     {
       options.AssertTargetInvokeAllowed();
-      string s = null;
+      string failedExceptionType = null;
       try
       {
         var asyncResult = AsyncOperationManager.Invoke(callArg, options.EvaluationTimeout);
@@ -603,7 +603,7 @@ namespace Mono.Debugging.Win32
           .OfType<COMException>().FirstOrDefault();
         if (comException != null)
         {
-          s = ex.GetType().Name;
+          failedExceptionType = ex.GetType().Name;
           var evalEx = CorDebugUtil.TryConvertToEvalException(comException);
           if (evalEx != null)
             throw evalEx;
@@ -613,7 +613,7 @@ namespace Mono.Debugging.Win32
       }
       finally
       {
-        Logger.Trace("RuntimeInvoke" + (StringUtil.IsNullOrEmpty(s) ? "Completed" : string.Format("FAILED[{0}]", s)) + ".");
+        Logger.Trace("RuntimeInvoke" + (StringUtil.IsNullOrEmpty(failedExceptionType) ? "Completed" : string.Format("FAILED[{0}]", failedExceptionType)) + ".");
       }
     }
 
@@ -708,7 +708,7 @@ namespace Mono.Debugging.Win32
       ref bool raiseNotification)
     {
       ICorDebugThread thread = ourThread.CorDebugThread;
-      Func<ICorDebugILFrame> func = () => thread.GetActiveFrame().QI<ICorDebugILFrame>().NotNull("Active frame must not be null");
+      Func<ICorDebugILFrame> getActiveIlFrame = () => thread.GetActiveFrame().QI<ICorDebugILFrame>().NotNull("Active frame must not be null");
 
       var (previousIL, _) = activeIlFrame.GetIPAndMappingResult();
       int result = activeIlFrame.SetIP((uint) ilOffset);
@@ -717,14 +717,14 @@ namespace Mono.Debugging.Win32
       if (result == -2146233549)
       {
         CorExceptionEventsProcessor.UnwindThreadException(thread);
-        result = func().SetIP((uint) ilOffset);
+        result = getActiveIlFrame().SetIP((uint) ilOffset);
         raiseNotification = true;
       }
       if (result.FAILED())
         throw new NotSupportedException(CorDebugUtil.GetSetIPErrorMessage(result));
       // The frame is fetched again because SetIP may have replaced it. The handle and timestamp
       // reset follows, since earlier values are no longer valid.
-      EventProcessor.FrameIPChanged(new FrameIPChangeArg(thread, func(), (int) previousIL, ilOffset));
+      EventProcessor.FrameIPChanged(new FrameIPChangeArg(thread, getActiveIlFrame(), (int) previousIL, ilOffset));
       ResetTimeStampHandlesAndThreads();
       // an unwind's continue forgot the active thread
       ThreadsManager.SetActiveThread(ourThread);
@@ -830,9 +830,9 @@ namespace Mono.Debugging.Win32
           continue;
         }
 
-        string str = enabled ? "enabled" : "disabled";
+        string state = enabled ? "enabled" : "disabled";
         
-        Logger.Trace($"CustomNotification for {coreModuleInfo.Module.GetNameSafe()} {str}");
+        Logger.Trace($"CustomNotification for {coreModuleInfo.Module.GetNameSafe()} {state}");
         CorProcess.SetEnableCustomNotification(iCorDebugClass, enabled);
       }
     }

@@ -47,10 +47,10 @@ namespace Mono.Debugging.Win32 {
     public static ICorDebugValue CopyStructFromMemory([NotNull] this CorDebuggerSession corDebuggerSession, long address, [NotNull] IStackFrame frame, [NotNull] IMetadataTypeLite structType, [NotNull] IValueFetchOptions options) {
       // The struct type is reified in the frame's app domain so the new value belongs to the same
       // domain as the frame.
-      var structType1 = (CorReifiedType)corDebuggerSession.TypeUniverse.GetReifiedType(frame.GetAppDomainId(), structType);
+      var reifiedStructType = (CorReifiedType)corDebuggerSession.TypeUniverse.GetReifiedType(frame.GetAppDomainId(), structType);
       // The value is allocated without running a constructor, because its bytes are overwritten
       // right after.
-      var structCorValue = structType1.CorType.NewObjectNoConstructor((IStackFrame<ICorFrame>)frame, corDebuggerSession, options);
+      var structCorValue = reifiedStructType.CorType.NewObjectNoConstructor((IStackFrame<ICorFrame>)frame, corDebuggerSession, options);
       
       // The struct's contents are copied from target memory at the given address. A failed read
       // throws instead of returning a half-filled value.

@@ -123,8 +123,8 @@ namespace Mono.Debugging.Win32
                     // The index points at the first call at or after the IP, or equals the count
                     // if none is left. For example, calls at offsets 5 and 12 with the IP at 8
                     // give index 1.
-                    var currentIp = elements.FirstOrDefault(el => el.Offset >= ipCopy);
-                    var index = currentIp != null ? elements.IndexOf(currentIp) : elements.Count;
+                    var currentElement = elements.FirstOrDefault(el => el.Offset >= ipCopy);
+                    var index = currentElement != null ? elements.IndexOf(currentElement) : elements.Count;
 
                     // With an approximate mapping the index moves one further, but never past the
                     // last element.

@@ -10,25 +10,25 @@ namespace Mono.Debugging.Win32
     /// </summary>
     public record TypeModuleTokenPair : IEquatable<TypeModuleTokenPair>
     {
-        private readonly MetadataToken tokenType;
-        private readonly AssemblyId tokenModule;
+        private readonly MetadataToken typeToken;
+        private readonly AssemblyId moduleToken;
 
         public TypeModuleTokenPair(MetadataToken TypeToken, AssemblyId ModuleToken)
         {
-            tokenType = TypeToken;
-            tokenModule = ModuleToken;
+            typeToken = TypeToken;
+            moduleToken = ModuleToken;
         }
 
         public MetadataToken TypeToken
         {
-            get => tokenType;
-            init => tokenType = value;
+            get => typeToken;
+            init => typeToken = value;
         }
 
         public AssemblyId ModuleToken
         {
-            get => tokenModule;
-            init => tokenModule = value;
+            get => moduleToken;
+            init => moduleToken = value;
         }
 
         public void Deconstruct(out MetadataToken TypeToken, out AssemblyId ModuleToken)

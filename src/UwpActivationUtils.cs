@@ -84,20 +84,20 @@ namespace Mono.Debugging.Win32
     [NotNull]
     private static PidTid RetrievePidTid(int incrementalNamedPipeIdPostfix, [NotNull] ILogger logger)
     {
-      using (var streamReader = new NamedPipeClientStream(
+      using (var pipeStream = new NamedPipeClientStream(
         ".",
         GetPipeName(incrementalNamedPipeIdPostfix),
         PipeDirection.In))
       {
         // Connect gives up after the same limit, so a launcher that never connects frees this
         // thread and debugging is disabled again.
-        streamReader.Connect(TimeOutMs);
+        pipeStream.Connect(TimeOutMs);
         LogEx.Trace(logger)?.Log("Connected successfully");
 
         // Reads with a single call into a 42-byte buffer; text is UTF-16, so at most 21 characters
         // arrive.
         var pidTidBytesArr = new byte[42];
-        streamReader.Read(pidTidBytesArr, 0, pidTidBytesArr.Length);
+        pipeStream.Read(pidTidBytesArr, 0, pidTidBytesArr.Length);
 
         LogEx.Trace(logger)?.Log("PidTid as raw bytes read :" + string.Join(" ", pidTidBytesArr));
 

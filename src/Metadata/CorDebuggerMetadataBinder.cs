@@ -82,9 +82,9 @@ namespace Mono.Debugging.Win32.Metadata
     public ISet<Debugger.Common.ManagedSymbols.IManagedImport> GetAvailableImports(IStackFrame stackFrame)
     {
       var token = StackFrameEx.GetFunction(stackFrame).GetToken();
-      var function = StackFrameEx.GetFunction(stackFrame).GetModule();
+      var module = StackFrameEx.GetFunction(stackFrame).GetModule();
 
-      var moduleInfo = myAppDomainsManager.GetOrCreateModuleInfo(function);
+      var moduleInfo = myAppDomainsManager.GetOrCreateModuleInfo(module);
       var symbolsMethod = moduleInfo.Symbols?.GetMethod(token);
       // A method without symbol data has no imports, so the empty set is returned.
       if (symbolsMethod == null)
