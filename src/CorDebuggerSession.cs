@@ -866,7 +866,7 @@ namespace Mono.Debugging.Win32
       CorAppDomainInfo appDomainInfo = AppDomainsManager.TryGetAppDomainInfo(appDomain);
       if (appDomainInfo == null)
         return null;
-      return CorAppDomainsInfoUntil.GetCorLibModule(appDomainInfo);
+      return CorAppDomainsInfoUtil.GetCorLibModule(appDomainInfo);
     }
 
     [NotNull]

@@ -126,7 +126,7 @@ namespace Mono.Debugging.Win32.CorAppDomainsInfo
       GetAppDomainInfoById(appDomainId)?.CorLib?.Metadata?.MetadataAssembly.AssemblyName?.Version;
   }
 
-  public static class CorAppDomainsInfoUntil
+  public static class CorAppDomainsInfoUtil
   {
     public static CorModuleInfo GetCorLibModule(CorAppDomainInfo appDomainInfo) => appDomainInfo.CorLib;
   }
