@@ -1,4 +1,4 @@
-// Namespaces that first-commit files import but that hold no type of their own here.
+// Namespaces that files import but that hold no type of their own here.
 namespace Mono.Debugging.Win32.ModulesCache { }
 namespace Mono.Debugging.Win32.MetadataLite { }
 namespace Mono.Debugging.Win32.Processes { }
