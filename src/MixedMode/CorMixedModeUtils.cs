@@ -20,7 +20,7 @@ namespace Mono.Debugging.Win32.MixedMode
 {
   public static class CorMixedModeUtils
   {
-    private static readonly ILogger ourMyLogger = Logger.GetLogger(typeof(CorMixedModeUtils));
+    private static readonly ILogger ourLogger = Logger.GetLogger(typeof(CorMixedModeUtils));
 
     /// <summary>
     /// Builds a native exception event for a thread stopped in managed code, using the full context
@@ -80,7 +80,7 @@ namespace Mono.Debugging.Win32.MixedMode
       debugEvent.dwThreadId = threadId;
       debugEvent.dwProcessId = processId;
       debugEvent.u.Exception.ExceptionRecord.ExceptionAddress = (void*)threadContext.GetIp();
-      ourMyLogger.Info($"Sending exception event to lldb, exception address is {threadContext.GetIp()}");
+      ourLogger.Info($"Sending exception event to lldb, exception address is {threadContext.GetIp()}");
       return debugEvent;
     }
 
@@ -124,13 +124,13 @@ namespace Mono.Debugging.Win32.MixedMode
         // inside that process.
         using var lldbProcess = Process.GetProcessById((int) lldbPid);
         using var currentProcess = Process.GetCurrentProcess();
-        void* source = (void*) lldbProcess.Handle;
-        IntPtr handle1 = currentProcess.Handle;
+        void* lldbProcessHandle = (void*) lldbProcess.Handle;
+        IntPtr currentProcessHandle = currentProcess.Handle;
         void* lpTargetHandle;
         // DUPLICATE_SAME_ACCESS makes the copy keep the source handle's access rights, so the
         // access mask of 0 is ignored. On failure the Win32 error code is put into the thrown
         // message.
-        if (Kernel32Dll.DuplicateHandle((void*) handle1, (void*) handle, source, &lpTargetHandle, 0U, 0, DUPLICATE.DUPLICATE_SAME_ACCESS).ToBool())
+        if (Kernel32Dll.DuplicateHandle((void*) currentProcessHandle, (void*) handle, lldbProcessHandle, &lpTargetHandle, 0U, 0, DUPLICATE.DUPLICATE_SAME_ACCESS).ToBool())
           return (IntPtr) lpTargetHandle;
         int lastWin32Error = Marshal.GetLastWin32Error();
         throw new InvalidOperationException(string.Format("Could not duplicate handle, exception code is {0}", (object) lastWin32Error));
@@ -180,13 +180,13 @@ namespace Mono.Debugging.Win32.MixedMode
         throw new InvalidOperationException("Cannot get exception object value");
       JetBrains.Debugger.CorApi.ComInterop.ICorDebugExceptionObjectCallStackEnum objectCallStackEnum;
       HResultsEx.AssertSucceeded(objectValue.EnumerateExceptionCallStack(out objectCallStackEnum));
-      JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[] obj = new JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[1];
+      JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[] frames = new JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[1];
 
       uint fetched;
-      HResultsEx.AssertSucceeded(objectCallStackEnum.Next(1U, obj, out fetched));
+      HResultsEx.AssertSucceeded(objectCallStackEnum.Next(1U, frames, out fetched));
       if (fetched != 1U)
         return;
-      ulong ip = obj[0].ip;
+      ulong ip = frames[0].ip;
       if (ip == 0UL)
         return;
       // Walks the managed stack down until the context IP is within 15 bytes of the IP recorded in
@@ -206,8 +206,8 @@ namespace Mono.Debugging.Win32.MixedMode
     {
       DEBUG_EVENT.EXCEPTION_DEBUG_INFO exception = debugEvent.u.Exception;
       ILoggerEx.Trace(session.Logger, "Native breakpoint exception within managed evaluation. ");
-      ulong num = (ulong) exception.ExceptionRecord.ExceptionAddress;
-      if (!session.MixedModeHost.AsCor().DisableNativeBreakpoint(num))
+      ulong breakpointAddress = (ulong) exception.ExceptionRecord.ExceptionAddress;
+      if (!session.MixedModeHost.AsCor().DisableNativeBreakpoint(breakpointAddress))
         return;
       // Keeps the process synchronized while the thread context is read and written.
       using (SynchronizeCorProcessCookie corProcessCookie = new SynchronizeCorProcessCookie(session.CorProcess))
@@ -216,7 +216,7 @@ namespace Mono.Debugging.Win32.MixedMode
         // Writes the breakpoint address back as the IP, so the thread resumes at the instruction
         // where the now-disabled breakpoint was set. This only runs when DisableNativeBreakpoint
         // reported success; otherwise the method returns without touching the thread.
-        context.SetIp(num);
+        context.SetIp(breakpointAddress);
         session.CorContextProcessor.SetThreadContext(context, debugEvent.dwThreadId, session.CorProcess);
         ILoggerEx.Trace(session.Logger, "Native breakpoint was successfully skipped.");
         // Clears the pending exception for this thread so the runtime does not report the skipped

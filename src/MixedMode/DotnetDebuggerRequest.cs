@@ -25,7 +25,7 @@ namespace Mono.Debugging.Win32.MixedMode
         [FieldOffset(16)]
         public GetNextFrameRegistersTypeArg GetNextFrameRegistersTypeArgValue;
         [FieldOffset(16)]
-        public SetBreakpoint SetBreakpointValueValue;
+        public SetBreakpoint SetBreakpointValue;
         [FieldOffset(16)]
         public SetThreadState SetThreadStateValue;
         [FieldOffset(16)]
@@ -49,7 +49,7 @@ namespace Mono.Debugging.Win32.MixedMode
         {
             return type switch
             {
-                Type.SetBreakpointType => SetBreakpointValueValue,
+                Type.SetBreakpointType => SetBreakpointValue,
                 Type.GetNextFrameRegistersType=> GetNextFrameRegistersTypeArgValue,
                 Type.SetThreadsState => SetThreadStateValue,
                 Type.SetThreadContextType => SetThreadContextTypeValue,

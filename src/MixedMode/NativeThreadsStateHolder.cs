@@ -43,13 +43,12 @@ public class NativeThreadsStateHolder
 	public void SuspendThreads(List<ulong> myThreadsToKeepResumed)
 	{
 		var nativeThreads = myThreadsSuspensionController.GetNativeThreads().ToList();
-		// Despite the name, this picks the held threads that are now to run; they are resumed
-		// below.
-		var threadsRequsitedByLLDBToKeepSuspended = mySuspendedByLLDBRequestThreadsDescriptor.SuspendedThreads
+		// Picks the held threads that are now to run; they are resumed below.
+		var heldThreadsToResume = mySuspendedByLLDBRequestThreadsDescriptor.SuspendedThreads
 			.Where(x => myThreadsToKeepResumed.Contains((ulong)x.Id)).ToList();
 		var unmanagedThreadsToKeepSuspended =
 			mySuspendedByLLDBRequestThreadsDescriptor.SuspendedThreads
-				.Except(threadsRequsitedByLLDBToKeepSuspended).ToList();
+				.Except(heldThreadsToResume).ToList();
 		var threadIdsToSuspend = nativeThreads
 			.Where(x => !myThreadsToKeepResumed.Contains((ulong)x))
 			//is not in threadsToKeepSuspended
@@ -58,7 +57,7 @@ public class NativeThreadsStateHolder
 
 		//resume previously suspended
 		MixedModeThreadsTracker.RestoreUserNativeThreadsState(
-			new SuspendedThreadsDescriptor(threadsRequsitedByLLDBToKeepSuspended));
+			new SuspendedThreadsDescriptor(heldThreadsToResume));
 		// The new set is the fresh suspensions plus the ones carried over.
 		mySuspendedByLLDBRequestThreadsDescriptor =
 			myThreadsSuspensionController.SuspendNativeThreads(threadIds: threadIdsToSuspend).Plus(

@@ -201,11 +201,11 @@ namespace Mono.Debugging.Win32.ThreadContexts
     {
       var contextBuffer = GetContextAsByteArray(flags);
 
-      ICorDebugRegisterSet ti;
+      ICorDebugRegisterSet registerSet;
 
-      chain.GetRegisterSet(out ti).AssertSucceeded();
+      chain.GetRegisterSet(out registerSet).AssertSucceeded();
 
-      ti.GetThreadContext((uint)contextBuffer.Length, contextBuffer).AssertSucceeded();
+      registerSet.GetThreadContext((uint)contextBuffer.Length, contextBuffer).AssertSucceeded();
 
       // The buffer is pinned while it is copied into a TContext value, so the struct returned does
       // not depend on the buffer.

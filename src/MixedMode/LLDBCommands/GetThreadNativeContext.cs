@@ -51,11 +51,11 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
             }
             else
             {
-                HResultsEx.AssertSucceeded(mySession.CorProcess.GetThread((int)arg.ThreadId, out var unmanagedThread));
-                var walk = unmanagedThread.QueryInterface<ICorDebugThread3>().CreateStackWalk(out var stackWalk);
+                HResultsEx.AssertSucceeded(mySession.CorProcess.GetThread((int)arg.ThreadId, out var corDebugThread));
+                var hr = corDebugThread.QueryInterface<ICorDebugThread3>().CreateStackWalk(out var stackWalk);
 				// If the stack walk cannot be created with this HRESULT, the empty context is
 				// returned.
-				if (walk == unchecked((int)0x8013132D))
+				if (hr == unchecked((int)0x8013132D))
                 {
                     return defaultContext;
                 }
@@ -63,7 +63,7 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
 				{
 					// Moves the walk past a top internal frame on exception, so the context is of
 					// the frame beneath it.
-					CorMixedModeUtils.WalkToSkipTopInternalFrameOnException(mySession, unmanagedThread, stackWalk);
+					CorMixedModeUtils.WalkToSkipTopInternalFrameOnException(mySession, corDebugThread, stackWalk);
 
                 	return mySession.CorContextProcessor.GetThreadContext(stackWalk, mask: ContextFlagsMask.CONTEXT_ALL);
                 }

@@ -57,11 +57,11 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
       // Try change memory protection if it prevents setting breakpoint.
       // It is possible case if there were some patching.
 
-      bool isClrIsActive = CorMixedModeUtils.AsCor(mySession.MixedModeHost).IsActiveNativeEvaluation;
+      bool isNativeEvaluationActive = CorMixedModeUtils.AsCor(mySession.MixedModeHost).IsActiveNativeEvaluation;
 
       // Protection is widened only during native evaluation, and an unknown protection (null from
       // VirtualQueryEx) counts as not restricting.
-      if (isClrIsActive && MemoryProtectionRestrictsWriting(arg.Address).GetValueOrDefault())
+      if (isNativeEvaluationActive && MemoryProtectionRestrictsWriting(arg.Address).GetValueOrDefault())
       {
         // This change of operation memory protection is required to preset a possible memory error.
 
@@ -133,11 +133,11 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
       mySession.CorProcess.GetHandle(out IntPtr handle).AssertSucceeded();
       var memoryBasicInfo = new MEMORY_BASIC_INFORMATION();
 
-      var m = Marshal.SizeOf<MEMORY_BASIC_INFORMATION>();
-      var n = Kernel32Dll.VirtualQueryEx(handle, unchecked((IntPtr) address), ref memoryBasicInfo, m);
+      var infoSize = Marshal.SizeOf<MEMORY_BASIC_INFORMATION>();
+      var bytesReturned = Kernel32Dll.VirtualQueryEx(handle, unchecked((IntPtr) address), ref memoryBasicInfo, infoSize);
 
       // A short read from VirtualQueryEx gives null, meaning the protection is unknown.
-      if (n != m)
+      if (bytesReturned != infoSize)
         return null;
 
       // protection constants that allow writing.
