@@ -29,12 +29,12 @@ namespace Mono.Debugging.Win32.MixedMode
     /// </summary>
     public static DEBUG_EVENT GetExceptionDebugEventFromThread(
       this CorDebuggerSession session,
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugThread corDebugThread,
+      ICorDebugThread corDebugThread,
       DebugExceptionCode exceptionCode,
       bool isFirstChance)
     {
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugStackWalk corDebugStackWalk;
-      HResultsEx.AssertSucceeded(ComObjectEx.QIStrong<JetBrains.Debugger.CorApi.ComInterop.ICorDebugThread3>((SharpGen.Runtime.IUnknown) corDebugThread).CreateStackWalk(out corDebugStackWalk));
+      ICorDebugStackWalk corDebugStackWalk;
+      HResultsEx.AssertSucceeded(ComObjectEx.QIStrong<ICorDebugThread3>(corDebugThread).CreateStackWalk(out corDebugStackWalk));
       // This must run before the context is read, because it moves the walk off the runtime's
       // internal frames to the frame that threw. That way the reported exception address is the
       // throwing code, not runtime code.
@@ -42,7 +42,7 @@ namespace Mono.Debugging.Win32.MixedMode
       IContext threadContext = session.CorContextProcessor.GetThreadContext(corDebugStackWalk, ContextFlagsMask.CONTEXT_ALL);
       int pid;
       HResultsEx.AssertSucceeded(session.CorProcess.GetID(out pid));
-      uint threadId = (uint)corDebugThread.GetThreadId();
+      uint threadId = corDebugThread.GetThreadId();
       return ExceptionDebugEventFromThread(threadId, (uint)pid, exceptionCode, isFirstChance, threadContext);
     }
 
@@ -133,7 +133,7 @@ namespace Mono.Debugging.Win32.MixedMode
         if (Kernel32Dll.DuplicateHandle((void*) currentProcessHandle, (void*) handle, lldbProcessHandle, &lpTargetHandle, 0U, 0, DUPLICATE.DUPLICATE_SAME_ACCESS).ToBool())
           return (IntPtr) lpTargetHandle;
         int lastWin32Error = Marshal.GetLastWin32Error();
-        throw new InvalidOperationException(string.Format("Could not duplicate handle, exception code is {0}", (object) lastWin32Error));
+        throw new InvalidOperationException(string.Format("Could not duplicate handle, exception code is {0}", lastWin32Error));
       }
     }
 
@@ -143,11 +143,11 @@ namespace Mono.Debugging.Win32.MixedMode
     {
       TargetEventArgs eventArgs = new TargetEventArgs(TargetEventType.TargetSignaled)
       {
-        BreakEvent = (BreakEvent) new NativeStopBreakEvent()
+        BreakEvent = new NativeStopBreakEvent()
         {
-          ThreadIdToStop = (long) threadId
+          ThreadIdToStop = threadId
         },
-        Thread = corDebuggerSession.IsManagedRuntimeLoaded ? corDebuggerSession.ThreadsManager.GetThreadById((long) threadId) : (IThread) null,
+        Thread = corDebuggerSession.IsManagedRuntimeLoaded ? corDebuggerSession.ThreadsManager.GetThreadById(threadId) : null,
         IsStopEvent = true
       };
       corDebuggerSession.OnTargetEvent(eventArgs);
@@ -155,32 +155,32 @@ namespace Mono.Debugging.Win32.MixedMode
 
     public static void WalkToSkipTopInternalFrameOnException(
       CorDebuggerSession session,
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugThread thread,
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugStackWalk stackWalk)
+      ICorDebugThread thread,
+      ICorDebugStackWalk stackWalk)
     {
       // Does nothing unless the session is stopped on an exception and the thread has a current
       // exception. It also returns early when the exception call stack yields no first frame or
       // that frame's IP is 0.
       if (!session.IsStoppedOnException)
         return;
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugValue currentException = thread.GetCurrentException();
+      ICorDebugValue currentException = thread.GetCurrentException();
       if (currentException == null)
         return;
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugReferenceValue corDebugReferenceValue = ComObjectEx.QI<JetBrains.Debugger.CorApi.ComInterop.ICorDebugReferenceValue>((SharpGen.Runtime.IUnknown) currentException);
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugExceptionObjectValue objectValue;
+      ICorDebugReferenceValue corDebugReferenceValue = ComObjectEx.QI<ICorDebugReferenceValue>(currentException);
+      ICorDebugExceptionObjectValue objectValue;
       if (corDebugReferenceValue == null)
       {
-        objectValue = (JetBrains.Debugger.CorApi.ComInterop.ICorDebugExceptionObjectValue) null;
+        objectValue = null;
       }
       else
       {
-        objectValue = ComObjectEx.QI<JetBrains.Debugger.CorApi.ComInterop.ICorDebugExceptionObjectValue>((SharpGen.Runtime.IUnknown) corDebugReferenceValue.Dereference());
+        objectValue = ComObjectEx.QI<ICorDebugExceptionObjectValue>(corDebugReferenceValue.Dereference());
       }
       if (objectValue == null)
         throw new InvalidOperationException("Cannot get exception object value");
-      JetBrains.Debugger.CorApi.ComInterop.ICorDebugExceptionObjectCallStackEnum objectCallStackEnum;
+      ICorDebugExceptionObjectCallStackEnum objectCallStackEnum;
       HResultsEx.AssertSucceeded(objectValue.EnumerateExceptionCallStack(out objectCallStackEnum));
-      JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[] frames = new JetBrains.Debugger.CorApi.ComInterop.CorDebugExceptionObjectStackFrame[1];
+      CorDebugExceptionObjectStackFrame[] frames = new CorDebugExceptionObjectStackFrame[1];
 
       uint fetched;
       HResultsEx.AssertSucceeded(objectCallStackEnum.Next(1U, frames, out fetched));
@@ -212,7 +212,7 @@ namespace Mono.Debugging.Win32.MixedMode
       // Keeps the process synchronized while the thread context is read and written.
       using (SynchronizeCorProcessCookie corProcessCookie = new SynchronizeCorProcessCookie(session.CorProcess))
       {
-        IContext context = Assertion.NotNull<IContext>(session.CorContextProcessor.GetThreadContext(debugEvent.dwThreadId, session.CorProcess, (ContextFlagsMask.CONTEXT_CONTROL)), "session.CorContextProcessor.GetThreadContext(debugEvent.dwThreadId, session.CorProcess, ContextFlagsMask.CONTEXT_CONTROL)");
+        IContext context = Assertion.NotNull<IContext>(session.CorContextProcessor.GetThreadContext(debugEvent.dwThreadId, session.CorProcess, ContextFlagsMask.CONTEXT_CONTROL), "session.CorContextProcessor.GetThreadContext(debugEvent.dwThreadId, session.CorProcess, ContextFlagsMask.CONTEXT_CONTROL)");
         // Writes the breakpoint address back as the IP, so the thread resumes at the instruction
         // where the now-disabled breakpoint was set. This only runs when DisableNativeBreakpoint
         // reported success; otherwise the method returns without touching the thread.

@@ -143,14 +143,14 @@ namespace Mono.Debugging.Win32.MixedMode
             const int SIZE = 1000;
 
             [FieldOffset(0)]
-            private fixed UInt64 resumeThreads[(int)SIZE];
+            private fixed UInt64 resumeThreads[SIZE];
 
             /// <summary>
             /// Derived from SIZE so the two lists never overlap; changing SIZE moves this offset
             /// and must match the native layout.
             /// </summary>
             [FieldOffset(SIZE * 8)]
-            private fixed UInt64 suspendThreads[(int)SIZE];
+            private fixed UInt64 suspendThreads[SIZE];
 
             public override string ToString()
             {

@@ -91,14 +91,12 @@ namespace Mono.Debugging.Win32.MixedMode.LLDBCommands
         myLogger.Trace(
           $"Context was successfully read. RIP: 0x{threadContext.GetIp():X}, RSP: 0x{threadContext.GetSp():X}, RBP: 0x{threadContext.GetFp():X}");
 
-        var res = new DotnetDebuggerRequest.GetNextFrameRegistersTypeResult()
+        return new DotnetDebuggerRequest.GetNextFrameRegistersTypeResult()
         {
           PC = threadContext.GetIp(),
           SP = threadContext.GetSp(),
           FP = threadContext.GetFp()
         };
-
-        return res;
       }
       catch (Exception)
       {
