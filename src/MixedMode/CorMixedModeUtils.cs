@@ -69,11 +69,11 @@ namespace Mono.Debugging.Win32.MixedMode
       bool isFirstChance,
       IContext threadContext)
     {
-      // Event code 1 is EXCEPTION_DEBUG_EVENT. Only the code, first-chance flag, ids and address
-      // are filled in, and every other field of the record stays zero.
+      // Only the code, first-chance flag, ids and address are filled in, and every other field of
+      // the record stays zero.
       DEBUG_EVENT debugEvent = new DEBUG_EVENT()
       {
-        dwDebugEventCode = 1U
+        dwDebugEventCode = (uint)DebugEventCode.EXCEPTION_DEBUG_EVENT
       };
       debugEvent.u.Exception.ExceptionRecord.ExceptionCode = (uint)exceptionCode;
       debugEvent.u.Exception.dwFirstChance = isFirstChance ? 1U : 0U;

@@ -314,7 +314,7 @@ namespace Mono.Debugging.Win32.MixedMode
         () =>
         {
           var ev = inBandEvent.Event;
-          if (ev.u.Exception.ExceptionRecord.ExceptionCode == 0x80000003) //0x80000003 is EXCEPTION_BREAKPOINT
+          if ((DebugExceptionCode)ev.u.Exception.ExceptionRecord.ExceptionCode == DebugExceptionCode.EXCEPTION_BREAKPOINT)
             CorMixedModeUtils.SkipBreakpointOnEvaluation(mySession, ev);
 
           // The in-band event is continued directly, so evaluation can finish without LLDB ever

@@ -62,8 +62,8 @@ namespace Mono.Debugging.Win32.ThreadContexts.WOW64
     public void SetDr7(ulong value) => Dr7 = (uint)value;
     public void SetContextFlags(ContextFlagsMask flags)
     {
-      // 0x10000 is the i386 architecture bit that the context flags need.
-      ContextFlags = (ContextFlagsWOWI386)((uint)flags | 0x10000u);
+      // The context flags need the i386 architecture bit.
+      ContextFlags = (ContextFlagsWOWI386)((uint)flags | (uint)ContextFlagsWOWI386.CONTEXT_i386);
     }
 
     public void SetIp(ulong value) => Eip = checked((uint)value);

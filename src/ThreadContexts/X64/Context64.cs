@@ -129,9 +129,8 @@ namespace Mono.Debugging.Win32.ThreadContexts.X64
     public void SetDr7(ulong value) => Dr7 = value;
     public void SetContextFlags(ContextFlagsMask flags)
     {
-      // 0x100000 is the AMD64 architecture bit. The partial-context flags are only valid when it
-      // is ORed in.
-      ContextFlags = (ContextFlagsX64)((uint)flags | 0x100000u);
+      // The partial-context flags are only valid with the AMD64 architecture bit ORed in.
+      ContextFlags = (ContextFlagsX64)((uint)flags | (uint)ContextFlagsX64.CONTEXT_AMD64);
     }
 
     public void SetIp(ulong value) => Rip = value;
