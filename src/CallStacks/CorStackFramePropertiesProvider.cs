@@ -163,8 +163,8 @@ namespace Mono.Debugging.Win32.CallStacks
 
                   // Exception-trace frames are not queried for the state machine, so they are
                   // never marked finished.
-                  var frame2FromStackFrame = !stackFrame.Frame.IsExceptionTrace;
-                  var stateMachine = frame2FromStackFrame
+                  var canRetrieveStateMachine = !stackFrame.Frame.IsExceptionTrace;
+                  var stateMachine = canRetrieveStateMachine
                     ? AsyncFrameEx.RetrieveStateMachine(stackFrame, session.EvaluationOptions, session.Logger)
                     : null;
 
@@ -199,7 +199,7 @@ namespace Mono.Debugging.Win32.CallStacks
               function += "()+MoveNext";
             }
 
-            var type2 = CorMetadataUtil.GetMetadataType(
+            var metadataType = CorMetadataUtil.GetMetadataType(
               GetEnclosingTypeForILFrame(corFunction, frame),
               session);
 
@@ -207,7 +207,7 @@ namespace Mono.Debugging.Win32.CallStacks
             // declaring type. Its trailing generic arguments, one per method type parameter, are
             // dropped, e.g. 3 arguments with 1 method parameter keep the first 2.
             if (isAwaitStateMachineMoveNextMethod || isIteratorStateMachineMoveNextMethod)
-              if (type2 is IMetadataClassType classType)
+              if (metadataType is IMetadataClassType classType)
               {
                 if (classType.Type.DeclaringType == null)
                 {
@@ -217,17 +217,17 @@ namespace Mono.Debugging.Win32.CallStacks
                 else
                 {
                   var genericArguments =
-                    type2.GetGenericArgumentsForType();
-                  type2 = MetadataTypeFactory.CreateClassType(
+                    metadataType.GetGenericArgumentsForType();
+                  metadataType = MetadataTypeFactory.CreateClassType(
                     classType.Type.DeclaringType!,
                     genericArguments.Take(genericArguments.Length - methodTypeParameters.Count).ToArray()
                   );
                 }
               }
 
-            type = type2.RenderToCSharp(true);
+            type = metadataType.RenderToCSharp(true);
 
-            if (type2 is IMetadataClassType metadataClassType)
+            if (metadataType is IMetadataClassType metadataClassType)
               namespaceName = metadataClassType.Type.NamespaceName;
 
 
@@ -257,11 +257,11 @@ namespace Mono.Debugging.Win32.CallStacks
 
           // A frame typed native must implement ICorNativeFrame; a mismatch throws instead of
           // reporting a wrong IP.
-          var frame1 = frame as ICorNativeFrame ??
+          var nativeFrame = frame as ICorNativeFrame ??
                        throw new ArgumentException(
                          $"Inconsistent frame type: {corFrameType} for frame {frame.GetType().Name}"
                        );
-          ip = frame1.GetIP();
+          ip = nativeFrame.GetIP();
           function = "[Native frame]";
           module = "Native";
           break;
@@ -269,12 +269,12 @@ namespace Mono.Debugging.Win32.CallStacks
         case ICorDebugFrameEx.CorFrameType.InternalFrame:
           origin = StackFrameOrigin.System;
 
-          var frame2 = frame as ICorInternalFrame ??
+          var internalFrame = frame as ICorInternalFrame ??
                        throw new ArgumentException(
                          $"Inconsistent frame type: {corFrameType} for frame {frame.GetType().Name}"
                        );
           // Internal frame kinds not listed keep the default "[Unknown]" name.
-          switch (frame2.GetInternalFrameType())
+          switch (internalFrame.GetInternalFrameType())
           {
             case CorDebugInternalFrameType.STUBFRAME_M2U:
               function = "[Managed to Native Transition]";

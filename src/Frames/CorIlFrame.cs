@@ -89,9 +89,9 @@ namespace Mono.Debugging.Win32.Frames
     /// </summary>
     public uint GetArgumentsCount()
     {
-      HResultsEx.AssertSucceeded(myILFrame.EnumerateArguments(out var enumLocalVars), "frame.EnumerateLocalVariables(out enumLocalVars)");
-      HResultsEx.AssertSucceeded(enumLocalVars.GetCount(out var celtLocalVars), "enumLocalVars.GetCount(&celtLocalVars)");
-      return celtLocalVars;
+      HResultsEx.AssertSucceeded(myILFrame.EnumerateArguments(out var enumArguments), "frame.EnumerateLocalVariables(out enumLocalVars)");
+      HResultsEx.AssertSucceeded(enumArguments.GetCount(out var celtArguments), "enumLocalVars.GetCount(&celtLocalVars)");
+      return celtArguments;
     }
 
     /// <summary>

@@ -308,10 +308,10 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
 			// later callbacks for the same exception (handler found, unhandled) reuse the first
 			// answer instead of looking at a frame that has since moved.
 			var exceptionOccursInUserCode = exceptionInfo.ThrownFromUserCode ?? (bool)(exceptionInfo.ThrownFromUserCode = ExceptionOccursInUserCode(e));
-			var invalideReason = catchpoint.ValidateCatchpointSourceAndHandlerConditions(exceptionOccursInUserCode);
-			if (!string.IsNullOrEmpty(invalideReason))
+			var invalidReason = catchpoint.ValidateCatchpointSourceAndHandlerConditions(exceptionOccursInUserCode);
+			if (!string.IsNullOrEmpty(invalidReason))
 			{
-				ourLogger.Trace(invalideReason);
+				ourLogger.Trace(invalidReason);
 				return null;
 			}
 

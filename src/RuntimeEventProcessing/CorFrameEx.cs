@@ -72,8 +72,8 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
             if (!(frame is Mono.Debugging.Win32.Frames.ICorIlFrame ilFrame))
                 return false;
 
-            var nativeFunction = ilFrame.GetFunction();
-            return CorDebugUtil.IsStateMachineMoveNextMethod(nativeFunction, session);
+            var function = ilFrame.GetFunction();
+            return CorDebugUtil.IsStateMachineMoveNextMethod(function, session);
         }
     }
 }

@@ -125,15 +125,15 @@ namespace Mono.Debugging.Win32.RuntimeEventProcessing
     public void OnEvalComplete(CorEvalEventArgs e)
     {
       e.Continue = false;
-      foreach (var sinks in mySession.GetSinks())
-        sinks.OnComplete(this, e);
+      foreach (var sink in mySession.GetSinks())
+        sink.OnComplete(this, e);
     }
 
     public void OnEvalException(CorEvalEventArgs e)
     {
       e.Continue = false;
-      foreach (var sinks in mySession.GetSinks())
-        sinks.OnException(this, e);
+      foreach (var sink in mySession.GetSinks())
+        sink.OnException(this, e);
     }
 
     // The runtime could not handle an event of the process: the session ends as after an unrecoverable error.

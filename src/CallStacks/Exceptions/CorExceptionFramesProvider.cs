@@ -370,12 +370,12 @@ public class CorExceptionFramesProvider : IObjectIdListener
   {
     var currentException = thread.CorDebugThread.GetCurrentException();
     var value = currentException.QI<ICorDebugReferenceValue>();
-    var value2 = value?.Dereference().QI<ICorDebugExceptionObjectValue>();
-    if (value2 == null)
+    var exceptionObject = value?.Dereference().QI<ICorDebugExceptionObjectValue>();
+    if (exceptionObject == null)
       return null;
 
     // A failed HRESULT is reported as null, the same as when there is no exception object.
-    if (!HResultHelpers.SUCCEEDED((HResults)value2.EnumerateExceptionCallStack(out var enumException)))
+    if (!HResultHelpers.SUCCEEDED((HResults)exceptionObject.EnumerateExceptionCallStack(out var enumException)))
       return null;
 
     return enumException.ToList();

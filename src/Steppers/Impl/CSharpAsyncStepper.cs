@@ -153,11 +153,11 @@ public class CSharpAsyncStepper : IBreakpointHandler,
 
     var physicalAdapter = ((IStackFrameInternal)topFrame).PhysicalAdapter;
     var options = ((IValueFetchOptions)topFrame.DebuggerSession.EvaluationOptions).AllowFullInvokes(true);
-    if (physicalAdapter.GetThis() is not IValueReference<ICorValue> rootsReference)
+    if (physicalAdapter.GetThis() is not IValueReference<ICorValue> thisReference)
       return null;
 
-    var rootsObject = rootsReference.GetExactPrimaryRoleSafe<ICorValue, IObjectValueRole<ICorValue>>(options);
-    return rootsObject?.UniqueId;
+    var thisObject = thisReference.GetExactPrimaryRoleSafe<ICorValue, IObjectValueRole<ICorValue>>(options);
+    return thisObject?.UniqueId;
   }
 
   public bool TryStepOut(CorStepContext stepContext)
