@@ -78,8 +78,6 @@ namespace Mono.Debugging.Win32.Exceptions
         return HandleBreakpointResult.NotApplicable;
       }
 
-      CorException2EventArgs corException = null;
-
       var methodBreakpoint = BreakpointsManager.GetBreakpoint(breakpoint) as MethodBreakpoint;
       if (!(methodBreakpoint?.ClrTypeName == DEBUGGER_TYPE_NAME &&
             methodBreakpoint.MethodName == BREAK_FOR_USER_UNHANDLED_EXCEPTION_METHOD_NAME))
@@ -99,7 +97,7 @@ namespace Mono.Debugging.Win32.Exceptions
 
       // Builds a synthetic catch-handler-found event on the current thread and top frame so the
       // normal exception pipeline decides whether to stop.
-      corException = new CorException2EventArgs(thread.CorDebugThread.GetAppDomain(), thread.CorDebugThread, topFrame.CorFrame().GetCorDebugFrame(), 0, CorDebugExceptionCallbackType.DEBUG_EXCEPTION_CATCH_HANDLER_FOUND, 0);
+      var corException = new CorException2EventArgs(thread.CorDebugThread.GetAppDomain(), thread.CorDebugThread, topFrame.CorFrame().GetCorDebugFrame(), 0, CorDebugExceptionCallbackType.DEBUG_EXCEPTION_CATCH_HANDLER_FOUND, 0);
       // Marks the event so the processor can tell it came from this hook and not from a real
       // runtime callback.
       corException.IsInsideBreakForUserUnhandledException = true;

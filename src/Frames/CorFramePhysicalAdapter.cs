@@ -37,7 +37,7 @@ namespace Mono.Debugging.Win32.Frames
       myGenericArguments = new Lazy<(IList<IReifiedType>, IList<IReifiedType>)>(SplitGenericArguments);
     }
 
-    public ICorDebugThread Thread => ((IThread<ICorThread>) ((IStackFrame) myFrame).CallStack.Thread).Thread.CorDebugThread;
+    public ICorDebugThread Thread => ((IThread<ICorThread>) myFrame.CallStack.Thread).Thread.CorDebugThread;
 
     public ICorDebugAppDomain AppDomain =>
       myFrame.Frame.GetFunctionSafe()?.GetModule().GetAssembly().GetAppDomain() ?? Thread.GetAppDomain();

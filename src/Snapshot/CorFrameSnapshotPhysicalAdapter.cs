@@ -59,7 +59,7 @@ namespace Mono.Debugging.Win32.Snapshot
         /// </summary>
         public static Backend.Values.ValueReferences.IValueReference<ICorValue> CreateInvalidValueReference([NotNull] SnapshotValueInfo snapshotValueInfo, [NotNull] IStackFrame<ICorFrame> frame)
         {
-            var valueReference = new UnreachableSnapshotValueReference(
+            return new UnreachableSnapshotValueReference(
                 snapshotValueInfo.Name,
                 frame,
                 snapshotValueInfo.OriginKind,
@@ -67,8 +67,6 @@ namespace Mono.Debugging.Win32.Snapshot
                 snapshotValueInfo.DeclaredType,
                 frame.GetAppDomainId(),
                 frame.DebuggerSession.TypeUniverse);
-
-            return valueReference;
         }
     }
 }

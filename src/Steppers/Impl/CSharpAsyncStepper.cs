@@ -192,13 +192,12 @@ public class CSharpAsyncStepper : IBreakpointHandler,
       var fetchOptions = ((IValueFetchOptions)topFrame.DebuggerSession.EvaluationOptions).AllowFullInvokes(true);
       // "<>t__builder" is the compiler-generated builder field of the state machine; any null link
       // in the chain leaves the builder null.
-      var builderField =
+      var builder =
         (physicalAdapter.GetThis() as IValueReference<ICorValue>)?
         .GetExactPrimaryRoleSafe<ICorValue, IObjectValueRole<ICorValue>>(fetchOptions)?
         .GetInstanceFieldReference<ICorValue>("<>t__builder", true)?
         .AsObjectSafe(fetchOptions);
 
-      var builder = builderField;
       var type = builder?.Type;
       myLogger.Trace($"Task builder type = {type?.FullName}");
       // Only Task and ValueTask builders expose ObjectIdForDebugger as a task; other builder types
