@@ -281,8 +281,8 @@ public class CSharpAsyncStepper : IBreakpointHandler,
       var function = corFrame.GetFunction();
       var module = function!.GetModule();
       var symbols = mySession.GetModuleSymbols(module!);
-      // The numeric source type 21 is passed through to the symbol lookups as it stands.
-      var sourceType = (SymbolsSourceType)21;
+      // Decompiled sources are looked up as well as the default ones.
+      var sourceType = SymbolsSourceType.DecompiledSource | SymbolsSourceType.Default;
       var symbolMethod = symbols != null ? CorSymbolUtil.GetSymbolMethod(symbols, function, sourceType) : null;
       if (symbolMethod == null)
         return HandleBreakpointResult.NotApplicable;
