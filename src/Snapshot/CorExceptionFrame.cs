@@ -8,12 +8,12 @@ using Mono.Debugging.Win32.Utils;
 
 namespace Mono.Debugging.Win32.Snapshot
 {
+    /// <summary>
+    /// A frame rebuilt from a stored snapshot for an exception trace, with no live frame behind
+    /// it.
+    /// </summary>
     public partial class CorExceptionFrame: ICorIlFrame2
     {
-        /// <summary>
-        /// A frame rebuilt from a stored snapshot for an exception trace, with no live frame behind
-        /// it.
-        /// </summary>
         private readonly DebugKind myDebugKind;
         private readonly ICorDebugFunction myFunction;
         private readonly ICorDebugFrameEx.CorFrameType myFrameType;
