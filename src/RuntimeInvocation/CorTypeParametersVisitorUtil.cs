@@ -38,7 +38,7 @@ namespace Mono.Debugging.Win32.RuntimeInvocation
         
         var moduleInternals = session.GetMetadataForModule(debugModule);
         
-        var classAssembly = ((IMetadataEntity) moduleInternals)?.Assembly;
+        var classAssembly = moduleInternals?.Assembly;
         // Types whose module yields no assembly metadata are skipped, not added with a null id.
         if (classAssembly != null)
           map[new TypeModuleTokenPair((MetadataToken) token, classAssembly.Id)] = debugClass.GetModule();

@@ -67,7 +67,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         {
           var value = (AsyncStateMachineDecorator<ICorValue>) asyncStackFrame.AsyncAsyncStateMachine;
           // The state machine's value is read with the interpreter's evaluation options.
-          var rawThis = value.ValueReference.GetValue(((IInterpreterContext) InterpreterContext).Options).Value;
+          var rawThis = value.ValueReference.GetValue(InterpreterContext.Options).Value;
           var metadataType = ((JetMetadataTypeLite) value.Type).MetadataType;
           return new RealArgStackValueOrigin(0, metadataType, InterpreterContext.WrapRealValue(rawThis, metadataType));
         }
