@@ -148,8 +148,7 @@ public class InlineArrayStructChildrenRenderer : ArrayChildrenRendererBase<ICorV
   protected override bool IsApplicable(
     IMetadataTypeLite type, IPresentationOptions options, JetBrains.Util.IUserDataHolder dataHolder)
   {
-    bool applicable = type.IsRuntimeValueType()
+    return type.IsRuntimeValueType()
       && type.HasCustomAttribute("System.Runtime.CompilerServices.InlineArrayAttribute");
-    return applicable;
   }
 }
