@@ -63,9 +63,9 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         throw new NotImplementedException("Can't get origin url to fill exception value");
       // Convert.ToUInt32 throws OverflowException for a negative offset; the -1 case is rejected
       // just above.
-      var sequencePoints = managedSymbolMethod.GetCurrentSequencePoint(Convert.ToUInt32(offsetForThrow))
+      var sequencePoint = managedSymbolMethod.GetCurrentSequencePoint(Convert.ToUInt32(offsetForThrow))
         ?? throw new NotImplementedException("Can't get the current sequence point");
-      return new(originUrl, sequencePoints.StartLine);
+      return new(originUrl, sequencePoint.StartLine);
     }
 
     private static SrcLocation? GetFrameSrcLocation(
@@ -89,8 +89,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
     /// </summary>
     public static (int offset, int nextOffset) GetILOffsetOfExceptionFrame(CorDebugExceptionObjectStackFrame frame)
     {
-      int startLine = -1;
-      int endLine = -1;
+      int offset = -1;
+      int nextOffset = -1;
       HResults hr = (HResults)frame.pModule.GetFunctionFromToken(frame.methodDef, out ICorDebugFunction func);
       if (HResultsEx.Failed(hr))
       {
@@ -112,7 +112,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       var methodEndAddr = methodStartAddr + methodSize;
       // An IP outside the method's native code can't be mapped, so both offsets stay -1.
       if (!(methodStartAddr <= frame.ip && methodEndAddr > frame.ip))
-        return (startLine, endLine);
+        return (offset, nextOffset);
 
       var currentOffset = frame.ip - methodStartAddr;
       // Two calls: the first, with a zero size and null array, only reports how many entries to
@@ -126,16 +126,16 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         // With entries IL 0 (native 0-10) and IL 5 (native 10-20), IP offset 10 gives (5, ...).
         if (mapping[i].nativeStartOffset <= currentOffset && mapping[i].nativeEndOffset > currentOffset)
         {
-          startLine = (int)mapping[i].ilOffset;
-          // The last entry has no successor, so endLine stays -1.
+          offset = (int)mapping[i].ilOffset;
+          // The last entry has no successor, so nextOffset stays -1.
           if (i + 1 >= mapping.Length)
             break;
-          endLine = (int)mapping[i + 1].ilOffset;
+          nextOffset = (int)mapping[i + 1].ilOffset;
           break;
         }
       }
 
-      return (startLine, endLine);
+      return (offset, nextOffset);
     }
 
     public static StringBuilder AppendStackTraceFromExceptionValue(
@@ -147,10 +147,10 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
         throw new ArgumentException("Can't acquire exception info as ICorDebugExceptionObjectValue interface");
 
       exceptionObjectValue.EnumerateExceptionCallStack(out var callStackEnum).AssertSucceeded();
-      var iterator = callStackEnum.ToList();
-      for (int i = 0; i < iterator.Count; i++)
+      var frames = callStackEnum.ToList();
+      for (int i = 0; i < frames.Count; i++)
       {
-        var frame = iterator[i];
+        var frame = frames[i];
         var methodMetadata = CorMetadataUtil.GetMetadataMethod(corDebuggerSession, frame.pModule, frame.methodDef) ??
                              throw new InvalidOperationException("Can't get method metadata");
         // Frames marked StackTraceHidden are skipped by default, matching the runtime's own
@@ -164,17 +164,17 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
 
         // The last-frame test uses the full list, so when the true last frame is hidden and
         // skipped, the printed trace ends with a newline.
-        AppendStackFrame(stringBuilder, corDebuggerSession, methodMetadata, i == iterator.Count - 1, frame.isLastForeignExceptionFrame.ToBool(), _ =>
+        AppendStackFrame(stringBuilder, corDebuggerSession, methodMetadata, i == frames.Count - 1, frame.isLastForeignExceptionFrame.ToBool(), sb =>
         {
           var symbols = corDebuggerSession.AppDomainsManager.TryGetModuleInfo(frame.pModule)?.Symbols;
           var managedSymbolMethod = symbols?.GetMethod(frame.methodDef, SymbolsSourceType.IL);
-          var valueTuple = GetFrameSrcLocation(managedSymbolMethod, frame);
-          if (valueTuple.HasValue)
+          var location = GetFrameSrcLocation(managedSymbolMethod, frame);
+          if (location.HasValue)
           {
-            var srcLocation = valueTuple.GetValueOrDefault();
-            _.Append(' ');
+            var srcLocation = location.GetValueOrDefault();
+            sb.Append(' ');
             var resString = ResourcesProvider.GetResourceString("StackTrace_InFileLineNumber");
-            _.AppendFormat(CultureInfo.InvariantCulture, resString, srcLocation.FileName, srcLocation.Line);
+            sb.AppendFormat(CultureInfo.InvariantCulture, resString, srcLocation.FileName, srcLocation.Line);
           }
         });
       }
@@ -201,11 +201,11 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
       if (!isLastForeignExceptionFrame)
         return;
 
-      var printOffset = GetException_EndStackTraceFromPreviousThrow(corDebuggerSession);
+      var separator = GetException_EndStackTraceFromPreviousThrow(corDebuggerSession);
       if (isLastFrame)
-        stringBuilder.Append(Environment.NewLine + printOffset);
+        stringBuilder.Append(Environment.NewLine + separator);
       else
-        stringBuilder.AppendLine(printOffset);
+        stringBuilder.AppendLine(separator);
     }
 
     private static string GetException_EndStackTraceFromPreviousThrow(CorDebuggerSession corDebuggerSession)
@@ -263,15 +263,15 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.VirtualExecution
                              throw new InvalidOperationException("Can't get method metadata");
 
         // i is the frame's index, null frames and frames without a function counted too.
-        AppendStackFrame(builder, session, methodMetadata, i == corDebugFrames.Count - 1, false, _ =>
+        AppendStackFrame(builder, session, methodMetadata, i == corDebugFrames.Count - 1, false, sb =>
         {
           var srcLocation = GetFrameSrcLocation(session, corDebugFrame, session.DebugKind);
           if (srcLocation != null)
           {
-            var valueTuple = srcLocation.GetValueOrDefault();
-            _.Append(' ');
+            var location = srcLocation.GetValueOrDefault();
+            sb.Append(' ');
             var resString = ResourcesProvider.GetResourceString("StackTrace_InFileLineNumber");
-            _.AppendFormat(CultureInfo.InvariantCulture, resString, valueTuple.FileName, valueTuple.Line);
+            sb.AppendFormat(CultureInfo.InvariantCulture, resString, location.FileName, location.Line);
           }
         });
         i++;
