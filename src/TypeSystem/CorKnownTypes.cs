@@ -52,10 +52,10 @@ namespace Mono.Debugging.Win32.TypeSystem
         var corType = reifiedType.CorType;
         var function = corType.GetClass().GetModule().GetFunctionFromToken(method.Token.Value);
         var eval = frame.CreateEval();
-        HResultsEx.AssertSucceeded(eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null, out var flag), "eval.CreateValue(ELEMENT_TYPE_BOOLEAN)");
-        flag.QI<ICorDebugGenericValue>().SetValue(new[] { (byte) (argument ? 1 : 0) });
+        HResultsEx.AssertSucceeded(eval.CreateValue(CorElementType.ELEMENT_TYPE_BOOLEAN, null, out var argumentValue), "eval.CreateValue(ELEMENT_TYPE_BOOLEAN)");
+        argumentValue.QI<ICorDebugGenericValue>().SetValue(new[] { (byte) (argument ? 1 : 0) });
         var fetchOptions = (IValueFetchOptions) options;
-        var call = new CorFunctionCall(type.Session, function, corType.TypeParameters(false), new[] { thisValue.Value, flag },
+        var call = new CorFunctionCall(type.Session, function, corType.TypeParameters(false), new[] { thisValue.Value, argumentValue },
           frame.CallStack.Thread, fetchOptions, eval);
         return type.Session.RuntimeInvoke(frame, call, fetchOptions);
       }

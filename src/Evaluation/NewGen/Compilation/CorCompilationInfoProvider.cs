@@ -58,8 +58,8 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.Compilation
 
       corDebugFunction.GetToken(out var methodToken).AssertSucceeded("corDebugFunction.GetToken()");
       corDebugFunction.GetLocalVarSigToken(out var localVarSigToken).AssertSucceeded("corDebugFunction.GetLocalVarSigToken()");
-      // The function's version number is passed on in the mvid slot.
-      corDebugFunction.GetCurrentVersionNumber(out var mvid).AssertSucceeded("corDebugFunction.GetCurrentVersionNumber()");
+      // The function's current version number is passed on as the method version.
+      corDebugFunction.GetCurrentVersionNumber(out var methodVersion).AssertSucceeded("corDebugFunction.GetCurrentVersionNumber()");
       var symbolReader = session.GetModuleSymbols(module);
       if (symbolReader == null)
       {
@@ -74,7 +74,7 @@ namespace Mono.Debugging.Win32.Evaluation.NewGen.Compilation
                                                     .Concat(syntheticInfoProvider.GetInfoForRoslynAliases(stackFrame))
                                                     .ToArray();
 
-      return new MethodInfoForCompilation(moduleMetadata, (int)methodToken, (int)ip, (int)localVarSigToken, method, symbolReader, SymbolsSourceType.Native, additionalCreatedObjects, (int)mvid);
+      return new MethodInfoForCompilation(moduleMetadata, (int)methodToken, (int)ip, (int)localVarSigToken, method, symbolReader, SymbolsSourceType.Native, additionalCreatedObjects, (int)methodVersion);
     }
 
     public TypeInfoForCompilation GetTypeInfo(IStackFrame stackFrame, IMetadataTypeLite type)
