@@ -187,7 +187,3 @@ namespace Mono.Debugging.Evaluation.NewGen
     JetBrains.Debugger.CorApi.ComInterop.ICorDebugValue Interpret(IStackFrame frame, Client.Values.Render.IValueFetchOptions options, bool mayChangeState);
   }
 }
-
-namespace Mono.Debugging.Evaluation.TreeVisitor {}
-namespace Mono.Debugging.Evaluation.NewGen.DotNetCore {}
-namespace Mono.Debugging.Evaluation.NewGen.Utils {}
