@@ -121,7 +121,7 @@ namespace Debugger.Common.ManagedSymbols
         {
           yields.Add((int)blob.ReadUInt32());
           resumes.Add((int)blob.ReadUInt32());
-          methods.Add((MetadataToken)(uint)(0x06000000 | blob.ReadCompressedInteger()));
+          methods.Add((MetadataToken)((uint)MetadataTokenType.MethodDef | (uint)blob.ReadCompressedInteger()));
         }
 
         return new AsyncMethodSteppingInformation
