@@ -9,7 +9,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
 {
   public static unsafe class NativeCallable
   {
-    private const int E_NOINTERFACE = unchecked((int) 0x80004002);
+    internal const int E_NOINTERFACE = unchecked((int) 0x80004002);
     private static readonly Guid IID_IUnknown = new("00000000-0000-0000-C000-000000000046");
 
     private sealed class Holder

@@ -69,7 +69,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     protected int CallOn(Guid iid, int slot, nint a = 0, nint b = 0, nint c = 0, nint d = 0, nint e = 0)
     {
       var other = QueryInterfaceOrNull(iid);
-      if (other == IntPtr.Zero) return unchecked((int) 0x80004002); // E_NOINTERFACE
+      if (other == IntPtr.Zero) return NativeCallable.E_NOINTERFACE;
       try { return Invoke(other, slot, a, b, c, d, e); }
       finally { Marshal.Release(other); }
     }
