@@ -126,9 +126,6 @@ namespace JetBrains.Debugger.CorApi.ComInterop
     public uint methodDef;
     public int isLastForeignExceptionFrame;
   }
-}
 
-namespace JetBrains.Debugger.CorApi.ComInterop
-{
   public enum CorDebugHandleType { HANDLE_STRONG = 1, HANDLE_WEAK_TRACK_RESURRECTION = 2, HANDLE_PINNED = 3 }
 }

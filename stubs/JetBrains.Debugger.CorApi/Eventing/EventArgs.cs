@@ -129,10 +129,7 @@ namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
 
     public ICorDebugEval Eval { get; }
   }
-}
 
-namespace JetBrains.Debugger.CorApi.ComInterop.Eventing
-{
   // What the session does with each managed callback; the sink continues the process afterwards unless the handler
   // cleared Continue.
   public interface ICorManagedCallbackReceiver
