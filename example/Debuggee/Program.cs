@@ -1,4 +1,4 @@
-// The program that the example and the tests debug: small, with one of each thing the jobs look at.
+// The program that the example and the tests debug: small, with one of each thing the tests look at.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
