@@ -89,8 +89,8 @@ namespace Mono.Debugging.Win32.Frames
     /// </summary>
     public uint GetArgumentsCount()
     {
-      HResultsEx.AssertSucceeded(myILFrame.EnumerateArguments(out var enumArguments), "frame.EnumerateLocalVariables(out enumLocalVars)");
-      HResultsEx.AssertSucceeded(enumArguments.GetCount(out var celtArguments), "enumLocalVars.GetCount(&celtLocalVars)");
+      HResultsEx.AssertSucceeded(myILFrame.EnumerateArguments(out var enumArguments), "frame.EnumerateArguments(out enumArguments)");
+      HResultsEx.AssertSucceeded(enumArguments.GetCount(out var celtArguments), "enumArguments.GetCount(&celtArguments)");
       return celtArguments;
     }
 

@@ -205,7 +205,7 @@ namespace Mono.Debugging.Win32.MixedMode
       DEBUG_EVENT debugEvent)
     {
       DEBUG_EVENT.EXCEPTION_DEBUG_INFO exception = debugEvent.u.Exception;
-      ILoggerEx.Trace(session.Logger, "Native breakpoint exception within managed evaluation. ");
+      session.Logger.Trace("Native breakpoint exception within managed evaluation. ");
       ulong breakpointAddress = (ulong) exception.ExceptionRecord.ExceptionAddress;
       if (!session.MixedModeHost.AsCor().DisableNativeBreakpoint(breakpointAddress))
         return;
@@ -218,7 +218,7 @@ namespace Mono.Debugging.Win32.MixedMode
         // reported success; otherwise the method returns without touching the thread.
         context.SetIp(breakpointAddress);
         session.CorContextProcessor.SetThreadContext(context, debugEvent.dwThreadId, session.CorProcess);
-        ILoggerEx.Trace(session.Logger, "Native breakpoint was successfully skipped.");
+        session.Logger.Trace("Native breakpoint was successfully skipped.");
         // Clears the pending exception for this thread so the runtime does not report the skipped
         // breakpoint as an exception while the evaluation continues.
         session.CorProcess.ClearCurrentException((int) debugEvent.dwThreadId);

@@ -224,32 +224,32 @@ namespace Mono.Debugging.Win32.MixedMode
         );
       }
 
-      var eventForLucid = ev.PrepareEventForLldb(mySession.MixedModeHost.AsCor().LLDBProcessId);
+      var eventForLldb = ev.PrepareEventForLldb(mySession.MixedModeHost.AsCor().LLDBProcessId);
       // A postponed event is copied already prepared for LLDB, and the process is continued at
       // once so it does not block while LLDB is busy.
       if (postpone)
       {
         myLogger.Info("We have postponed an event");
-        myPostponedWinEvents.Enqueue(new WinDebugEvent(eventForLucid, OutOfBand: true));
+        myPostponedWinEvents.Enqueue(new WinDebugEvent(eventForLldb, OutOfBand: true));
         mySession.CorProcess.Continue(1);
         return false;
       }
 
-      WriteDebugEventForLLDB(eventForLucid);
+      WriteDebugEventForLLDB(eventForLldb);
       return true;
     }
 
     private bool ProcessInBandEvent(DEBUG_EVENT ev)
     {
       AssertOnlyExceptionCanBeInBound(ev, false);
-      var eventForLucid = ev.PrepareEventForLldb(mySession.MixedModeHost.AsCor().LLDBProcessId);
+      var eventForLldb = ev.PrepareEventForLldb(mySession.MixedModeHost.AsCor().LLDBProcessId);
       var exceptionCode = (DebugExceptionCode)ev.u.Exception.ExceptionRecord.ExceptionCode;
       // Exceptions other than breakpoint and single step are passed to LLDB without a stop notice;
       // the recorded code decides later handling, and the state waits for a plain continue.
       if (exceptionCode != DebugExceptionCode.EXCEPTION_BREAKPOINT &&
           exceptionCode != DebugExceptionCode.EXCEPTION_SINGLE_STEP)
       {
-        WriteDebugEventForLLDB(eventForLucid);
+        WriteDebugEventForLLDB(eventForLldb);
         SetState(State.LLDBProcessesInBoundEventExpectedToJustContinueDebugEvent);
         mySession.MixedModeHost.AsCor().UnHandledExceptionCode = exceptionCode;
         return false;
@@ -262,7 +262,7 @@ namespace Mono.Debugging.Win32.MixedMode
       // native stop for the thread.
       if (!myLoaderBreakpointMet)
       {
-        WriteDebugEventForLLDB(eventForLucid);
+        WriteDebugEventForLLDB(eventForLldb);
         myLoaderBreakpointMet = true;
       }
       else
@@ -271,7 +271,7 @@ namespace Mono.Debugging.Win32.MixedMode
         {
           CorMixedModeUtils.SendStopNativeEventToIdea(mySession, ev.dwThreadId);
         });
-        WriteDebugEventForLLDB(eventForLucid);
+        WriteDebugEventForLLDB(eventForLldb);
       }
 
       return true;
