@@ -726,7 +726,7 @@ namespace Mono.Debugging.Win32
       // reset follows, since earlier values are no longer valid.
       EventProcessor.FrameIPChanged(new FrameIPChangeArg(thread, getActiveIlFrame(), (int) previousIL, ilOffset));
       ResetTimeStampHandlesAndThreads();
-      // an unwind's continue forgot the active thread
+      // Forgetting the threads dropped the active one too, so it is set again.
       ThreadsManager.SetActiveThread(ourThread);
       
       // Only a source-line move deactivates the stepper; a raw IL-offset move leaves any active
@@ -808,7 +808,7 @@ namespace Mono.Debugging.Win32
       uint? pid = CorProcess.GetPid();
       
       // A missing pid maps to a null process id.
-      return new ProcessInfo(pid.HasValue ? new long?(pid.GetValueOrDefault()) : new long?(), "");
+      return new ProcessInfo(pid, "");
     }
 
     public override void SetEnableCustomNotification(bool enabled)
@@ -974,7 +974,7 @@ namespace Mono.Debugging.Win32
     protected override void SendTargetEvent(TargetEventArgs args)
     {
       if (IsMixedMode
-          && MixedModeHost.AsCor().HandleTargetEvent(base.SendTargetEvent, args, new bool?()))
+          && MixedModeHost.AsCor().HandleTargetEvent(base.SendTargetEvent, args, null))
         return;
       base.SendTargetEvent(args);
     }
